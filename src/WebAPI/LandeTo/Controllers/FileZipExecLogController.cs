@@ -1,0 +1,218 @@
+using LinqKit;
+using Newtonsoft.Json;
+using SBPBatchSettingData;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
+using SBPToken;
+using SBPUTIL;
+using LandeTo.Responses;
+using System;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Net.Http;
+using System.Threading.Tasks;
+using System.Web.Http;
+
+namespace LandeTo.Controllers
+{
+    [Authorize]
+    public class FileZipExecLogController : BaseApiController
+    {
+        private FileZipExecLogRepository myRepository;
+        private CommSBPEntities sbpDbContext;
+        private string loginUserName;
+        private string repository_name = "FileZipExecLog";
+        private string Controller = "FileZipExecLog";
+
+        public FileZipExecLogController()
+        {
+            sbpDbContext = new CommSBPEntities();
+        }
+
+        [HttpGet]
+        public async Task<ListModelResponse<file_zip_exec_logViewModel>> GetListsAsync(long? job_step_log_seq = null
+            , long? exec_file_seq = null
+            , string zip_filename = ""
+            , string filename = ""
+            , string exec_status_key = ""
+            , string func_key = ""
+            , DateTime? begin_date = null
+            , DateTime? end_date = null
+            , int pageSize = 0, int pageNumber = 0)
+        {
+            string action = "GetListsAsync";
+            loginUserName = GetLoginUserName();
+            myRepository = new FileZipExecLogRepository(sbpDbContext, loginUserName, repository_name, action);
+
+            ListModelResponse<file_zip_exec_logViewModel> response = new ListModelResponse<file_zip_exec_logViewModel>();
+            response.Controller = Controller;
+            response.Action = action;
+            try
+            {
+                if (!Auth.CanViewLog())
+                {
+                    response.DidError = true;
+                    response.ErrorMessage = "無權限執行";
+                    response.Message = string.Format("執行失敗");
+                    WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    myRepository.Close();
+                    return response;
+                }
+
+                response.PageSize = pageSize;
+                response.PageNumber = pageNumber;
+
+                var predicate = PredicateBuilder.New<file_zip_exec_logViewModel>(true);
+
+                if (job_step_log_seq.HasValue)
+                {
+                    predicate = predicate.And(p => p.job_step_log_seq == job_step_log_seq);
+                }
+
+                if (exec_file_seq.HasValue)
+                {
+                    predicate = predicate.And(p => p.exec_file_seq == exec_file_seq);
+                }
+
+                if (!string.IsNullOrEmpty(exec_status_key))
+                {
+                    predicate = predicate.And(p => p.exec_status_key == exec_status_key);
+                }
+
+                if (!string.IsNullOrEmpty(zip_filename))
+                {
+                    predicate = predicate.And(p => p.zip_filename.Contains(zip_filename));
+                }
+
+                if (!string.IsNullOrEmpty(filename))
+                {
+                    predicate = predicate.And(p => p.filename.Contains(filename));
+                }
+
+                if (!string.IsNullOrEmpty(func_key))
+                {
+                    predicate = predicate.And(p => p.func_key == func_key);
+                }
+
+                if (begin_date.HasValue)
+                {
+                    predicate = predicate.And(p => p.create_time >= begin_date);
+                }
+
+                if (end_date.HasValue)
+                {
+                    DateTime end_date2 = end_date.Value.Date.AddDays(1);
+                    predicate = predicate.And(p => p.create_time < end_date2);
+                }
+
+                response.Model = await myRepository.QueryAsync(pageSize, pageNumber, predicate);
+
+                if (myRepository.DidError)
+                {
+                    response.DidError = true;
+                    response.ErrorMessage = myRepository.ErrorMessage;
+                    response.Message = myRepository.Message;
+
+                    WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    myRepository.Close();
+                    return response;
+                }
+
+                response.TotalRows = myRepository.GetTotalRows();
+                response.PageRows = response.Model.Count();
+
+                // 成功是這裏
+                if (myRepository.GetTotalRows() > 0)
+                {
+                    response.Message = string.Format("Total of records: {0},current of records:{1}", response.TotalRows, response.PageRows);
+                }
+                else
+                    response.Message = string.Format("查詢無資料");
+            }
+            catch (Exception ex)
+            {
+                response.DidError = true;
+                response.ErrorMessage = util.GetException(ex);
+                response.Message = string.Format("查詢失敗");
+                WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                myRepository.Close();
+            }
+
+            if (!response.DidError)
+            {
+                WriteNLog(nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
+                myRepository.Close();
+            }
+
+            return response;
+        }
+
+        // GET api/<controller>/5
+        [HttpGet]
+        public async Task<SingleModelResponse<file_zip_exec_logViewModel>> GetAsync(long id)
+        {
+            string action = "GetAsync";
+            loginUserName = GetLoginUserName();
+            myRepository = new FileZipExecLogRepository(sbpDbContext, loginUserName, repository_name, action);
+
+            SingleModelResponse<file_zip_exec_logViewModel> response = new SingleModelResponse<file_zip_exec_logViewModel>();
+            response.Controller = Controller;
+            response.Action = action;
+
+            var predicate = PredicateBuilder.New<file_zip_exec_logViewModel>(true);
+            predicate = predicate.And(p => p.job_step_log_seq == id);
+
+            try
+            {
+                if (!Auth.CanViewLog())
+                {
+                    response.DidError = true;
+                    response.ErrorMessage = "無權限執行";
+                    response.Message = string.Format("執行失敗");
+                    WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    myRepository.Close();
+                    return response;
+                }
+
+                response.Model = await myRepository.SingleOrDefaultAsync(predicate);
+                if (myRepository.DidError)
+                {
+                    response.DidError = true;
+                    response.ErrorMessage = myRepository.ErrorMessage;
+                    response.Message = myRepository.Message;
+                    WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    myRepository.Close();
+                    return response;
+                }
+
+                response.DidError = false;
+                response.ErrorMessage = "";
+
+                // 成功是這裏
+                if (myRepository.GetTotalRows() > 0)
+                {
+                    response.Message = string.Format("查詢{0}成功", id);
+                }
+                else
+                    response.Message = string.Format("查詢{0}無資料", id);
+            }
+            catch (Exception ex)
+            {
+                response.DidError = true;
+                response.ErrorMessage = util.GetException(ex);
+                response.Message = string.Format("查詢失敗");
+                WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                myRepository.Close();
+            }
+
+            if (!response.DidError)
+            {
+                WriteNLog(nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
+                myRepository.Close();
+            }
+
+            return response;
+        }
+    }
+}
