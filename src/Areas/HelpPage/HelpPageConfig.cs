@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Net.Http.Headers;
 using System.Web;
 using System.Web.Http;
-using LandeTo.Areas.HelpPage.ModelDescriptions;
 
 namespace LandeTo.Areas.HelpPage
 {

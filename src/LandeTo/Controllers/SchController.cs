@@ -8,7 +8,6 @@ using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
-using LandeTo.Models;
 using LandeTo.Responses;
 
 
@@ -132,7 +131,7 @@ namespace LandeTo.Controllers
                     return response;
                 }
 
-                var model = await myRepository.SingleOrDefaultAsnyc(proc_name);
+                var model = await myRepository.SingleOrDefaultAsync(p => p.sch_no == proc_name);
                 if (model != null)
                 {
                     await myRepository.DeleteAsync(model);

@@ -1,12 +1,12 @@
 using LinqKit;
-using SBPDMData.Repository;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using System;
 using System.Threading.Tasks;
 using SBPUTIL;
 using System.Web.Http;
 using LandeTo.Responses;
-using SBPDMData.Models;
+using SBPBatchSettingData.Models;
 using System.Web;
 using System.Configuration;
 
@@ -50,7 +50,7 @@ namespace LandeTo.Controllers
                     response.Model = entity;
 
                     //session
-                    HttpContext.Current.Session["user"] = entity;
+                    HttpContext.Current.Session["user"] = entity.userViewModel;
                 }
                 else
                 {

@@ -1,16 +1,14 @@
 using LinqKit;
 using Newtonsoft.Json;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using System;
-using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
-using static DRAROVIOBatchSettingData.Seeds.UtilHelper;
 
 namespace LandeTo.Controllers
 {
@@ -18,13 +16,13 @@ namespace LandeTo.Controllers
     public class SchDayTimeController : SchController
     {
         private SchDayTimeRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "SchDayTime";
         private string Controller = "SchDayTime";
 
         public SchDayTimeController() {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
         /// <summary>
         /// 取得一群schViewModel

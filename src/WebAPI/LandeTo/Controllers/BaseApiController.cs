@@ -3,7 +3,7 @@ using System.Web.Http;
 using NLog;
 using NLog.Layouts;
 using System.Configuration;
-using DRAROVIOBatchSettingData.Models;
+using SBPBatchSettingData.Models;
 
 namespace LandeTo.Controllers
 {
@@ -22,9 +22,9 @@ namespace LandeTo.Controllers
         }
         protected void WriteNLog(nlog_type logger_type, String Controller, String Action, String message)
         {
-            CommDRAROVIOEntities db = new CommDRAROVIOEntities();
+            CommSBPEntities db = new CommSBPEntities();
 
-            DRAROVIOBatchSettingData.Repository.Repository rep = new DRAROVIOBatchSettingData.Repository.Repository(db, loginUserName, Controller);
+            SBPBatchSettingData.Repository.Repository rep = new SBPBatchSettingData.Repository.Repository(db, loginUserName, Controller);
 
             if (rep.IsNlogAudit(Controller, Action))
             {
@@ -59,8 +59,8 @@ namespace LandeTo.Controllers
 
            
 
-            DRAROVIOBatchSettingData.Repository.WebApiAuditRepository myClassRepository = new DRAROVIOBatchSettingData.Repository.WebApiAuditRepository(db, loginUserName, Controller);
-            DRAROVIOBatchSettingData.ViewModel.webapi_auditViewModel row = new DRAROVIOBatchSettingData.ViewModel.webapi_auditViewModel();
+            SBPBatchSettingData.Repository.WebApiAuditRepository myClassRepository = new SBPBatchSettingData.Repository.WebApiAuditRepository(db, loginUserName, Controller);
+            SBPBatchSettingData.ViewModel.webapi_auditViewModel row = new SBPBatchSettingData.ViewModel.webapi_auditViewModel();
             row.controller_name = Controller;
             row.action = Action;
             row.json_data = message;

@@ -3,14 +3,12 @@ using System.Net.Http;
 using LinqKit;
 using System.Web.Http;
 using System.Web.Http.OData;
-using DRAROVIOToken.Models;
-using LandeTo.Filters;
 using SBPUTIL;
 using LandeTo.Responses;
 
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
 
 namespace LandeTo.Controllers
 {
@@ -18,13 +16,13 @@ namespace LandeTo.Controllers
     public class WebApiAuditController : BaseApiController
     {
         private WebApiAuditRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "WebApiAuditRepository";
 
         public WebApiAuditController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpPost]

@@ -1,0 +1,11 @@
+namespace SBPBatchSettingData.Models
+{
+    public enum nlog_type
+    {
+        Debug,
+        Info,
+        Warn,
+        Error,
+        Fatal
+    }
+}
