@@ -1,6 +1,5 @@
 using LinqKit;
 using Newtonsoft.Json;
-using SBPBatchSettingData.Interface;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;

@@ -5,9 +5,7 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Http.OData;
 
-using LandeTo.Models;
-using LandeTo.Repostitory;
-using SBPDMData;
+using SBPBatchSettingData;
 using System.Linq.Expressions;
 using LinqKit;
 

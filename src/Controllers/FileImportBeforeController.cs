@@ -12,7 +12,6 @@ using SBPUTIL;
 using System.Web.Http.OData;
 using Newtonsoft.Json;
 using SBPBatchSettingData.Models;
-using LandeTo.Filters;
 namespace LandeTo.Controllers
 {
     [AuthorizeAttribute]

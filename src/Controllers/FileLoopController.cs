@@ -4,15 +4,14 @@ using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.OData;
 using SBPUTIL;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData;
 using System.Threading.Tasks;
 using LinqKit;
 using Newtonsoft.Json;
 using LandeTo.Responses;
-using DRAROVIOBatchSettingData.Models;
-using System.Data.Entity;
+using SBPBatchSettingData.Models;
 
 namespace LandeTo.Controllers
 {
@@ -20,13 +19,13 @@ namespace LandeTo.Controllers
     public class FileLoopController : BaseApiController
     {
         private FileLoopRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         string repository_name = "FileLoop";
         string Controller = "FileLoop";
         public FileLoopController()
         {
-            this.drarovioDbContext = new CommDRAROVIOEntities();
+            this.drarovioDbContext = new CommSBPEntities();
         }
         // GET api/<controller>
         [HttpGet]

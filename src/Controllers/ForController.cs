@@ -8,18 +8,13 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using LinqKit;
 using System.ComponentModel.DataAnnotations;
-using System.Data.Entity;
-using System.Data.Entity.Infrastructure;
 using System.Linq.Expressions;
 using System.Web.Http.OData;
-using System.Web.Http.OData.Extensions;
-using System.Web.Http.OData.Query;
-using DRAROVIOToken;
 
 namespace LandeTo.Controllers
 {
@@ -27,7 +22,7 @@ namespace LandeTo.Controllers
     public class ForController : TableSetController
     {
         private ForRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private String loginUserName;
         private string repository_name = "For";
         private string Controller = "For";
@@ -36,7 +31,7 @@ namespace LandeTo.Controllers
         public ForController()
             : base()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]
@@ -45,7 +40,7 @@ namespace LandeTo.Controllers
             string action = "GetListsAsync";
 
             loginUserName = GetLoginUserName();
-            myRepository = new DRAROVIOBatchSettingData.Repository.ForRepository(drarovioDbContext, loginUserName, repository_name, action);
+            myRepository = new SBPBatchSettingData.Repository.ForRepository(drarovioDbContext, loginUserName, repository_name, action);
 
             ListModelResponse<forViewModel> response = new ListModelResponse<forViewModel>();
             response.Controller = Controller;
@@ -175,7 +170,7 @@ namespace LandeTo.Controllers
             string action = "GetAsync";
 
             loginUserName = GetLoginUserName();
-            myRepository = new DRAROVIOBatchSettingData.Repository.ForRepository(drarovioDbContext, loginUserName, repository_name, action);
+            myRepository = new SBPBatchSettingData.Repository.ForRepository(drarovioDbContext, loginUserName, repository_name, action);
 
             SingleModelResponse<forViewModel> response = new SingleModelResponse<forViewModel>();
             response.Controller = Controller;
@@ -263,7 +258,7 @@ namespace LandeTo.Controllers
             WriteNLog(nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
             #endregion
 
-            myRepository = new DRAROVIOBatchSettingData.Repository.ForRepository(drarovioDbContext, loginUserName, repository_name, action);
+            myRepository = new SBPBatchSettingData.Repository.ForRepository(drarovioDbContext, loginUserName, repository_name, action);
 
             SingleModelResponse<forViewModel> response = new SingleModelResponse<forViewModel>();
             response.Controller = Controller;
@@ -351,7 +346,7 @@ namespace LandeTo.Controllers
             WriteNLog(nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
             #endregion
 
-            myRepository = new DRAROVIOBatchSettingData.Repository.ForRepository(drarovioDbContext, loginUserName, repository_name, action);
+            myRepository = new SBPBatchSettingData.Repository.ForRepository(drarovioDbContext, loginUserName, repository_name, action);
 
             SingleModelResponse<forViewModel> response = new SingleModelResponse<forViewModel>();
             response.Controller = Controller;
@@ -448,7 +443,7 @@ namespace LandeTo.Controllers
             WriteNLog(nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
             #endregion
 
-            myRepository = new DRAROVIOBatchSettingData.Repository.ForRepository(drarovioDbContext, loginUserName, repository_name, action);
+            myRepository = new SBPBatchSettingData.Repository.ForRepository(drarovioDbContext, loginUserName, repository_name, action);
 
             SingleModelResponse<forViewModel> response = new SingleModelResponse<forViewModel>();
             response.Controller = Controller;
@@ -525,7 +520,7 @@ namespace LandeTo.Controllers
             string action = "DeleteAsync";
 
             loginUserName = GetLoginUserName();
-            myRepository = new DRAROVIOBatchSettingData.Repository.ForRepository(drarovioDbContext, loginUserName, repository_name, action);
+            myRepository = new SBPBatchSettingData.Repository.ForRepository(drarovioDbContext, loginUserName, repository_name, action);
 
             SingleModelResponse<forViewModel> response = new SingleModelResponse<forViewModel>();
             response.Controller = Controller;

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using System.Web.Http;
-using SBPDMData.Repository;
+using SBPBatchSettingData.Repository;
 using LandeTo.Responses;
 using SBPUTIL;
 using Newtonsoft.Json;
@@ -10,9 +10,9 @@ using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Web.Http.OData;
 using System.Web;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
 using LinqKit;
 using System.Linq.Expressions;
 using NLog;
@@ -26,7 +26,7 @@ namespace LandeTo.Controllers
 
         private ForLastDataSqlStatementRepository myRepository;
 
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
 
         private string loginUserName;
 
@@ -36,7 +36,7 @@ namespace LandeTo.Controllers
 
         public ForLastDataSqlStatementController()
         {
-            this.drarovioDbContext = new CommDRAROVIOEntities();
+            this.drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]
@@ -59,7 +59,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                    this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                     this.myRepository.Close();
                     return response;
                 }
@@ -81,7 +81,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = this.myRepository.ErrorMessage;
                     response.Message = this.myRepository.Message;
-                    this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                    this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                     this.myRepository.Close();
                     return response;
                 }
@@ -105,13 +105,13 @@ namespace LandeTo.Controllers
                 response.ErrorMessage = util.GetException(ex);
                 response.Message = string.Format("查詢失敗");
 
-                this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
             if (response.DidError == false)
             {
-                this.WriteNLog(SBPUTIL.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
@@ -138,7 +138,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                    this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                     this.myRepository.Close();
                     return response;
                 }
@@ -150,7 +150,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = this.myRepository.ErrorMessage;
                     response.Message = this.myRepository.Message;
-                    this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                    this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                     this.myRepository.Close();
                     return response;
                 }
@@ -167,13 +167,13 @@ namespace LandeTo.Controllers
                 response.ErrorMessage = util.GetException(ex);
                 response.Message = string.Format("查詢失敗");
 
-                this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
             if (response.DidError == false)
             {
-                this.WriteNLog(SBPUTIL.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
@@ -201,7 +201,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                    this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                     this.myRepository.Close();
                     return response;
                 }
@@ -223,7 +223,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = this.myRepository.ErrorMessage;
                     response.Message = this.myRepository.Message;
-                    this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                    this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                     this.myRepository.Close();
                 }
             }
@@ -232,13 +232,13 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = util.GetException(ex);
                 response.Message = string.Format("更新{0}失敗", id);
-                this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
             if (response.DidError == false)
             {
-                this.WriteNLog(SBPUTIL.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
@@ -270,7 +270,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                    this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                     this.myRepository.Close();
                     return response;
                 }
@@ -309,13 +309,13 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = util.GetException(ex);
                 response.Message = string.Format("更新失敗");
-                this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
             if (response.DidError == false)
             {
-                this.WriteNLog(SBPUTIL.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
@@ -342,7 +342,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                    this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                     this.myRepository.Close();
                     return response;
                 }
@@ -371,7 +371,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = this.myRepository.ErrorMessage;
                     response.Message = this.myRepository.Message;
-                    this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                    this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                     this.myRepository.Close();
                 }
             }
@@ -380,13 +380,13 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = util.GetException(ex);
                 response.Message = string.Format("新增失敗");
-                this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
             if (response.DidError == false)
             {
-                this.WriteNLog(SBPUTIL.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
@@ -415,7 +415,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                    this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                     this.myRepository.Close();
                     return response;
                 }
@@ -447,7 +447,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = this.myRepository.ErrorMessage;
                     response.Message = this.myRepository.Message;
-                    this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                    this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                     this.myRepository.Close();
                 }
             }
@@ -456,13 +456,13 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = util.GetException(ex);
                 response.Message = string.Format("刪除失敗");
-                this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
             if (response.DidError == false)
             {
-                this.WriteNLog(SBPUTIL.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
@@ -489,7 +489,7 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = "無權限執行";
                 response.Message = string.Format("執行失敗");
-                this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
                 return response;
             }
@@ -501,7 +501,7 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = this.myRepository.ErrorMessage;
                 response.Message = this.myRepository.Message;
-                this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
                 return response;
 
@@ -517,7 +517,7 @@ namespace LandeTo.Controllers
 
             if (response.DidError == false)
             {
-                this.WriteNLog(SBPUTIL.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 
@@ -546,7 +546,7 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = "無權限執行";
                 response.Message = string.Format("執行失敗");
-                this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
                 return response;
             }
@@ -558,7 +558,7 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = this.myRepository.ErrorMessage;
                 response.Message = this.myRepository.Message;
-                this.WriteNLog(SBPUTIL.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
                 return response;
 
@@ -574,7 +574,7 @@ namespace LandeTo.Controllers
 
             if (response.DidError == false)
             {
-                this.WriteNLog(SBPUTIL.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
+                this.WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, Action, JsonConvert.SerializeObject(response));
                 this.myRepository.Close();
             }
 

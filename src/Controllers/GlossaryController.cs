@@ -6,10 +6,10 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
-using SBPDMData.Models;
+using SBPBatchSettingData.Models;
 using LandeTo.Responses;
-using SBPDMData.ViewModel;
-using SBPDMData.Repository;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
 
 namespace LandeTo.Controllers
 {

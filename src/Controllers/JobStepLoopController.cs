@@ -7,11 +7,10 @@ using System.Web.Http.OData;
 using LinqKit;
 using Newtonsoft.Json;
 using SBPUTIL;
-using System.Web.Http.Cors;
 using LandeTo.Responses;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
 
 namespace LandeTo.Controllers
 {
@@ -19,14 +18,14 @@ namespace LandeTo.Controllers
     public class JobStepLoopController : BaseApiController
     {
         private JobStepLoopRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "JobStepLoop";
         private string Controller = "JobStepLoop";
 
         public JobStepLoopController()
         {
-            this.drarovioDbContext = new CommDRAROVIOEntities();
+            this.drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

@@ -11,9 +11,9 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NLog;
 using LandeTo.Responses;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
 
 //20171201	add getInsertSQLAsync,getUpdateSQLAsync
 
@@ -23,14 +23,14 @@ namespace LandeTo.Controllers
     public class PKController : BaseApiController
     {
         PKRepository myRepository;
-        CommDRAROVIOEntities drarovioDbContext;
+        CommSBPEntities drarovioDbContext;
 
         string loginUserName;
         string repository_name = "PK";
 
         public PKController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

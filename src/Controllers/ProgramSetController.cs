@@ -4,13 +4,10 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using LandeTo.Responses;
-using System.Web.Http.OData.Query;
-using LandeTo.ViewModel;
 using Newtonsoft.Json;
-using LineBot;
-using SBPDMData.Models;
-using SBPDMData.Repository;
-using DRAROVIOBatchSettingData.Models;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
 using LinqKit;
 using System.Linq.Expressions;
 
@@ -19,14 +16,14 @@ namespace LandeTo.Controllers
     [Authorize]
     public class ProgramSetController : BaseApiController
     {
-        private DRAROVIOBatchSettingData.Repository.ProgramSetRepository myRepository;
-        private DRAROVIOBatchSettingData.Models.CommDRAROVIOEntities drarovioDbContext;
+        private SBPBatchSettingData.Repository.ProgramSetRepository myRepository;
+        private SBPBatchSettingData.Models.CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "ProgramSet";
         private string Controller = "ProgramSet";
         public ProgramSetController()
         {            
-            drarovioDbContext = new DRAROVIOBatchSettingData.Models.CommDRAROVIOEntities();
+            drarovioDbContext = new SBPBatchSettingData.Models.CommSBPEntities();
 
         }
         
@@ -39,12 +36,12 @@ namespace LandeTo.Controllers
         /// <param name="order_type">排序類型, true:遞增排序；false:遞減排序</param>
         /// <returns></returns>
         [HttpGet]
-        public async Task<ListModelResponse<DRAROVIOBatchSettingData.ViewModel.program_setViewModel>> GetLists(string keyword = "", int pageSize = 0, int pageNumber = 0, bool order_type = true)
+        public async Task<ListModelResponse<SBPBatchSettingData.ViewModel.program_setViewModel>> GetLists(string keyword = "", int pageSize = 0, int pageNumber = 0, bool order_type = true)
         {
             string action = "GetListsAsync";
             loginUserName = GetLoginUserName();
-            myRepository = new DRAROVIOBatchSettingData.Repository.ProgramSetRepository(drarovioDbContext, loginUserName, repository_name, action);
-            var response = new ListModelResponse<DRAROVIOBatchSettingData.ViewModel.program_setViewModel>();
+            myRepository = new SBPBatchSettingData.Repository.ProgramSetRepository(drarovioDbContext, loginUserName, repository_name, action);
+            var response = new ListModelResponse<SBPBatchSettingData.ViewModel.program_setViewModel>();
             response.Controller = Controller;
             response.Action = action;
             try
@@ -55,7 +52,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    WriteNLog(LandeTo.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -64,8 +61,8 @@ namespace LandeTo.Controllers
                 response.PageSize = pageSize;
                 response.PageNumber = pageNumber;
 
-                var var_predicate = PredicateBuilder.New<DRAROVIOBatchSettingData.ViewModel.program_setViewModel>(true);
-                var wherePredicateOR = PredicateBuilder.New<DRAROVIOBatchSettingData.ViewModel.program_setViewModel>(true);
+                var var_predicate = PredicateBuilder.New<SBPBatchSettingData.ViewModel.program_setViewModel>(true);
+                var wherePredicateOR = PredicateBuilder.New<SBPBatchSettingData.ViewModel.program_setViewModel>(true);
                 if (!string.IsNullOrEmpty(keyword))
                 {
                     wherePredicateOR = wherePredicateOR.Or(p => p.ssis_program_set_no.Contains(keyword));
@@ -82,7 +79,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = myRepository.ErrorMessage;
                     response.Message = myRepository.Message;
-                    WriteNLog(LandeTo.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -109,13 +106,13 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = SBPUTIL.util.GetException(e);
                 response.Message = string.Format("查詢失敗");
-                WriteNLog(LandeTo.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
             }
 
             if (!response.DidError)
             {
-                WriteNLog(LandeTo.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
+                WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
             }
             return response;

@@ -7,7 +7,6 @@ using SBPBatchSettingData.Models;
 using SBPBatchSettingData.ViewModel;
 using System.Threading.Tasks;
 using LandeTo.Responses;
-using System.Web.Http.Cors;
 using SBPUTIL;
 using Newtonsoft.Json;
 using System.Web.Http.OData;

@@ -3,12 +3,11 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using System.Web.Http.OData.Routing;
 using Newtonsoft.Json;
 using LinqKit;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using SBPUTIL;
 
@@ -18,14 +17,14 @@ namespace LandeTo.Controllers
     public class SchFreqSubdayTypeController : BaseApiController
     {
         private SchFreqSubdayTypeRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "SchFreqSubdayType";
 
         public SchFreqSubdayTypeController()
         {
 
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         // GET: api/Lists

@@ -3,12 +3,11 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using System.Web.Http.OData.Routing;
 using Newtonsoft.Json;
 using LinqKit;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using SBPUTIL;
 
@@ -18,7 +17,7 @@ namespace LandeTo.Controllers
     public class SchWeekTimeController : SchController
     {
         private SchWeekTimeRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = " SchWeekTime";
 
@@ -27,7 +26,7 @@ namespace LandeTo.Controllers
         public SchWeekTimeController()
         {
 
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         // GET: api/Lists

@@ -4,26 +4,23 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using LandeTo.Responses;
-using System.Web.Http.OData.Query;
-using LandeTo.ViewModel;
 using Newtonsoft.Json;
-using LineBot;
-using SBPDMData.Models;
-using SBPDMData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
 using LinqKit;
 using System.Linq.Expressions;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.ViewModel;
 
 namespace LandeTo.Controllers
 {
     [Authorize]
     public class TableColumnMappingController : BaseApiController
     {
-        private SBPDMData.Repository.TableColumnMappingRepository myRepository;
+        private SBPBatchSettingData.Repository.TableColumnMappingRepository myRepository;
          public TableColumnMappingController()
         {            
-            SBPDMData.Models.CommDRAROVIOEntities db = new SBPDMData.Models.CommDRAROVIOEntities();
-            myRepository = new SBPDMData.Repository.TableColumnMappingRepository(db);
+            SBPBatchSettingData.Models.CommSBPEntities db = new SBPBatchSettingData.Models.CommSBPEntities();
+            myRepository = new SBPBatchSettingData.Repository.TableColumnMappingRepository(db);
 
         }
 
@@ -39,10 +36,10 @@ namespace LandeTo.Controllers
         /// <param name="order_type">排序類型, true:遞增排序；false:遞減排序</param>
         /// <returns></returns>
         [HttpGet]
-        public async Task<ListModelResponse<SBPDMData.Models.vw_table_view_column_group_list_ext>> GetLists(string schemaname, string tablename, string column_group_key = "", string keyword = "", int pageSize = 0, int pageNumber = 0, bool order_type = true)
+        public async Task<ListModelResponse<SBPBatchSettingData.Models.vw_table_view_column_group_list_ext>> GetLists(string schemaname, string tablename, string column_group_key = "", string keyword = "", int pageSize = 0, int pageNumber = 0, bool order_type = true)
         {
             
-            var response = new ListModelResponse<SBPDMData.Models.vw_table_view_column_group_list_ext>();
+            var response = new ListModelResponse<SBPBatchSettingData.Models.vw_table_view_column_group_list_ext>();
             try
             {
 
@@ -57,8 +54,8 @@ namespace LandeTo.Controllers
                 response.PageSize = pageSize;
                 response.PageNumber = pageNumber;
 
-                var var_predicate = PredicateBuilder.New<SBPDMData.Models.vw_table_view_column_group_list_ext>(true);
-                var wherePredicateOR = PredicateBuilder.New<SBPDMData.Models.vw_table_view_column_group_list_ext>(true);
+                var var_predicate = PredicateBuilder.New<SBPBatchSettingData.Models.vw_table_view_column_group_list_ext>(true);
+                var wherePredicateOR = PredicateBuilder.New<SBPBatchSettingData.Models.vw_table_view_column_group_list_ext>(true);
                 //AND
                 var_predicate = var_predicate.And(p => p.schemaname == schemaname);
                 var_predicate = var_predicate.And(p => p.tablename == tablename);
@@ -123,7 +120,7 @@ namespace LandeTo.Controllers
         /// <param name="entity"></param>
         /// <returns></returns>
         [HttpPut]
-        public async Task<SingleModelResponse<SBPDMData.ViewModel.column_mappingViewModel>> Update(string schemaname, string tablename, string columnname, string column_group_key , SBPDMData.ViewModel.column_mappingViewModel entity)
+        public async Task<SingleModelResponse<SBPBatchSettingData.ViewModel.column_mappingViewModel>> Update(string schemaname, string tablename, string columnname, string column_group_key , SBPBatchSettingData.ViewModel.column_mappingViewModel entity)
         {
             if (User.Identity.IsAuthenticated)
             {
@@ -134,7 +131,7 @@ namespace LandeTo.Controllers
             entity.columnname = columnname;
             entity.column_group_key = column_group_key;
             
-            var response = new SingleModelResponse<SBPDMData.ViewModel.column_mappingViewModel>();
+            var response = new SingleModelResponse<SBPBatchSettingData.ViewModel.column_mappingViewModel>();
             if (!Auth.CanEditTable())
             {
                 response.DidError = true;
@@ -180,13 +177,13 @@ namespace LandeTo.Controllers
         /// <param name="entity"></param>
         /// <returns></returns>
         [HttpPost]
-        public async Task<SingleModelResponse<SBPDMData.ViewModel.column_mappingViewModel>> Insert(SBPDMData.ViewModel.column_mappingViewModel entity)
+        public async Task<SingleModelResponse<SBPBatchSettingData.ViewModel.column_mappingViewModel>> Insert(SBPBatchSettingData.ViewModel.column_mappingViewModel entity)
         {
             if (User.Identity.IsAuthenticated)
             {
                 myRepository.loginUserName = User.Identity.Name;
             }
-            var response = new SingleModelResponse<SBPDMData.ViewModel.column_mappingViewModel>();
+            var response = new SingleModelResponse<SBPBatchSettingData.ViewModel.column_mappingViewModel>();
             if (!Auth.CanEditTable())
             {
                 response.DidError = true;
@@ -243,13 +240,13 @@ namespace LandeTo.Controllers
         /// <returns></returns>
         [HttpPost]
         [Route("api/TableColumnMapping/AddList")]
-        public async Task<SingleModelResponse<SBPDMData.ViewModel.column_mappingViewModel>> InsertTable(SBPDMData.ViewModel.column_mappingViewModel entity)
+        public async Task<SingleModelResponse<SBPBatchSettingData.ViewModel.column_mappingViewModel>> InsertTable(SBPBatchSettingData.ViewModel.column_mappingViewModel entity)
         {
             if (User.Identity.IsAuthenticated)
             {
                 myRepository.loginUserName = User.Identity.Name;
             }
-            var response = new SingleModelResponse<SBPDMData.ViewModel.column_mappingViewModel>();
+            var response = new SingleModelResponse<SBPBatchSettingData.ViewModel.column_mappingViewModel>();
             if (!Auth.CanEditTable())
             {
                 response.DidError = true;
@@ -308,10 +305,10 @@ namespace LandeTo.Controllers
         /// <param name="column_group_key"></param>
         /// <returns></returns>
         [HttpDelete]
-        public async Task<SingleModelResponse<SBPDMData.ViewModel.column_mappingViewModel>> Delete(string schemaname, string tablename, string columnname, string column_group_key)
+        public async Task<SingleModelResponse<SBPBatchSettingData.ViewModel.column_mappingViewModel>> Delete(string schemaname, string tablename, string columnname, string column_group_key)
         {
 
-            var response = new SingleModelResponse<SBPDMData.ViewModel.column_mappingViewModel>();
+            var response = new SingleModelResponse<SBPBatchSettingData.ViewModel.column_mappingViewModel>();
             if (!Auth.CanEditTable())
             {
                 response.DidError = true;
@@ -320,7 +317,7 @@ namespace LandeTo.Controllers
                 return response;
             }
 
-            var var_predicate = PredicateBuilder.New<SBPDMData.ViewModel.column_mappingViewModel>(true);
+            var var_predicate = PredicateBuilder.New<SBPBatchSettingData.ViewModel.column_mappingViewModel>(true);
             var_predicate = var_predicate.And(p => p.schemaname == schemaname);
             var_predicate = var_predicate.And(p => p.tablename == tablename);
             var_predicate = var_predicate.And(p => p.columnname == columnname);

@@ -1,14 +1,13 @@
 using Newtonsoft.Json.Linq;
-using SBPDMData.Models;
-using SBPDMData.Repository;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using SBPUTIL;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
-using SBPTOKEN;
 using NLog;
 using System.ComponentModel.DataAnnotations;
 namespace LandeTo.Controllers

@@ -1,7 +1,7 @@
 using Newtonsoft.Json.Linq;
-using SBPDMData.Models;
-using SBPDMData.Repository;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using SBPUTIL;
 using System;
@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
-using SBPTOKEN;
 using NLog;
 using System.ComponentModel.DataAnnotations;
 namespace LandeTo.Controllers

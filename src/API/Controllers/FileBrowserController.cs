@@ -11,9 +11,9 @@ using LinqKit;
 
 using SBPUTIL;
 using LandeTo.Responses;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
 using LandeTo.Model;
 
 namespace LandeTo.Controllers
@@ -23,7 +23,7 @@ namespace LandeTo.Controllers
     {
         private FileBrowserRepository myRepository;   //宣告的FileBrowserRepository來操作資料庫
 
-        private CommDRAROVIOEntities drarovioDbContext;           //commDRAROVIO
+        private CommSBPEntities drarovioDbContext;           //commDRAROVIO
         private string loginUserName;
         private string repository_name = "FileBrowser";  //FileBrowser
         private string Controller = "FileBrowser";        //FileBrowserController
@@ -31,7 +31,7 @@ namespace LandeTo.Controllers
         public FileBrowserController()  //建構子
         {
             //初始化資料庫.EntityFramework
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [System.Web.Http.HttpGet]  //查詢列表, QueryString, page size, page number, filter keyword

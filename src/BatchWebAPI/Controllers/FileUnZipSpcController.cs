@@ -1,7 +1,7 @@
 using LinqKit;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
 using System;
@@ -27,7 +27,7 @@ namespace LandeTo.Controllers
     public class FileUnZipSpcController : BaseApiController
     {
         private FileUnZipSpcRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
 
         private string repository_name = "FileUnZipSpc";
@@ -35,7 +35,7 @@ namespace LandeTo.Controllers
         public FileUnZipSpcController()
             : base()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         //列出清單+分頁

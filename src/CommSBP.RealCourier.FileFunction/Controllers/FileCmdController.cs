@@ -1,12 +1,11 @@
 using LinqKit;
 using Newtonsoft.Json;
 using SBPBatchSettingData.Models;
-using SBPDMData.Models;
+using SBPBatchSettingData.Models;
 using LandeTo.Responses;
-using SBPDMData.Repository;
+using SBPBatchSettingData.Repository;
 using SBPUTIL;
 using System;
-using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;

@@ -7,9 +7,9 @@ using System.Web.Http;
 using LinqKit;
 using LandeTo.Responses;
 using SBPUTIL;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 
 namespace LandeTo.Controllers
 {
@@ -17,14 +17,14 @@ namespace LandeTo.Controllers
     public class EmailController : BaseApiController
     {
         private EmailRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "Email";
         private string Controller = "Email";
 
         public EmailController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         #region GetLists

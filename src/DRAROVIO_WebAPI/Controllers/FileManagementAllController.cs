@@ -5,10 +5,9 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
 using LinqKit;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOToken;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using SBPUTIL;
 using Newtonsoft.Json;
@@ -19,14 +18,14 @@ namespace LandeTo.Controllers
     public class FileManagementAllController : FileController    {
        
         private FileManagementAllRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "FileManagementAll";
         private string Controller = "FileManagementAll";
 
         public FileManagementAllController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         // GET: api/FileManagementAll?pageSize&pageNumber&keyword&order_type...

@@ -5,16 +5,14 @@ using System.Web.Http.OData;
 using System.Linq.Expressions;
 using LinqKit;
 using System.Linq;
-using Microsoft.CSharp;
 
 using Newtonsoft.Json;
 using NLog;
-using SBPToken;
 using LandeTo.Responses;
 using SBPUTIL;
-using SBPDMData.Repository;
-using SBPDMData.Models;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
 
 namespace LandeTo.Controllers
 {

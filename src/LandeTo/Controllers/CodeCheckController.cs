@@ -1,4 +1,3 @@
-using Authorize;
 using LinqKit;
 using Newtonsoft.Json;
 using NLog;

@@ -3,15 +3,13 @@ using System.Linq;
 using System.Web;
 using System.Web.Http;
 using System.Threading.Tasks;
-using System.Data.SqlClient;
-using System.Data.Entity;
 using System.Linq.Expressions;
 using System.Web.UI;
 using System.Web.UI.WebControls;
 using LinqKit;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using Newtonsoft.Json;
 using SBPUTIL;
@@ -25,7 +23,7 @@ namespace LandeTo.Controllers
     public class ColumnTypeMappingController : BaseApiController
     {
         private ColumnTypeMappingRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
 
         private string repository_name = "ColumnTypeMapping";
@@ -34,7 +32,7 @@ namespace LandeTo.Controllers
 
         public ColumnTypeMappingController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         /// <summary>

@@ -6,13 +6,11 @@ using System.Net.Http.Headers;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.SSDType;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
-using LandeTo.ViewModels;
 using LinqKit;
 using System.Web.Http.OData;
 using Newtonsoft.Json.Linq;
@@ -31,7 +29,7 @@ namespace LandeTo.Controllers
     {
 
         private ConnHttpRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
 
         private string loginUserName;
 
@@ -39,7 +37,7 @@ namespace LandeTo.Controllers
         private string Controller = "ConnLine";
         public ConnLineController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         /// <summary>

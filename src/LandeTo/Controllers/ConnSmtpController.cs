@@ -1,4 +1,3 @@
-using System.Data.SqlClient;
 using System;
 using System.Dynamic;
 using System.Linq;
@@ -8,12 +7,10 @@ using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
 using System.Web.Http.OData;
-using System.Web.Http.OData.Routing;
 
 using LinqKit;
 using Newtonsoft.Json;
 using SBPUTIL;
-using LandeTo.Filters;
 using LandeTo.Responses;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.Models;

@@ -5,12 +5,12 @@ using System.Web.Http;
 using System.Web.Http.OData;
 using System.Threading.Tasks;
 
-using DRAROVIOBatchSettingData.Models;
+using SBPBatchSettingData.Models;
 using System.Linq.Expressions;
-using DRAROVIOBatchSettingData.Repository;
+using SBPBatchSettingData.Repository;
 using LandeTo.Responses;
 using LinqKit;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.ViewModel;
 
 namespace LandeTo.Controllers
 {
@@ -18,13 +18,13 @@ namespace LandeTo.Controllers
     public class DelTableController : BaseApiController
     {
         private DelTableRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "DelTable";
         private string Controller = "DelTable";
         public DelTableController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

@@ -3,7 +3,6 @@ using System.Web.Http;
 using System.Linq;
 using System.Threading.Tasks;
 using SBPUTIL;
-using SBPToken;
 using LandeTo.Responses;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
@@ -49,7 +48,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -79,7 +78,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = myRepository.ErrorMessage;
                     response.Message = myRepository.Message;
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -100,12 +99,12 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = util.GetException(ex);
                 response.Message = String.Format("查詢失敗");
-                WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
             }
             if(!response.DidError)
             {
-                 WriteNLog(SBPToken.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
+                 WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
                  myRepository.Close();
             }
             return response;
@@ -135,7 +134,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -145,7 +144,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = myRepository.ErrorMessage;
                     response.Message = myRepository.Message;
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -165,12 +164,12 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = util.GetException(ex);
                 response.Message = String.Format("查詢失敗");
-                WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
             }
             if(!response.DidError)
             {
-                 WriteNLog(SBPToken.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
+                 WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
                  myRepository.Close();
             }
             return response;
@@ -185,7 +184,7 @@ namespace LandeTo.Controllers
         {
            string action = "UpdateAsync";
             loginUserName = GetLoginUserName();
-            WriteNLog(SBPToken.nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
+            WriteNLog(SBPBatchSettingData.Models.nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
             myRepository = new DupPKRepository(sbpDbContext, loginUserName, repository_name, action);
             var response = new SingleModelResponse<dup_pkViewModel>();
             response.Controller = Controller;
@@ -199,7 +198,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -218,7 +217,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = myRepository.ErrorMessage;
                     response.Message = myRepository.Message;
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                  }
@@ -228,12 +227,12 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = util.GetException(ex);
                 response.Message = String.Format("更新{0}.{1}失敗", schemaname,tablename);
-                WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
             }
             if(!response.DidError)
             {
-                 WriteNLog(SBPToken.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
+                 WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
                  myRepository.Close();
             }
             return response;
@@ -248,7 +247,7 @@ namespace LandeTo.Controllers
         {
             string action = "PatchAsync";
             loginUserName = GetLoginUserName();
-            WriteNLog(SBPToken.nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
+            WriteNLog(SBPBatchSettingData.Models.nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
             myRepository = new DupPKRepository(sbpDbContext, loginUserName, repository_name, action);
             var response = new SingleModelResponse<dup_pkViewModel>();
             response.Controller = Controller;
@@ -265,7 +264,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -295,7 +294,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = myRepository.ErrorMessage;
                     response.Message = myRepository.Message;
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                  }
@@ -305,12 +304,12 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = util.GetException(ex);
                 response.Message = String.Format("更新失敗");
-                WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
             }
             if(!response.DidError)
             {
-                 WriteNLog(SBPToken.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
+                 WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
                  myRepository.Close();
             }
             return response;
@@ -325,7 +324,7 @@ namespace LandeTo.Controllers
         {
            string action = "InsertAsync";
             loginUserName = GetLoginUserName();
-            WriteNLog(SBPToken.nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
+            WriteNLog(SBPBatchSettingData.Models.nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
             myRepository = new DupPKRepository(sbpDbContext, loginUserName, repository_name, action);
             var response = new SingleModelResponse<dup_pkViewModel>();
             response.Controller = Controller;
@@ -337,7 +336,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -367,7 +366,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = myRepository.ErrorMessage;
                     response.Message = myRepository.Message;
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                  }
@@ -377,12 +376,12 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = util.GetException(ex);
                 response.Message = String.Format("新增失敗");
-                WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
             }
             if(!response.DidError)
             {
-                 WriteNLog(SBPToken.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
+                 WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
                  myRepository.Close();
             }
             return response;
@@ -410,7 +409,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -437,7 +436,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = myRepository.ErrorMessage;
                     response.Message = myRepository.Message;
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -447,12 +446,12 @@ namespace LandeTo.Controllers
                 response.DidError = true;
                 response.ErrorMessage = util.GetException(ex);
                 response.Message = String.Format("刪除失敗");
-                WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
             }
              if(!response.DidError)
             {
-                 WriteNLog(SBPToken.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
+                 WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
                  myRepository.Close();
             }
             return response;
@@ -474,7 +473,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -485,7 +484,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = myRepository.ErrorMessage;
                     response.Message = myRepository.Message;
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -495,7 +494,7 @@ namespace LandeTo.Controllers
            
             if(!response.DidError)
             {
-                 WriteNLog(SBPToken.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
+                 WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
                  myRepository.Close();
             }
             return response;
@@ -517,7 +516,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
                     response.Message = string.Format("執行失敗");
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -528,7 +527,7 @@ namespace LandeTo.Controllers
                     response.DidError = true;
                     response.ErrorMessage = myRepository.ErrorMessage;
                     response.Message = myRepository.Message;
-                    WriteNLog(SBPToken.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                    WriteNLog(SBPBatchSettingData.Models.nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
                 }
@@ -538,7 +537,7 @@ namespace LandeTo.Controllers
            
             if(!response.DidError)
             {
-                 WriteNLog(SBPToken.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
+                 WriteNLog(SBPBatchSettingData.Models.nlog_type.Warn, Controller, action, JsonConvert.SerializeObject(response));
                  myRepository.Close();
             }
             return response;

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
-using LandeTo.Requests;
 using LandeTo.Responses;
 using System;
 using System.Linq;

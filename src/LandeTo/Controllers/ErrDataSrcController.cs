@@ -1,9 +1,8 @@
 using LinqKit;
 using Newtonsoft.Json;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOToken;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
 using System;
@@ -18,7 +17,7 @@ namespace LandeTo.Controllers
     {
         ErrDataSrcRepository myRepository;
 
-        CommDRAROVIOEntities drarovioDbContext;
+        CommSBPEntities drarovioDbContext;
         String loginUserName;
         String repository_name = "ErrDataSrc";
         String Controller = "ErrDataSrc";
@@ -26,7 +25,7 @@ namespace LandeTo.Controllers
 
         public ErrDataSrcController()
         {
-            this.drarovioDbContext = new CommDRAROVIOEntities();
+            this.drarovioDbContext = new CommSBPEntities();
         }
         [HttpGet]
         public async Task<ListModelResponse<err_data_srcViewModel>> GetListsAsync(long? exec_log_seq=null, String tablename="",String err_content = "", DateTime? begin_date=null,

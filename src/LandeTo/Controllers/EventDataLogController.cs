@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
 using System;
@@ -21,14 +21,14 @@ namespace LandeTo.Controllers
     public class EventDataLogController : BaseApiController
     {
         private EventDataLogRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string repository_name = "EventDataLog";
         private string loginUserName;
         private string Controller = "EventDataLog";
 
         public EventDataLogController() : base()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
         /// <summary>
         /// 取得列表

@@ -1,5 +1,4 @@
 using System;
-using System.Data.Entity.Core.Objects;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;

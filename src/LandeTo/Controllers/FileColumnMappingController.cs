@@ -3,7 +3,6 @@ using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
-using LandeTo.Models;
 using LandeTo.Responses;
 using System;
 using System.Linq;

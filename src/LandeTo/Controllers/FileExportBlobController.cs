@@ -2,17 +2,14 @@ using System;
 using LinqKit;
 using System.Web.Http;
 using System.Linq;
-using System.Data.Entity;
 using Newtonsoft.Json;
 using LandeTo.Responses;
-using LandeTo.Security;
 using SBPUTIL;
 using System.Web.Http.OData;
 using System.Threading.Tasks;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.Models;
-using static LandeTo.Security.Auth;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
 
 namespace LandeTo.Controllers
 {
@@ -20,7 +17,7 @@ namespace LandeTo.Controllers
     public class FileExportBlobController : FileController
     {
         FileExportBlobRepository myRepository = null;
-        CommDRAROVIOEntities drarovioDbContext = null;
+        CommSBPEntities drarovioDbContext = null;
         string loginUserName;
 
         string repository_name = "FileExportBlob";
@@ -28,7 +25,7 @@ namespace LandeTo.Controllers
 
         public FileExportBlobController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

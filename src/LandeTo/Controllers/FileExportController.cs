@@ -3,12 +3,12 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
 using LandeTo.Responses;
 using System.Linq.Expressions;
 using LinqKit;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.ViewModel;
 using Newtonsoft.Json;
 using SBPUTIL;
 
@@ -18,14 +18,14 @@ namespace LandeTo.Controllers
     public class FileExportController : FileController
     {
         FileExportRepository myRepository;
-        CommDRAROVIOEntities drarovioDbContext;
+        CommSBPEntities drarovioDbContext;
         string loginUserName;
         string repository_name = "FileExport";
         string Controller = "FileExport";
 
         public FileExportController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

@@ -6,8 +6,6 @@ using LandeTo.Responses;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
 using System.Linq.Expressions;
-using SBPBatchSettingData.Security;
-using SBPBatchSettingData.Kernel;
 using SBPBatchSettingData.Models;
 using System;
 using LinqKit;

@@ -4,15 +4,13 @@ using System.Web.Http;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using LandeTo.Responses;
-using System.Data.SqlClient;
 using SBPUTIL;
-using DRAROVIOBatchSettingData;
-using DRAROVIOBatchSettingData.Repository ;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Models;
+using SBPBatchSettingData;
+using SBPBatchSettingData.Repository ;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
 using System.Web.Http.OData;
 using LinqKit;
-using System.Data.Entity;
 
 
 namespace LandeTo.Controllers
@@ -21,7 +19,7 @@ namespace LandeTo.Controllers
     public class FileExportHKTableController : BaseApiController 
     {
         private FileExportHKTableRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
 
         private string repository_name = "FileExportHKTable";
@@ -29,7 +27,7 @@ namespace LandeTo.Controllers
 
         public FileExportHKTableController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         /// <summary>

@@ -1,6 +1,6 @@
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using LinqKit;
 using Newtonsoft.Json;
@@ -16,7 +16,7 @@ namespace LandeTo.Controllers
     public class FileExportScriptTableController : BaseApiController
     {
         private FileExportScriptTableRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
 
         private string loginUserName;
         private readonly string repository_name = "FileExportScriptTable";
@@ -24,7 +24,7 @@ namespace LandeTo.Controllers
 
         public FileExportScriptTableController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         // Get: api/FileExportScriptTable

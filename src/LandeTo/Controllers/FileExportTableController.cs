@@ -1,6 +1,6 @@
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using System;
 using System.Linq;
@@ -20,8 +20,8 @@ namespace LandeTo.Controllers
     [Authorize]
     public class FileExportTableController : BaseApiController
     {
-        private DRAROVIOBatchSettingData.Repository.FileExportTableRepository myRepository;
-        private DRAROVIOBatchSettingData.Models.CommDRAROVIOEntities drarovioDbContext;
+        private SBPBatchSettingData.Repository.FileExportTableRepository myRepository;
+        private SBPBatchSettingData.Models.CommSBPEntities drarovioDbContext;
         private string loginUserName;
 
         private string repository_name = "FileExportTable";
@@ -29,7 +29,7 @@ namespace LandeTo.Controllers
 
         public FileExportTableController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
         /// <summary>
         /// 讀取清單

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
 using LandeTo.Responses;
-using SBPDMData.Repository;
+using SBPBatchSettingData.Repository;
 using LinqKit;
 using System.Web.Http.OData;
 

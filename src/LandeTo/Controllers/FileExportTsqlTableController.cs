@@ -4,13 +4,6 @@ using System.Net.Http;
 using System.Web.Http;
 using SBPUTIL;
 
-using SBPDMData.DM1;
-using SBPDMData.DM2;
-using SBPDMData.DM3;
-using SBPDMData.DM4;
-using SBPDMData.DM5;
-using SBPDMData.DM6;
-using SBPDMData.DM7;
 
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;

@@ -2,20 +2,19 @@ using System;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
-using SBPDMData;
+using SBPBatchSettingData;
 using LandeTo.Responses;
 using System.Threading.Tasks;
-using System.Data.Entity;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
 using System.Web.Http.OData;
 using System.Web.Routing;
 using LinqKit;
 using System.Linq.Expressions;
 using SBPUTIL;
 using Newtonsoft.Json;
-using DRAROVIOBatchSettingData;
+using SBPBatchSettingData;
 
 namespace LandeTo.Controllers
 {
@@ -24,7 +23,7 @@ namespace LandeTo.Controllers
     {
 
         private FileExportedSQLRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         string loginUserName;
 
         string repository_name = "FileExportedSQL";
@@ -32,7 +31,7 @@ namespace LandeTo.Controllers
 
         public FileExportedSQLController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]
@@ -47,7 +46,7 @@ namespace LandeTo.Controllers
             loginUserName = GetLoginUserName();
             myRepository = new FileExportedSQLRepository(drarovioDbContext, loginUserName, repository_name, action);
 
-            var response = new ListModelResponse<DRAROVIOBatchSettingData.ViewModel.file_exported_sqlViewModel>();
+            var response = new ListModelResponse<SBPBatchSettingData.ViewModel.file_exported_sqlViewModel>();
             response.Controller = Controller;
             response.Action = action;
 
@@ -66,7 +65,7 @@ namespace LandeTo.Controllers
                 response.PageNumber = pageNumber;
 
 
-                ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.file_exported_sqlViewModel> predicate = PredicateBuilder.New<DRAROVIOBatchSettingData.ViewModel.file_exported_sqlViewModel>(true);
+                ExpressionStarter<SBPBatchSettingData.ViewModel.file_exported_sqlViewModel> predicate = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_exported_sqlViewModel>(true);
 
 
                 if (exec_file_seq.HasValue)
@@ -140,11 +139,11 @@ namespace LandeTo.Controllers
             loginUserName = GetLoginUserName();
             myRepository = new FileExportedSQLRepository(drarovioDbContext, loginUserName, repository_name, action);
 
-            var response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_exported_sqlViewModel>();
+            var response = new SingleModelResponse<SBPBatchSettingData.ViewModel.file_exported_sqlViewModel>();
             response.Controller = Controller;
             response.Action = action;
 
-            ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.file_exported_sqlViewModel> predicate = PredicateBuilder.New<DRAROVIOBatchSettingData.ViewModel.file_exported_sqlViewModel>(true);
+            ExpressionStarter<SBPBatchSettingData.ViewModel.file_exported_sqlViewModel> predicate = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_exported_sqlViewModel>(true);
 
             predicate =
                 predicate.And(p => p.exec_file_seq == exec_file_seq);
@@ -220,7 +219,7 @@ namespace LandeTo.Controllers
             WriteNLog(nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
             myRepository = new FileExportedSQLRepository(drarovioDbContext, loginUserName, repository_name, action);
 
-            var response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_exported_sqlViewModel>();
+            var response = new SingleModelResponse<SBPBatchSettingData.ViewModel.file_exported_sqlViewModel>();
             response.Controller = Controller;
             response.Action = action;
 
@@ -293,7 +292,7 @@ namespace LandeTo.Controllers
             response.Controller = Controller;
             response.Action = action;
 
-            ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.file_exported_sqlViewModel> filter = PredicateBuilder.New<DRAROVIOBatchSettingData.ViewModel.file_exported_sqlViewModel>(true);
+            ExpressionStarter<SBPBatchSettingData.ViewModel.file_exported_sqlViewModel> filter = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_exported_sqlViewModel>(true);
             filter =
                 filter.And(p => p.exec_file_seq == exec_file_seq);
             filter =
@@ -307,7 +306,7 @@ namespace LandeTo.Controllers
             filter =
                 filter.And(p => p.src_export_type_key == src_export_type_key);
 
-            DRAROVIOBatchSettingData.ViewModel.file_exported_sqlViewModel currentData = null;
+            SBPBatchSettingData.ViewModel.file_exported_sqlViewModel currentData = null;
 
             try
             {
@@ -445,7 +444,7 @@ namespace LandeTo.Controllers
             response.Controller = Controller;
             response.Action = action;
 
-            ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.file_exported_sqlViewModel> currentFilter = PredicateBuilder.New<DRAROVIOBatchSettingData.ViewModel.file_exported_sqlViewModel>(true);
+            ExpressionStarter<SBPBatchSettingData.ViewModel.file_exported_sqlViewModel> currentFilter = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_exported_sqlViewModel>(true);
             currentFilter =
                 currentFilter.And(p => p.exec_file_seq == exec_file_seq);
             currentFilter =

@@ -10,12 +10,9 @@ using Newtonsoft.Json;
 
 using LinqKit;
 
-using SBPToken;
 using LandeTo.Responses;
 
 using SBPBatchSettingData.Models;
-using SBPBatchSettingData.Definition;
-using SBPBatchSettingData.EntityModel;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
 

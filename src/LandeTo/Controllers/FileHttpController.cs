@@ -11,7 +11,6 @@ using LinqKit;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.ViewModel;
 using SBPBatchSettingData.Repository;
-using LandeTo.Areas.Admin.Filters;
 using LandeTo.Responses;
 
 namespace LandeTo.Controllers

@@ -1,18 +1,15 @@
 using LinqKit;
 using Newtonsoft.Json;
-using LandeTo.Modules;
 using LandeTo.Responses;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
-using SBPToken;
 using SBPUTIL;
 using System;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
 using System.Web.Http.OData;
-using System.Web.Http.OData.Query;
 using System.Threading.Tasks;
 
 namespace LandeTo.Controllers

@@ -9,10 +9,7 @@ using LinqKit;
 
 
 using Newtonsoft.Json;
-using System.Data.Entity.Infrastructure;
 using LandeTo.Responses;
-using LandeTo.Models;
-using LandeTo.Repository;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
 using SBPBatchSettingData.Models;
@@ -20,7 +17,6 @@ using System.ComponentModel.DataAnnotations;
 
 
 using SBPUTIL;
-using LandeTo.Filter;
 
 
 namespace LandeTo.Controllers

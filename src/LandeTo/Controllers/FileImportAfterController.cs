@@ -4,17 +4,15 @@ using System.Threading.Tasks;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using System.Security.Cryptography;
 using Newtonsoft.Json;
 using System.Web.Http.OData;
-using DRAROVIOBatchSettingData.Repository;
+using SBPBatchSettingData.Repository;
 using LandeTo;
 using LandeTo.Responses;
-using DRAROVIOToken;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.ViewModel;
 using LinqKit;
-using DRAROVIOBatchSettingData.Models;
+using SBPBatchSettingData.Models;
 using SBPUTIL;
 
 namespace LandeTo.Controllers
@@ -23,13 +21,13 @@ namespace LandeTo.Controllers
     public class FileImportAfterController : BaseApiController
     {
         private FileImportAfterRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "FileImportAfter";
         private string Controller = "FileImportAfter";
         public FileImportAfterController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

@@ -1,13 +1,7 @@
 using NLog;
-using SBPBatchSettingData.Interface;
-using SBPBatchSettingData.MasterData;
 using SBPBatchSettingData.Models;
-using SBPBatchSettingData.Properties;
 using SBPBatchSettingData.Repository;
-using SBPToken.Requests;
-using SBPToken.Responses;
 using SBPUTIL;
-using LINE;
 using System;
 using System.Linq;
 using System.Net.Http.Headers;

@@ -5,7 +5,6 @@ using SBPUTIL;
 using LandeTo.Responses;
 using Newtonsoft.Json;
 using System;
-using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;

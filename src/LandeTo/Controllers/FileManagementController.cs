@@ -9,9 +9,9 @@ using LinqKit;
 using Newtonsoft.Json;
 using LandeTo.Responses;
 using SBPUTIL;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
 
 namespace LandeTo.Controllers
 {
@@ -22,13 +22,13 @@ namespace LandeTo.Controllers
     public class FileManagementController : FileController
     {
         private FileManagementRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "FileManagement";
         private string Controller = "FileManagement";
         public FileManagementController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         // GET: api/FileManagement/GetLists

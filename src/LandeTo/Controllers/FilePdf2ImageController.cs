@@ -1,17 +1,15 @@
 using LinqKit;
 using Newtonsoft.Json;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
-using LandeTo.Dtos;
 using LandeTo.Responses;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
-using System.Web.Http.OData.Routing;
 
 namespace LandeTo.Controllers
 {
@@ -19,13 +17,13 @@ namespace LandeTo.Controllers
     public class FilePdf2ImageController : FileController
     {
         private FilePdf2ImageRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "FilePdf2Image";
         private string Controller = "FilePdf2Image";
         public FilePdf2ImageController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
 

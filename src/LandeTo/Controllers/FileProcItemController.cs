@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using System.Linq;
 using System.Web;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using System.Web.Http.OData;
 using System.Web.Http.Description;
 using System.Web.SessionState;
@@ -20,7 +19,6 @@ using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
 
-using LandeTo.Models.Auth;
 using LandeTo.Responses;
 
 namespace LandeTo.Controllers

@@ -4,9 +4,9 @@ using System.Web.Http;
 using LinqKit;
 using System.Threading.Tasks;
 using LandeTo.Responses;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
 using SBPUTIL;
 using Newtonsoft.Json;
 
@@ -23,7 +23,7 @@ namespace LandeTo.Controllers
     public class FileReplaceDataItemController : BaseApiController
     {
         private FileReplaceDataItemRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         string loginUserName;
         string repository_name = "FileReplaceDataItem";
         string Controller = "FileReplaceDataItem";
@@ -31,7 +31,7 @@ namespace LandeTo.Controllers
         public FileReplaceDataItemController()
             : base()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         // GET: /FileReplaceDataItem/

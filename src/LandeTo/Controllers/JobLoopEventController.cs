@@ -6,10 +6,9 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using LandeTo.Responses;
 using LinqKit;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.Entity;
-using DRAROVIOBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
 
 namespace LandeTo.Controllers
 {
@@ -17,14 +16,14 @@ namespace LandeTo.Controllers
     public class JobLoopEventController : BaseApiController
     {
         private JobLoopEventRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "JobLoopEvent";
         private string Controller = "JobLoopEvent";
 
         public JobLoopEventController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

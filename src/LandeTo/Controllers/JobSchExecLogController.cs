@@ -1,7 +1,6 @@
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
-using SBPToken;
 using SBPUTIL;
 using LandeTo.Responses;
 using System;

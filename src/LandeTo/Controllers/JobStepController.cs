@@ -3,16 +3,15 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
-using System.Data.Entity;
 
 using LinqKit;
 using Newtonsoft.Json;
 
 using LandeTo.Responses;
 using SBPUTIL;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
 
 namespace LandeTo.Controllers
 {
@@ -23,7 +22,7 @@ namespace LandeTo.Controllers
     public class JobStepController : BaseApiController
     {
         private JobStepRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "JobStep";
         private string Controller = "JobStep";
@@ -33,7 +32,7 @@ namespace LandeTo.Controllers
         /// </summary>
         public JobStepController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         /// <summary>

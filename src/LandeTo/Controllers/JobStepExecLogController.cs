@@ -1,8 +1,8 @@
 using LinqKit;
 using Newtonsoft.Json;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
 using System;
@@ -17,7 +17,7 @@ namespace LandeTo.Controllers
     public class JobStepExecLogController : BaseApiController
     {
         private JobStepExecLogRepository myRepository;        
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;        
         private string repository_name = "JobStepExecLog";        
         private string Controller = "JobStepExecLog";
@@ -25,7 +25,7 @@ namespace LandeTo.Controllers
 
         public JobStepExecLogController()
         {
-            this.drarovioDbContext = new CommDRAROVIOEntities();
+            this.drarovioDbContext = new CommSBPEntities();
         }
 
         #region GET LIST

@@ -1,9 +1,7 @@
 using LinqKit;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Bson;
-using SBPToken.Service;
 using SBPUTIL;
-using LandeTo.Models;
 using LandeTo.Responses;
 using System;
 using System.Collections.Generic;

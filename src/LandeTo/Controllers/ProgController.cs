@@ -1,8 +1,7 @@
 using Newtonsoft.Json;
-using SBPDMData.Models;
-using SBPDMData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
 using SBPUTIL;
-using LandeTo.Models;
 using LandeTo.Responses;
 using System;
 using System.Linq;

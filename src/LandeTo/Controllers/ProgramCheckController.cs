@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using System.Data.SqlClient;
 using LandeTo.Responses;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.Models;

@@ -3,18 +3,13 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using System.Linq.Expressions;
 using System.Web.Http.OData;
-using System.Web.Http.OData.Query;
 using LandeTo.Responses;
 using SBPUTIL;
-using System.Data.SqlClient;
-using LandeTo.Models;
-using LandeTo.ViewModel;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using LinqKit;
 
 namespace LandeTo.Controllers
@@ -23,7 +18,7 @@ namespace LandeTo.Controllers
     public class SqlAllController : TableSetController
     {
         private SqlAllRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "SqlAll";
         
@@ -31,7 +26,7 @@ namespace LandeTo.Controllers
         private string Controller = " SqlAll";
         public SqlAllController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
         #endregion readme
 

@@ -1,5 +1,4 @@
 using System;
-using System.Data.Entity;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
@@ -7,14 +6,13 @@ using System.Web.Http.OData;
 using System.Linq.Expressions;
 using LinqKit;
 using LandeTo.Responses;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
 using System.Threading.Tasks;
 using System.Web.Http.Description;
 
-using DRAROVIOBatchSettingData.Repository;
+using SBPBatchSettingData.Repository;
 using SBPUTIL;
-using DRAROVIOToken;
 using Newtonsoft.Json;
 
 namespace LandeTo.Controllers
@@ -23,7 +21,7 @@ namespace LandeTo.Controllers
     public class SqlController : TableSetController
     {
         private SqlRepository myRepository = null;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
 
         private string loginUserName;
         /// <summary>
@@ -36,7 +34,7 @@ namespace LandeTo.Controllers
 
         public SqlController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
         // GET: api/Sql
         [HttpGet]

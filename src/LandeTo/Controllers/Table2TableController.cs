@@ -1,9 +1,8 @@
 using LinqKit;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOSysparm;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
 using System;
@@ -19,14 +18,14 @@ namespace LandeTo.Controllers
 	[Authorize]
     public class Table2TableController : TableSetController
     {
-		private DRAROVIOBatchSettingData.Repository.Table2TableRepository myRepository;
-		private DRAROVIOBatchSettingData.Models.CommDRAROVIOEntities drarovioDbContext;
+		private SBPBatchSettingData.Repository.Table2TableRepository myRepository;
+		private SBPBatchSettingData.Models.CommSBPEntities drarovioDbContext;
 		private string loginUserName;
 		private string repository_name = "Table2Table";
 		private string Controller = " Table2Table";
 		public Table2TableController()
 		{
-			drarovioDbContext = new DRAROVIOBatchSettingData.Models.CommDRAROVIOEntities();
+			drarovioDbContext = new SBPBatchSettingData.Models.CommSBPEntities();
 		}
 
 
@@ -37,7 +36,7 @@ namespace LandeTo.Controllers
 		{
 			var action = "GetListsAsync";
 			loginUserName = GetLoginUserName();
-			myRepository = new DRAROVIOBatchSettingData.Repository.Table2TableRepository(drarovioDbContext, loginUserName, repository_name, action);
+			myRepository = new SBPBatchSettingData.Repository.Table2TableRepository(drarovioDbContext, loginUserName, repository_name, action);
 			var response = new ListModelResponse<table2tableViewModel>();
 			response.Controller = Controller; response.Action = action;
 
@@ -196,7 +195,7 @@ namespace LandeTo.Controllers
 			var action = "UpdateAsync";
 			loginUserName = GetLoginUserName();
 			WriteNLog(nlog_type.Info, Controller, action, JsonConvert.SerializeObject((object)entity));
-			myRepository = new DRAROVIOBatchSettingData.Repository.Table2TableRepository(drarovioDbContext, loginUserName, repository_name, action);
+			myRepository = new SBPBatchSettingData.Repository.Table2TableRepository(drarovioDbContext, loginUserName, repository_name, action);
 			var response = new SingleModelResponse<table2tableViewModel>();
 			response.Controller = Controller; response.Action = action;
 			entity.exec_table_seq = id;
@@ -251,7 +250,7 @@ namespace LandeTo.Controllers
 			var action = "PatchAsync";
 			loginUserName = GetLoginUserName();
 			WriteNLog(nlog_type.Info, Controller, action, JsonConvert.SerializeObject((object)entity));
-			myRepository = new DRAROVIOBatchSettingData.Repository.Table2TableRepository(drarovioDbContext, loginUserName, repository_name, action);
+			myRepository = new SBPBatchSettingData.Repository.Table2TableRepository(drarovioDbContext, loginUserName, repository_name, action);
 			var response = new SingleModelResponse<table2tableViewModel>();
 			response.Controller = Controller; response.Action = action;
 
@@ -322,7 +321,7 @@ namespace LandeTo.Controllers
 			var action = "InsertAsync";
 			loginUserName = GetLoginUserName();
 			WriteNLog(nlog_type.Info, Controller, action, JsonConvert.SerializeObject((object)entity));
-			myRepository = new DRAROVIOBatchSettingData.Repository.Table2TableRepository(drarovioDbContext, loginUserName, repository_name, action);
+			myRepository = new SBPBatchSettingData.Repository.Table2TableRepository(drarovioDbContext, loginUserName, repository_name, action);
 			var response = new SingleModelResponse<table2tableViewModel>();
 			response.Controller = Controller; response.Action = action;
 
@@ -456,7 +455,7 @@ namespace LandeTo.Controllers
 		{
 			var action = "gen_merge_sqlAsync";
 			loginUserName = GetLoginUserName();
-			myRepository = new DRAROVIOBatchSettingData.Repository.Table2TableRepository(drarovioDbContext, loginUserName, repository_name, action);
+			myRepository = new SBPBatchSettingData.Repository.Table2TableRepository(drarovioDbContext, loginUserName, repository_name, action);
 			var response = new SingleModelResponse<string>();
 			response.Controller = Controller; response.Action = action;
 

@@ -1,7 +1,7 @@
 using LinqKit;
-using SBPDMData.Models;
-using SBPDMData.Repository;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
 using System;
@@ -21,7 +21,7 @@ namespace LandeTo.Controllers
 
         public TableDetailController()
         {
-            var context = new CommDRAROVIOEntities();
+            var context = new CommSBPEntities();
             myRepository = new TableDetailRepository(context);
         }
 

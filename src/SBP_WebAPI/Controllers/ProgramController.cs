@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using SBPToken;
 using System.Linq;
 using System.Net.Http;
 using System.Web.Http;
@@ -8,9 +7,9 @@ using static SBPUTIL.util;
 using Newtonsoft.Json;
 using System.Web.Http.OData;
 
-using SBPDMData.ViewModel;
-using SBPDMData.Models;
-using SBPDMData.Repository;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
 using LandeTo.Responses;
 using LinqKit;
 

@@ -9,11 +9,8 @@ namespace LandeTo.Controllers
     using System.Threading.Tasks;
     using System.Web.Http;
     using System.Web.Http.OData;
-    using System.Web.Http.OData.Routing;
     using LinqKit;
     using System.Linq.Expressions;
-    using Token.Operation;
-    using Token.Authentication;
 
     using SBPBatchSettingData.ViewModel;
     using SBPBatchSettingData.Models;

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Line.Bot.Sdk.Utility;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.ViewModel;
 using SBPBatchSettingData.Repository;
@@ -12,7 +11,6 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
 using LinqKit;
-using LandeTo.Auth.v1;
 
 namespace LandeTo.Controllers
 {

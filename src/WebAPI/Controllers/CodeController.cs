@@ -7,9 +7,9 @@ using System.Web.Http;
 using System.Web.Http.OData;
 using LinqKit;
 using Newtonsoft.Json;
-using SBPDMData.Models;
-using SBPDMData.Repository;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using SBPUTIL;
 
@@ -19,13 +19,13 @@ namespace LandeTo.Controllers
     public class CodeController : BaseApiController
     {
         private CodeRepository myRepository;
-        private SBPDMData.Models.CommDRAROVIOEntities drarovioDbContext;
+        private SBPBatchSettingData.Models.CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "Code";
         private string Controller = "Code";
         public CodeController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using SBPBatchSettingData.Helper;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;

@@ -1,8 +1,8 @@
 namespace LandeTo.Controllers
 {
-    using DRAROVIOBatchSettingData.Models;
-    using DRAROVIOBatchSettingData.Repository;
-    using DRAROVIOBatchSettingData.ViewModel;
+    using SBPBatchSettingData.Models;
+    using SBPBatchSettingData.Repository;
+    using SBPBatchSettingData.ViewModel;
     using LinqKit;
     using SBPUTIL = SBPUTIL.util;
     using System;
@@ -19,7 +19,7 @@ namespace LandeTo.Controllers
     public class FileEmailAttachController : FileController
     {
         private FileEmailAttachRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "FileEmailAttach";
         /// <summary>
@@ -27,7 +27,7 @@ namespace LandeTo.Controllers
         /// </summary>
         public FileEmailAttachController()
         {
-            this.drarovioDbContext = new CommDRAROVIOEntities();
+            this.drarovioDbContext = new CommSBPEntities();
         }
 
         #region Operations

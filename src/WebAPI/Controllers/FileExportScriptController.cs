@@ -5,9 +5,9 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using Newtonsoft.Json;
 using LandeTo.Responses;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
 using LinqKit;
 using System.Web.Http.OData;
 
@@ -20,13 +20,13 @@ namespace LandeTo.Controllers
     public class FileExportScriptController : FileController
     {
         private FileExportScriptRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "FileExportScript";
         private string Controller = "FileExportScript";
         public FileExportScriptController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
         /// <summary>
         /// GetListsAsync

@@ -1,19 +1,16 @@
 using LinqKit;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using DRAROVIOBatchSettingData.Factory;
-using SBPDMData.Models;
-using SBPDMData.Repository;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
-using LandeTo.Methods;
 using LandeTo.Responses;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
-using static SBPUTIL.PublicService;
 
 namespace LandeTo.Controllers
 {
@@ -21,14 +18,14 @@ namespace LandeTo.Controllers
     public class ProgramPageController : BaseApiController
     {
         private ProgramPageRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         
         private string loginUserName;
         private string repository_name = "ProgramPage";
         private string Controller = "ProgramPage";
         public ProgramPageController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
 
         }
 

@@ -1,6 +1,6 @@
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
 using System;
@@ -17,13 +17,13 @@ namespace LandeTo.Controllers
     public class SchFreqRelativeIntervalController : BaseApiController
     {
         SchFreqRelativeIntervalRepository myRepository;
-        CommDRAROVIOEntities drarovioDbContext;
+        CommSBPEntities drarovioDbContext;
         string loginUserName;
         string repository_name = "SchFreqRelativeInterval";
 
         public SchFreqRelativeIntervalController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         // GET: api/SchFreqRelativeInterval

@@ -1,12 +1,11 @@
 using LinqKit;
 using Newtonsoft.Json;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
 using System;
-using System.Data.Entity;
 using System.Linq;
 using System.Web.Http;
 using System.Collections.Generic;
@@ -22,14 +21,14 @@ namespace LandeTo.Controllers
     public class FileImportController : FileController
     {
         FileImportRepository myRepository = null;
-        CommDRAROVIOEntities drarovioDbContext = null;
+        CommSBPEntities drarovioDbContext = null;
         string loginUserName = null;
         string repository_name = "FileImport";
         string Controller = "FileImport";
 
         public FileImportController()
         {
-            this.drarovioDbContext = new CommDRAROVIOEntities();
+            this.drarovioDbContext = new CommSBPEntities();
         }
 
 

@@ -1,7 +1,6 @@
-using DRAROVIOBatchSettingData.IRepository;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using SBPUTIL;
 using System;
@@ -19,13 +18,13 @@ namespace LandeTo.Controllers
     public class ParameterColumnController : BaseApiController
     {
         private ParameterColumnRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "ParameterColumn";
         private string Controller = "ParameterColumn";
         public ParameterColumnController()
         {
-            this.drarovioDbContext = new CommDRAROVIOEntities();
+            this.drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

@@ -2,12 +2,11 @@ using LinqKit;
 using System;
 using System.Threading.Tasks;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using System.Web.Http.OData;
 using Newtonsoft.Json;
 using LandeTo.Responses;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
 using System.Linq;
 using System.Security.Claims;
 
@@ -17,26 +16,26 @@ namespace LandeTo.Controllers
     public class FileFtpDownExtensionController : BaseApiController
     {
         private FileFtpDownExtensionRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string repository_name = "FileFtpDownExtension";
         private string loginUserName;
         private string Controller = "FileFtpDownExtension";
 
         public FileFtpDownExtensionController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         /// <summary>
         /// 取得資料(多筆)
         /// </summary>
         [HttpGet]
-        public async Task<ListModelResponse<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>> GetListsAsync(int pageSize = 0, int pageNumber = 0)
+        public async Task<ListModelResponse<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>> GetListsAsync(int pageSize = 0, int pageNumber = 0)
         {
             string action = "GetListsAsync";
             loginUserName = GetLoginUserName();
             this.myRepository = new FileFtpDownExtensionRepository(drarovioDbContext, loginUserName, repository_name, action);
-            var response = new ListModelResponse<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>();
+            var response = new ListModelResponse<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>();
             response.Controller = Controller;
             response.Action = action;
 
@@ -55,7 +54,7 @@ namespace LandeTo.Controllers
                 response.PageSize = pageSize;
                 response.PageNumber = pageNumber;
 
-                ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel> filter = PredicateBuilder.New<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>(true);
+                ExpressionStarter<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel> filter = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>(true);
                 response.Model = await this.myRepository.QueryAsync(pageSize, pageNumber, filter);
 
                 if (this.myRepository.DidError)
@@ -97,16 +96,16 @@ namespace LandeTo.Controllers
         }
 
         [HttpGet]
-        public async Task<SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>> GetAsync(long id)
+        public async Task<SingleModelResponse<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>> GetAsync(long id)
         {
             string action = "GetAsync";
             loginUserName = GetLoginUserName();
             this.myRepository = new FileFtpDownExtensionRepository(drarovioDbContext, loginUserName, repository_name, action);
-            var response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>();
+            var response = new SingleModelResponse<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>();
             response.Controller = Controller;
             response.Action = action;
 
-            ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel> filter = PredicateBuilder.New<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>(true);
+            ExpressionStarter<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel> filter = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>(true);
 
             filter = filter.And(p => p.exec_file_seq == id);
 
@@ -162,13 +161,13 @@ namespace LandeTo.Controllers
         }
 
         [HttpPut]
-        public async Task<SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>> UpdateAsync(long id, DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel entity)
+        public async Task<SingleModelResponse<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>> UpdateAsync(long id, SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel entity)
         {
             string action = "UpdateAsync";
             loginUserName = GetLoginUserName();
             WriteNLog(nlog_type.Info, this.Controller, action, JsonConvert.SerializeObject(entity)); ;
             this.myRepository = new FileFtpDownExtensionRepository(drarovioDbContext, loginUserName, repository_name, action);
-            var response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>();
+            var response = new SingleModelResponse<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>();
             response.Controller = Controller;
             response.Action = action;
             entity.exec_file_seq = id;
@@ -220,19 +219,19 @@ namespace LandeTo.Controllers
         }
 
         [HttpPatch]
-        public async Task<SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>> PatchAsync(long id, Delta<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel> entity)
+        public async Task<SingleModelResponse<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>> PatchAsync(long id, Delta<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel> entity)
         {
             string action = "PatchAsync";
             loginUserName = GetLoginUserName();
             WriteNLog(nlog_type.Info, this.Controller, action, JsonConvert.SerializeObject(entity)); ;
             this.myRepository = new FileFtpDownExtensionRepository(drarovioDbContext, loginUserName, repository_name, action);
-            var response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>();
+            var response = new SingleModelResponse<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>();
             response.Controller = Controller;
             response.Action = action;
-            ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel> filter = PredicateBuilder.New <DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>(true);
+            ExpressionStarter<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel> filter = PredicateBuilder.New <SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>(true);
             filter = filter.And(p => p.exec_file_seq == id);
 
-            DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel entityFound = null;
+            SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel entityFound = null;
 
             try
             {
@@ -292,14 +291,14 @@ namespace LandeTo.Controllers
         }
 
         [HttpPost]
-        public async Task<SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>> InsertAsync(DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel entity)
+        public async Task<SingleModelResponse<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>> InsertAsync(SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel entity)
         {
             string action = "InsertAsync";
             loginUserName = GetLoginUserName();
             WriteNLog(nlog_type.Info, this.Controller, action, JsonConvert.SerializeObject(entity)); ;
             this.myRepository = new FileFtpDownExtensionRepository(drarovioDbContext, loginUserName, repository_name, action);
 
-            var response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>();
+            var response = new SingleModelResponse<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>();
             response.Controller = Controller;
             response.Action = action;
           
@@ -360,16 +359,16 @@ namespace LandeTo.Controllers
         }
 
         [HttpDelete]
-        public async Task<SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>> DeleteAsync(long id)
+        public async Task<SingleModelResponse<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>> DeleteAsync(long id)
         {
             string action = "DeleteAsync";
             loginUserName = GetLoginUserName();
             this.myRepository = new FileFtpDownExtensionRepository(drarovioDbContext, loginUserName, repository_name, action);
-            var response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>();
+            var response = new SingleModelResponse<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>();
             response.Controller = Controller;
             response.Action = action;
 
-            ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel> filter = PredicateBuilder.New<DRAROVIOBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>(true);
+            ExpressionStarter<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel> filter = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_ftp_down_extensionViewModel>(true);
 
             filter = filter.And(p => p.exec_file_seq == id);
 

@@ -3,16 +3,15 @@ using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using System.Web.Http.OData;
 
 using LinqKit;
 using Newtonsoft.Json;
 
 using LandeTo.Responses;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
 
 namespace LandeTo.Controllers
 {
@@ -20,14 +19,14 @@ namespace LandeTo.Controllers
     public class FileExportAllController : FileController
     {
         private FileExportAllRepository myRepository;
-        private DRAROVIOBatchSettingData.Models.CommDRAROVIOEntities drarovioDbContext;
+        private SBPBatchSettingData.Models.CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "FileExportAll";
         private string Controller = "FileExportAll";
 
         public FileExportAllController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
         /// <summary>
         /// 取單檔概會資料清單

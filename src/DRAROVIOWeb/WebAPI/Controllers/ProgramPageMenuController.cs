@@ -8,13 +8,13 @@ using LinqKit;
 using System.Web.Http.OData;
 using System.Web.Security;
 
-using SBPDMData.Models;
+using SBPBatchSettingData.Models;
 using LandeTo.Responses;
 using SBPUTIL;
 using Newtonsoft.Json;
-using DRAROVIOBatchSettingData;
-using SBPDMData.Repository;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 
 namespace LandeTo.Controllers
 {
@@ -25,14 +25,14 @@ namespace LandeTo.Controllers
     public class ProgramPageMenuController : BaseApiController
     {
         private ProgramPageMenuRepository myRepository;
-        private SBPDMData.Models.CommDRAROVIOEntities drarovioDbContext;
+        private SBPBatchSettingData.Models.CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "ProgramPageMenu";
         private string Controller = "ProgramPage";
 
         public ProgramPageMenuController()
         {
-            drarovioDbContext = new SBPDMData.Models.CommDRAROVIOEntities();
+            drarovioDbContext = new SBPBatchSettingData.Models.CommSBPEntities();
         }
         /// <summary>
         /// 程式畫面選單List

@@ -1,10 +1,10 @@
 using System;
-using SBPDMData.Models;
+using SBPBatchSettingData.Models;
 using System.Web.Http;
 using System.Threading.Tasks;
 using LandeTo.Responses;
-using SBPDMData.ViewModel;
-using SBPDMData.Repository;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
 using LinqKit;
 using System.Linq.Expressions;
 using System.Linq;

@@ -1,6 +1,6 @@
 using LinqKit;
 using Newtonsoft.Json;
-using SBPDMData.Models;
+using SBPBatchSettingData.Models;
 using SBPUTIL;
 using LandeTo.Responses;
 using System;
@@ -9,8 +9,8 @@ using System.Web.Http;
 using System.Web.Http.OData;
 using System.Linq;
 using System.Net.Http;
-using SBPDMData.Repository;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 
 namespace LandeTo.Controllers
 {

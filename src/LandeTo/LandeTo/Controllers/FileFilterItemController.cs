@@ -4,9 +4,9 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using LinqKit;
 using Newtonsoft.Json;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
 using System.Web.Http.OData;
@@ -19,7 +19,7 @@ namespace LandeTo.Controllers
     {
 
         private FileFilterItemRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
 
         private string loginUserName;
 
@@ -27,7 +27,7 @@ namespace LandeTo.Controllers
 
         public FileFilterItemController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         private string Controller = "FileFilterItem";

@@ -8,13 +8,11 @@ using LinqKit;
 using Newtonsoft.Json;
 using System.Web.Http.OData;
 using LandeTo.Responses;
-using LandeTo.DataModel;
-using LandeTo.Business;
 using System.Security.Claims;
 using SBPUTIL;
-using SBPDMData.Models;
-using SBPDMData.ViewModel;
-using SBPDMData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
 
 namespace LandeTo.Controllers
 {
@@ -22,14 +20,14 @@ namespace LandeTo.Controllers
     public class RolePermissionController : BaseApiController
     {
         private RolePermissionRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "RolePermission";
         private string Controller = "RolePermission";
 
         public RolePermissionController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }        
 
         [HttpGet]

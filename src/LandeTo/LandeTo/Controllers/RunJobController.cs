@@ -1,19 +1,18 @@
 using System;
 using System.Threading.Tasks;
-using System.Data.Entity;
 using System.Net.Http;
 using System.Web;
 using System.Web.Http;
 using System.Web.Http.Description;
 using Newtonsoft.Json;
 using LandeTo.Responses;
-using SBPDMData.Repository;
-using SBPDMData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
 using NLog;
 using SBPBatchSettingData;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.Models;
-using SBPDMData;
+using SBPBatchSettingData;
 
 
 namespace LandeTo.Controllers

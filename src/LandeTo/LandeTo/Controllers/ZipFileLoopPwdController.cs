@@ -8,7 +8,7 @@ using System.Web.Http.OData;
 using LandeTo.Responses;
 using Newtonsoft.Json;
 using SBPUTIL;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.ViewModel;
 
 
 namespace LandeTo.Controllers
@@ -16,15 +16,15 @@ namespace LandeTo.Controllers
     [Authorize]
     public class ZipFileLoopPwdController : BaseApiController
     {
-        DRAROVIOBatchSettingData.Repository.ZipFileLoopPwdRepository myRepository;
-        DRAROVIOBatchSettingData.Models.CommDRAROVIOEntities drarovioDbContext;
+        SBPBatchSettingData.Repository.ZipFileLoopPwdRepository myRepository;
+        SBPBatchSettingData.Models.CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "ZipFileLoopPwd";
         private string Controller = " ZipFileLoopPwd";
 
         public ZipFileLoopPwdController()//建構式
         {
-            drarovioDbContext = new DRAROVIOBatchSettingData.Models.CommDRAROVIOEntities();
+            drarovioDbContext = new SBPBatchSettingData.Models.CommSBPEntities();
 
         }
 
@@ -32,13 +32,13 @@ namespace LandeTo.Controllers
         /// 查詢 LIST
         /// </summary>
         [HttpGet]
-        public async System.Threading.Tasks.Task<ListModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>> GetListsAsync(long? zip_seq=null,string job01="", string keyword = "", int pageSize = 0, int pageNumber = 0)
+        public async System.Threading.Tasks.Task<ListModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>> GetListsAsync(long? zip_seq=null,string job01="", string keyword = "", int pageSize = 0, int pageNumber = 0)
         {
             string action = "GetListsAsync";
             //檢查權限
             loginUserName = GetLoginUserName();
-            myRepository = new DRAROVIOBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
-            ListModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> response = new ListModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>();
+            myRepository = new SBPBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
+            ListModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> response = new ListModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>();
             response.Controller = Controller;
             response.Action = action;
 
@@ -56,8 +56,8 @@ namespace LandeTo.Controllers
                 response.PageSize = pageSize;
                 response.PageNumber = pageNumber;
                 #region 各種條件的 where
-                LinqKit.ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> search = PredicateBuilder.New<zip_file_loop_pwdViewModel>(true);
-                LinqKit.ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> keywords = PredicateBuilder.New<zip_file_loop_pwdViewModel>(true);
+                LinqKit.ExpressionStarter<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> search = PredicateBuilder.New<zip_file_loop_pwdViewModel>(true);
+                LinqKit.ExpressionStarter<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> keywords = PredicateBuilder.New<zip_file_loop_pwdViewModel>(true);
                 if (zip_seq.HasValue)
                 {
                     search = search.And(p => p.zip_seq == zip_seq);
@@ -126,19 +126,19 @@ namespace LandeTo.Controllers
         /// </summary>
         /// <param name="id"></param>
         [HttpGet]
-        public async System.Threading.Tasks.Task<SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>> GetAsync(int id)
+        public async System.Threading.Tasks.Task<SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>> GetAsync(int id)
         {
             string action = "GetAsync";
             //檢查權限
             loginUserName = GetLoginUserName();
-            myRepository = new DRAROVIOBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
-            SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>();
+            myRepository = new SBPBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
+            SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> response = new SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>();
             response.Controller = Controller;
             response.Action = action;
 
 
             #region 各種條件的where
-            LinqKit.ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> filter = PredicateBuilder.New<zip_file_loop_pwdViewModel>(true);
+            LinqKit.ExpressionStarter<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> filter = PredicateBuilder.New<zip_file_loop_pwdViewModel>(true);
 
             filter = filter.And(p => p.file_loop_seq == id);
             #endregion
@@ -201,14 +201,14 @@ namespace LandeTo.Controllers
         /// <param name="id"></param>
         /// <param name="entity"></param>
         [HttpPut]
-        public async System.Threading.Tasks.Task<SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>> UpdateAsync(int id, DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel entity)
+        public async System.Threading.Tasks.Task<SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>> UpdateAsync(int id, SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel entity)
         {
             string action = "UpdateAsync";
             //檢查權限
             loginUserName = GetLoginUserName();
             WriteNLog(nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
-            myRepository = new DRAROVIOBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
-            SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>();
+            myRepository = new SBPBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
+            SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> response = new SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>();
             response.Controller = Controller;
             response.Action = action;
 
@@ -266,22 +266,22 @@ namespace LandeTo.Controllers
         /// <param name="id"></param>
         /// <param name="entity"></param>
         [HttpPatch]
-        public async System.Threading.Tasks.Task<SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>> PatchAsync(int id, Delta<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> entity)
+        public async System.Threading.Tasks.Task<SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>> PatchAsync(int id, Delta<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> entity)
         {
             string action = "PatchAsync";
             //檢查權限
             loginUserName = GetLoginUserName();
             WriteNLog(nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
-            myRepository = new DRAROVIOBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
-            SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>();
+            myRepository = new SBPBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
+            SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> response = new SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>();
             response.Controller = Controller;
             response.Action = action;
             #region 各種條件的where
-            LinqKit.ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> filter = PredicateBuilder.New<zip_file_loop_pwdViewModel>(true);
+            LinqKit.ExpressionStarter<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> filter = PredicateBuilder.New<zip_file_loop_pwdViewModel>(true);
 
             filter = filter.And(p => p.file_loop_seq == id);
             #endregion
-            DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel data = null;
+            SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel data = null;
             try
             {
                 if (!Auth.CanEditBatch())
@@ -345,14 +345,14 @@ namespace LandeTo.Controllers
         /// </summary>
         /// <param name="entity"></param>
         [HttpPost]
-        public async System.Threading.Tasks.Task<SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>> InsertAsync(DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel entity)
+        public async System.Threading.Tasks.Task<SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>> InsertAsync(SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel entity)
         {
             string action = "InsertAsync";
             //檢查權限
             loginUserName = GetLoginUserName();
             WriteNLog(nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
-            myRepository = new DRAROVIOBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
-            SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>();
+            myRepository = new SBPBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
+            SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> response = new SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>();
             response.Controller = Controller;
             response.Action = action;
             try
@@ -417,17 +417,17 @@ namespace LandeTo.Controllers
         /// </summary>
         /// <param name="id"></param>
         [HttpDelete]
-        public async System.Threading.Tasks.Task<SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>> DeleteAsync(int id)
+        public async System.Threading.Tasks.Task<SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>> DeleteAsync(int id)
         {
             string action = "DeleteAsync";
             //檢查權限
             loginUserName = GetLoginUserName();
-            myRepository = new DRAROVIOBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
-            SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>();
+            myRepository = new SBPBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
+            SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> response = new SingleModelResponse<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel>();
             response.Controller = Controller;
             response.Action = action;
             #region 各種條件的where
-            LinqKit.ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> filter = PredicateBuilder.New<zip_file_loop_pwdViewModel>(true);
+            LinqKit.ExpressionStarter<SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel> filter = PredicateBuilder.New<zip_file_loop_pwdViewModel>(true);
 
             filter = filter.And(p => p.file_loop_seq == id);
             #endregion
@@ -442,7 +442,7 @@ namespace LandeTo.Controllers
                     myRepository.Close();
                     return response;
                 }
-                DRAROVIOBatchSettingData.ViewModel.zip_file_loop_pwdViewModel data = await myRepository.SingleOrDefaultAsync(filter);
+                SBPBatchSettingData.ViewModel.zip_file_loop_pwdViewModel data = await myRepository.SingleOrDefaultAsync(filter);
                 if(data!=null)
                 {
                     await myRepository.DeleteAsync(data);
@@ -497,7 +497,7 @@ namespace LandeTo.Controllers
             //檢查權限
             loginUserName = GetLoginUserName();
 
-            myRepository = new DRAROVIOBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
+            myRepository = new SBPBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
             SingleModelResponse<string> response = new SingleModelResponse<string>();
             response.Controller = Controller;
             response.Action = action;
@@ -542,7 +542,7 @@ namespace LandeTo.Controllers
             //檢查權限
             loginUserName = GetLoginUserName();
 
-            myRepository = new DRAROVIOBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
+            myRepository = new SBPBatchSettingData.Repository.ZipFileLoopPwdRepository(drarovioDbContext, loginUserName, repository_name, action);
             SingleModelResponse<string> response = new SingleModelResponse<string>();
             response.Controller = Controller;
             response.Action = action;

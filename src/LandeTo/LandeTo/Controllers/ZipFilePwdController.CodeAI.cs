@@ -12,7 +12,6 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
-using System.Web.Http.OData.Query;
 
 namespace LandeTo.Controllers
 {

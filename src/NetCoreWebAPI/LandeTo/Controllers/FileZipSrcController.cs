@@ -1,6 +1,6 @@
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using SBPUTIL;
 using System;
@@ -19,7 +19,7 @@ namespace LandeTo.Controllers
     public class FileZipSrcController : FileController
     {
         FileZipSrcRepository myRepository;
-        CommDRAROVIOEntities drarovioDbContext;
+        CommSBPEntities drarovioDbContext;
 
         string loginUserName;
         string repository_name = "FileZipSrc";
@@ -27,7 +27,7 @@ namespace LandeTo.Controllers
 
         public FileZipSrcController() : base()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
         [HttpGet]
         public async Task<ListModelResponse<file_zip_srcViewModel>> GetListsAsync(string exec_group = "", string keyword = "", int pageSize = 0, int pageNumber = 0, bool order_type = false)

@@ -21,9 +21,7 @@ using System.ComponentModel.DataAnnotations;
 using LandeTo.Responses;
 using System.Web.Http.Description;
 
-using LandeTo.ViewFilters;
 using Newtonsoft.Json;
-using System.Web.Http.Cors;
 using System.Net.Http;
 
 using System.Web.Mvc;

@@ -25,10 +25,9 @@ using LinqKit;
 // 使用 SBP模組.
 using SBPUTIL;
 // datamodel
-using SBPDBManager;
-using SBPDMData.Models;
-using SBPDMData.Repository;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 // Response
 using LandeTo.Responses;
 

@@ -1,5 +1,5 @@
 using LinqKit;
-using SBPDMData.Repository;
+using SBPBatchSettingData.Repository;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

@@ -8,7 +8,6 @@ using SBPUTIL;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
-using SBPToken;
 using Newtonsoft.Json;
 
 

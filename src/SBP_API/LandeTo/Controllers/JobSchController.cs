@@ -6,21 +6,15 @@ using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Web.Http.OData;
-using System.Web.Http.OData.Query;
-using SBPDMData.Models;
+using SBPBatchSettingData.Models;
 using LinqKit;
 using SBPUTIL;
 using LandeTo.Responses;
-using LandeTo.Models.Filters;
 using System.Security.Claims;
-using System.Data.SqlClient;
-using SBPToken;
 using SBPBatchSettingData.Repository;
 using Newtonsoft.Json;
-using SBPBatchSettingData.ExtendData;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.ViewModel;
-using static LandeTo.Responses.BaseResponse;
 
 
 namespace LandeTo.Controllers

@@ -7,9 +7,9 @@ using System.Net.Http.Formatting;
 using System.Linq.Expressions;
 using System.Web.Http.OData;
 using System.Web.Http.ModelBinding;
-using SBPDMData.ViewModel;
-using SBPDMData.Models;
-using SBPDMData.Repository;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
 using LandeTo.Responses;
 using LinqKit;
 using SBPUTIL;
@@ -20,11 +20,11 @@ namespace LandeTo.Controllers
     public class PermissionController : BaseApiController
     {
         PermissionRepository myRepository;
-        CommDRAROVIOEntities drarovioDbContext;
+        CommSBPEntities drarovioDbContext;
         string loginUserName;
         public PermissionController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
         string repository_name = "Permission";
         string Controller = "Permission";

@@ -6,13 +6,11 @@ using System.Web.Http;
 using System.Web.Http.OData;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
-using DRAROVIOToken.Models;
-using LandeTo.Filters;
-using SBPDMData.Repository;
+using SBPBatchSettingData.Repository;
 using SBPUTIL;
 using LandeTo.Responses;
-using SBPDMData.ViewModel;
-using SBPDMData.Models;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
 
 namespace LandeTo.Controllers
 {
@@ -20,14 +18,14 @@ namespace LandeTo.Controllers
     public class AuditTableDetailController : BaseApiController
     {
         private AuditTableDetailRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "AuditTableDetail";
         private string Controller = "AuditTableDetail";
 
         public AuditTableDetailController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

@@ -4,7 +4,6 @@ using SBPBatchSettingData;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
-using SBPToken;
 using SBPUTIL;
 using LandeTo.Responses;
 using System;

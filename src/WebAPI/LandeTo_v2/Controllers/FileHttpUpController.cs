@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using SBPUTIL;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
-using SBPBatchSettingData.Presenters;
 using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using System.Net.Http;

@@ -8,14 +8,10 @@ using System.Web.Http.OData;
 using SBPBatchSettingData;
 using SBPBatchSettingData.ViewModel;
 using SBPBatchSettingData.Repository;
-using LandeTo.Responses.Status;
 using LandeTo.Responses;
 
 using LinqKit;
-using LandeTo.Util;
 using Newtonsoft.Json;
-using LineBot;
-using static LineBot.Util.LineUtil;
 using SBPBatchSettingData.Models;
 
 namespace LandeTo.Controllers

@@ -1,5 +1,4 @@
 using SBPBatchSettingData;
-using SBPBatchSettingData.Interface;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;

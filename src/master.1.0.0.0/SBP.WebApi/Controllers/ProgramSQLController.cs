@@ -16,12 +16,9 @@ using System.Net.Http;
 using System.Linq.Expressions;
 
 
-using System.Data.Entity;
 using System.Dynamic;
-using System.Data.SqlClient;
 
 using LandeTo.Responses;
-using LandeTo.Models;
 
 namespace LandeTo.Controllers
 {

@@ -8,12 +8,10 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web;
 using System.Web.Http;
-using System.Web.Http.Cors;
 using System.Web.Http.OData;
 
 using LandeTo.Responses;
 using SBPUTIL;
-using SBPToken;
 using LinqKit;
 
 namespace LandeTo.Controllers

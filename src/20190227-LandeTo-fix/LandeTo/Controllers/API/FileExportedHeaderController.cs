@@ -5,8 +5,6 @@ using System.Web.Http;
 using System.Web.Http.OData;
 using System.Web.Http.Routing;
 using Newtonsoft.Json;
-using System.Data.Entity;
-using System.Data.SqlClient;
 using System.Threading.Tasks;
 using SBPUTIL;
 using LandeTo.Responses;

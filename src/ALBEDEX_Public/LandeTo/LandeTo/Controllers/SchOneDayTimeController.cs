@@ -7,10 +7,8 @@ using System.Threading.Tasks;
 using LandeTo.Responses;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.ViewModel;
-using static SBPUTIL.logger.logger;
 using static SBPUTIL.util;
 using LinqKit;
-using static LandeTo.ShareFunction.UtilFunction;
 
 namespace LandeTo.Controllers
 {

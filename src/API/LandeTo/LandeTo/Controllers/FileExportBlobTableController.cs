@@ -10,7 +10,6 @@ using LinqKit;
 using LandeTo.Responses;
 
 using SBPUTIL;
-using SBPToken;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;

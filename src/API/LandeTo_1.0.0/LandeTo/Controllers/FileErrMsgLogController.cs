@@ -9,12 +9,11 @@ using LinqKit;
 using Newtonsoft.Json;
 using SBPUTIL;
 
-using DRAROVIOBatchSettingData.Models;
+using SBPBatchSettingData.Models;
 using LandeTo.Responses;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData;
 
-using System.Web.Http.Cors;
 
 namespace LandeTo.Controllers
 {
@@ -23,7 +22,7 @@ namespace LandeTo.Controllers
     {
         // GET api/<controller>
         FileErrMsgLogRepository myRepository;
-        CommDRAROVIOEntities drarovioDbContext;
+        CommSBPEntities drarovioDbContext;
         string loginUserName;
         string repository_name = "FileErrMsgLog";
 
@@ -31,7 +30,7 @@ namespace LandeTo.Controllers
 
         public FileErrMsgLogController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         /// <summary>
@@ -48,14 +47,14 @@ namespace LandeTo.Controllers
         /// <param name="pageNumber">當前頁數</param>
         /// <returns></returns> 
         [HttpGet]
-        public async Task<ListModelResponse<DRAROVIOBatchSettingData.ViewModel.file_err_msg_logViewModel>> GetListsAsync
+        public async Task<ListModelResponse<SBPBatchSettingData.ViewModel.file_err_msg_logViewModel>> GetListsAsync
            (long? job_log_seq = null, long? job_step_log_seq = null, long? exec_log_seq = null, long? exec_file_seq = null,
             string job_step_id = "", string ssis_job_no = "", string filename = "", int pageSize = 0, int pageNumber = 0, bool order_type = true)
         {
             string action = "GetListsAsync";
             loginUserName = GetLoginUserName();
             myRepository = new FileErrMsgLogRepository(drarovioDbContext, loginUserName, repository_name, action);
-            ListModelResponse<DRAROVIOBatchSettingData.ViewModel.file_err_msg_logViewModel> response = new ListModelResponse<DRAROVIOBatchSettingData.ViewModel.file_err_msg_logViewModel>();
+            ListModelResponse<SBPBatchSettingData.ViewModel.file_err_msg_logViewModel> response = new ListModelResponse<SBPBatchSettingData.ViewModel.file_err_msg_logViewModel>();
             response.Controller = Controller;
             response.Action = action;
 
@@ -74,7 +73,7 @@ namespace LandeTo.Controllers
                 response.PageSize = pageSize;
                 response.PageNumber = pageNumber;
 
-                ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.file_err_msg_logViewModel> sb = PredicateBuilder.New<DRAROVIOBatchSettingData.ViewModel.file_err_msg_logViewModel>(true);            
+                ExpressionStarter<SBPBatchSettingData.ViewModel.file_err_msg_logViewModel> sb = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_err_msg_logViewModel>(true);            
 
                 if (job_log_seq != null)
                 {
@@ -157,16 +156,16 @@ namespace LandeTo.Controllers
         //取得單筆錯誤訊息資料
         // GET api/<controller>/5
         [HttpGet]
-        public async Task<SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_err_msg_logViewModel>> GetAsync(long id)
+        public async Task<SingleModelResponse<SBPBatchSettingData.ViewModel.file_err_msg_logViewModel>> GetAsync(long id)
         {
             string action = "GetAsync";
             loginUserName = GetLoginUserName();
             myRepository = new FileErrMsgLogRepository(drarovioDbContext, loginUserName, repository_name, action);
-            SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_err_msg_logViewModel> response = new SingleModelResponse<DRAROVIOBatchSettingData.ViewModel.file_err_msg_logViewModel>();
+            SingleModelResponse<SBPBatchSettingData.ViewModel.file_err_msg_logViewModel> response = new SingleModelResponse<SBPBatchSettingData.ViewModel.file_err_msg_logViewModel>();
             response.Controller = Controller;
             response.Action = action;
 
-            ExpressionStarter<DRAROVIOBatchSettingData.ViewModel.file_err_msg_logViewModel> sb = PredicateBuilder.New<DRAROVIOBatchSettingData.ViewModel.file_err_msg_logViewModel>(true);
+            ExpressionStarter<SBPBatchSettingData.ViewModel.file_err_msg_logViewModel> sb = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_err_msg_logViewModel>(true);
             var err_msg_seq = id;
             sb = sb.And(p => p.err_msg_seq == err_msg_seq);
 

@@ -7,9 +7,9 @@ using System.Web.Http;
 using System.Linq.Expressions;
 using Newtonsoft.Json;
 using System.Web.Http.OData;
-using SBPDMData.Models;
-using SBPDMData.Repository;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using LinqKit;
 namespace LandeTo.Controllers
@@ -18,7 +18,7 @@ namespace LandeTo.Controllers
     public class CodeExtController : BaseApiController
     {
         private CodeExtRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "CodeExt";
         private string Controller = "CodeExt";
@@ -27,7 +27,7 @@ namespace LandeTo.Controllers
         public CodeExtController()
         {
             // init db context
-            this.drarovioDbContext = new CommDRAROVIOEntities();
+            this.drarovioDbContext = new CommSBPEntities();
         }
 
         // get 

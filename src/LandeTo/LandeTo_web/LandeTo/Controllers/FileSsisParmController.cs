@@ -8,9 +8,9 @@ using System.Web.Http;
 using LinqKit;
 using LandeTo.Responses;
 
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
 using Newtonsoft.Json;
 
 namespace LandeTo.Controllers
@@ -19,7 +19,7 @@ namespace LandeTo.Controllers
     public class FileSsisParmController : BaseApiController
     {
         FileSsisParmRepository myRepository;
-        CommDRAROVIOEntities drarovioDbContext;
+        CommSBPEntities drarovioDbContext;
         string loginUserName;
         string repository_name = "FileSsisParm";
         string Controller = "FileSsisParm";
@@ -27,7 +27,7 @@ namespace LandeTo.Controllers
         public FileSsisParmController()
         {
 
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         //搜尋筆數

@@ -1,6 +1,5 @@
 using System;
 using System.CodeDom;
-using System.Data.SqlClient;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;

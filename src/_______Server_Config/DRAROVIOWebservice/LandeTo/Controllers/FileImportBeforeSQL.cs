@@ -3,9 +3,9 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.ViewModel;
-using DRAROVIOBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Repository;
 using Newtonsoft.Json;
 using SBPUTIL;
 using LandeTo.Responses;
@@ -18,14 +18,14 @@ namespace LandeTo.Controllers
     public class FileImportBeforeSQLController : BaseApiController
     {
         private FileImportBeforeSQLRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "FileImportBeforeSQL";
         private string Controller = "FileImportBeforeSQL";
 
         public FileImportBeforeSQLController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

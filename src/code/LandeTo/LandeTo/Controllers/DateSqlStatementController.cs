@@ -12,7 +12,6 @@ using SBPBatchSettingData.Models;
 using LandeTo.Responses;
 using SBPUTIL;
 using System.Web.Http.OData;
-using LandeTo.Quartz;
 
 namespace LandeTo.Controllers
 {

@@ -1,19 +1,16 @@
 using LinqKit;
 using Newtonsoft.Json;
-using DRAROVIOAuth;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Controllers;
 using LandeTo.Responses;
 using System;
-using System.Data.Entity;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
-using System.Web.Http.OData.Query;
 
 namespace LandeTo.Controllers
 {
@@ -25,14 +22,14 @@ namespace LandeTo.Controllers
     public class FileUnZipExtensionController : BaseApiController
     {
         private FileUnZipExtensionRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "FileUnZipExtension";
         private string Controller = "FileUnZipExtension";
 
         public FileUnZipExtensionController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         /// <summary>

@@ -15,9 +15,9 @@ using System.Security.Principal;
 
 using LandeTo.Responses;
 
-using SBPDMData.Repository;
-using SBPDMData.Models;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
 
 using SBPUTIL;
 
@@ -32,7 +32,7 @@ namespace LandeTo.Controllers
         #region 屬性設定
 
         private ProgramPermissionRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "ProgramPermission";
         private string Controller = "ProgramPermission";
@@ -45,7 +45,7 @@ namespace LandeTo.Controllers
         /// </summary>
         public ProgramPermissionController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         #region API Action Function

@@ -7,9 +7,9 @@ namespace LandeTo.Controllers
 {
     using LinqKit;
     using Newtonsoft.Json;
-    using DRAROVIOBatchSettingData.Models;
-    using DRAROVIOBatchSettingData.Repository;
-    using DRAROVIOBatchSettingData.ViewModel;
+    using SBPBatchSettingData.Models;
+    using SBPBatchSettingData.Repository;
+    using SBPBatchSettingData.ViewModel;
     using SBPUTIL;
     using LandeTo.Responses;
     using System.Linq;
@@ -20,7 +20,7 @@ namespace LandeTo.Controllers
     {
         ProgramCheckPKRepository myRepository;
 
-        CommDRAROVIOEntities drarovioDbContext;
+        CommSBPEntities drarovioDbContext;
 
         string loginUserName;
 
@@ -30,7 +30,7 @@ namespace LandeTo.Controllers
 
         public ProgramCheckPKController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         #region RestFul Function

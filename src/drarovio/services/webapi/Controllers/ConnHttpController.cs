@@ -1,18 +1,16 @@
 using LinqKit;
 using Newtonsoft.Json;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
-using LandeTo.Security;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
 
-using System.Web.Http.Cors;
 
 namespace LandeTo.Controllers
 {
@@ -20,14 +18,14 @@ namespace LandeTo.Controllers
     public class ConnHttpController : BaseApiController
     {
         ConnHttpRepository myRepository;
-        CommDRAROVIOEntities drarovioDbContext;
+        CommSBPEntities drarovioDbContext;
         string loginUserName;
         string repository_name = "ConnHttp";
 
         string Controller = "ConnHttp";
         public ConnHttpController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

@@ -4,17 +4,16 @@ using System.Net.Http;
 using System.Web.Http;
 using Newtonsoft.Json;
 using LinqKit;
-using SBPDMData.Repository;
-using SBPDMData.ViewModel;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using System.Threading.Tasks;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
-using SBPDMData.Models;
+using SBPBatchSettingData.Models;
 using System.Net.Http.Formatting;
 using SBPUTIL;
-using SBPBatchSettingData.DataClass;
 
 namespace LandeTo.Controllers
 {

@@ -1,8 +1,8 @@
 using LinqKit;
 using Newtonsoft.Json;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
 using System;
@@ -18,7 +18,7 @@ namespace LandeTo.Controllers
     public class WarningCheckController : BaseApiController
     {
         private WarningCheckRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
         private string loginUserName;
         private string repository_name = "WarningCheck";
         private string Controller = " WarningCheck";
@@ -26,7 +26,7 @@ namespace LandeTo.Controllers
         public WarningCheckController()
             : base()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]

@@ -1,6 +1,6 @@
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 
 using SBPUTIL;
 
@@ -27,7 +27,7 @@ namespace LandeTo.Controllers
     public class FileImportDataSearchReplaceController : BaseApiController
     {
         private FileImportDataSearchReplaceRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
 
         private string loginUserName;
         private string repository_name = "FileImportDataSearchReplace";
@@ -38,7 +38,7 @@ namespace LandeTo.Controllers
         /// </summary>
         public FileImportDataSearchReplaceController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
         #region GetListsAsync 查詢全部資料
         /// <summary>

@@ -1,7 +1,7 @@
 using LinqKit;
-using DRAROVIOBatchSettingData.Models;
-using DRAROVIOBatchSettingData.Repository;
-using DRAROVIOBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.ViewModel;
 using LandeTo.Responses;
 using SBPUTIL;
 using System;
@@ -10,7 +10,6 @@ using System.Linq.Expressions;
 using System.Web.Http;
 using System.Web.Http.OData;
 using System.Threading.Tasks;
-using System.Web.Http.OData.Query;
 
 namespace LandeTo.Controllers
 {
@@ -18,14 +17,14 @@ namespace LandeTo.Controllers
     public class FileExtensionController : BaseApiController
     {
         private FileExtensionRepository myRepository;
-        private CommDRAROVIOEntities drarovioDbContext;
+        private CommSBPEntities drarovioDbContext;
 
         private string loginUserName;
         private string repository_name = "FileExtension";
         private string Controller = "FileExtension";
         public FileExtensionController()
         {
-            drarovioDbContext = new CommDRAROVIOEntities();
+            drarovioDbContext = new CommSBPEntities();
         }
 
         [HttpGet]
