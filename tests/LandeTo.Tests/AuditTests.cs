@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -34,7 +35,7 @@ namespace LandeTo.Tests
                 root = root.Parent;
             }
             string log = Path.Combine(root.FullName, "src/App_Data/logs", DateTime.Now.ToString("yyyy-MM-dd") + ".log");
-            Func<int> lines = () => File.Exists(log) ? File.ReadAllText(log).Split(new[] { "|ADMIN|127.0.0.1" }, StringSplitOptions.None).Length : 0;
+            Func<int> lines = () => File.Exists(log) ? Regex.Matches(File.ReadAllText(log), Regex.Escape("|ADMIN|127.0.0.1 |Sch|getUpdateSQLAsync|")).Count : 0;
             using (Api api = Api.Admin())
             {
                 int before = lines();
@@ -51,7 +52,6 @@ namespace LandeTo.Tests
                     Api.Scalar("DELETE FROM tb_audit_table_settings WHERE tablename = 'Sch'");
                 }
                 Assert.Equal(before + 1, lines());
-                Assert.Contains("|Sch|getUpdateSQLAsync|", File.ReadAllText(log));
             }
         }
     }
