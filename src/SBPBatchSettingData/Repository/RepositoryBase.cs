@@ -136,11 +136,6 @@ namespace SBPBatchSettingData.Repository
 
         public TViewModel SingleOrDefault(Expression<Func<TViewModel, bool>> filter)
         {
-            return SingleOrDefaultAsync(filter).GetAwaiter().GetResult();
-        }
-
-        public async Task<TViewModel> SingleOrDefaultAsync(Expression<Func<TViewModel, bool>> filter)
-        {
             try
             {
                 TViewModel model = View().Where(filter.Expand()).SingleOrDefault();
@@ -152,6 +147,11 @@ namespace SBPBatchSettingData.Repository
                 SetError(ex);
                 return null;
             }
+        }
+
+        public Task<TViewModel> SingleOrDefaultAsync(Expression<Func<TViewModel, bool>> filter)
+        {
+            return Task.FromResult(SingleOrDefault(filter));
         }
 
         public TViewModel Insert(TViewModel model)
