@@ -1,10 +1,13 @@
 #!/usr/bin/env bash
 # Installs what is missing, starts PostgreSQL, applies db/*.sql, builds, and serves the program
 # at http://127.0.0.1:8080/ (fastcgi-mono-server4 behind nginx). scripts/stop.sh stops the host.
+# LANDETO_PORT sets another port (the FastCGI socket is that port + 1000).
 set -euo pipefail
 root=$(cd "$(dirname "$0")/.." && pwd)
 run="$root/.run"
 mkdir -p "$run"
+port=${LANDETO_PORT:-8080}
+fcgi_port=$((port + 1000))
 
 need=()
 command -v mono >/dev/null || need+=(mono-complete)
@@ -43,25 +46,25 @@ http {
     fastcgi_temp_path $run/nginx-fastcgi;
     client_max_body_size 100m;
     server {
-        listen 127.0.0.1:8080;
+        listen 127.0.0.1:$port;
         root $root/src;
         location / {
             include /etc/nginx/fastcgi_params;
             fastcgi_param SCRIPT_FILENAME \$document_root\$uri;
             fastcgi_param PATH_INFO "";
-            fastcgi_pass 127.0.0.1:9000;
+            fastcgi_pass 127.0.0.1:$fcgi_port;
         }
     }
 }
 CONF
 cd "$root/src"
-nohup fastcgi-mono-server4 --applications=/:"$root/src" --socket=tcp:127.0.0.1:9000 \
+nohup fastcgi-mono-server4 --applications=/:"$root/src" --socket=tcp:127.0.0.1:$fcgi_port \
   >"$run/fastcgi.log" 2>&1 &
 echo $! >"$run/fastcgi.pid"
 nginx -c "$run/nginx.conf"
 for _ in $(seq 120); do
-  code=$(curl -s -o /dev/null -w '%{http_code}' http://127.0.0.1:8080/api/Test || true)
-  [ "$code" = 200 ] && { echo "LandeTo serves at http://127.0.0.1:8080/"; exit 0; }
+  code=$(curl -s -o /dev/null -w '%{http_code}' http://127.0.0.1:$port/api/Test || true)
+  [ "$code" = 200 ] && { echo "LandeTo serves at http://127.0.0.1:$port/"; exit 0; }
   sleep 1
 done
 echo "LandeTo did not start; see $run/fastcgi.log" >&2

@@ -13,7 +13,7 @@ namespace LandeTo.Tests
     /// </summary>
     public class Api : IDisposable
     {
-        public const string BaseUrl = "http://127.0.0.1:8080/";
+        public static readonly string BaseUrl = "http://127.0.0.1:" + (Environment.GetEnvironmentVariable("LANDETO_PORT") ?? "8080") + "/";
         public const string AdminName = "ADMIN";
         public const string AdminPassword = "admin";
         private readonly HttpClient client;

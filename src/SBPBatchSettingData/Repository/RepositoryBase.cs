@@ -8,6 +8,7 @@ using System.Threading.Tasks;
 using LinqKit;
 using Microsoft.EntityFrameworkCore;
 using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 
 namespace SBPBatchSettingData.Repository
@@ -127,6 +128,17 @@ namespace SBPBatchSettingData.Repository
                 SetError(ex);
                 return new List<T>();
             }
+        }
+
+        /// <summary>
+        /// 代碼表(tb_code)中一類代碼，依代碼排序
+        /// </summary>
+        protected Task<List<codeViewModel>> CodesAsync(string code_type)
+        {
+            List<codeViewModel> codes = db.tb_code.AsNoTracking().Where(c => c.code_type == code_type).OrderBy(c => c.code_no)
+                .Select(Projection<tb_code, codeViewModel>()).ToList();
+            totalRows = codes.Count;
+            return Task.FromResult(codes);
         }
 
         public Task<List<TViewModel>> QueryAsync(int pageSize, int pageNumber, Expression<Func<TViewModel, bool>> filter, bool order_type = true)
