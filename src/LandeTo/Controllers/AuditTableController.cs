@@ -83,7 +83,7 @@ namespace LandeTo.Controllers
                 #region 檢查是否有執行的權限 
                 // 如果屬於資料異動包，則判斷是否有權限，否則不判斷
                 // 可以決定是否撰寫這一段
-                if (!this.Auth.CanTable())
+                if (!Auth.CanTable())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -278,7 +278,7 @@ namespace LandeTo.Controllers
                 #region 檢查是否有執行的權限 
                 // 如果屬於資料異動包，則判斷是否有權限，否則不判斷
                 // 可以決定是否撰寫這一段
-                if (!this.Auth.CanTable())
+                if (!Auth.CanTable())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -381,7 +381,7 @@ namespace LandeTo.Controllers
                 #region 檢查是否有執行的權限 
                 // 如果屬於資料異動包，則判斷是否有權限，否則不判斷
                 // 可以決定是否撰寫這一段
-                if (!this.Auth.CanEditTable())
+                if (!Auth.CanEditTable())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -482,7 +482,7 @@ namespace LandeTo.Controllers
                 #region 檢查是否有執行的權限 
                 // 如果屬於資料異動包，則判斷是否有權限，否則不判斷
                 // 可以決定是否撰寫這一段
-                if (!this.Auth.CanEditTable())
+                if (!Auth.CanEditTable())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -586,7 +586,7 @@ namespace LandeTo.Controllers
                 #region 檢查是否有執行的權限 
                 // 如果屬於資料異動包，則判斷是否有權限，否則不判斷
                 // 可以決定是否撰寫這一段
-                if (!this.Auth.CanEditTable())
+                if (!Auth.CanEditTable())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -686,7 +686,7 @@ namespace LandeTo.Controllers
                 #region 檢查是否有執行的權限 
                 // 如果屬於資料異動包，則判斷是否有權限，否則不判斷
                 // 可以決定是否撰寫這一段
-                if (!this.Auth.CanEditTable())
+                if (!Auth.CanEditTable())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -784,7 +784,7 @@ namespace LandeTo.Controllers
             #region 檢查是否有執行的權限 
             // 如果屬於資料異動包，則判斷是否有權限，否則不判斷
             // 可以決定是否撰寫這一段
-            if (!this.Auth.CanTable())
+            if (!Auth.CanTable())
             {
                 response.DidError = true;
                 response.ErrorMessage = "無權限執行";
@@ -858,7 +858,7 @@ namespace LandeTo.Controllers
             #region 檢查是否有執行的權限 
             // 如果屬於資料異動包，則判斷是否有權限，否則不判斷
             // 可以決定是否撰寫這一段
-            if (!this.Auth.CanTable())
+            if (!Auth.CanTable())
             {
                 response.DidError = true;
                 response.ErrorMessage = "無權限執行";

@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.EntityFrameworkCore;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.ViewModel;
 
@@ -24,7 +27,20 @@ namespace SBPBatchSettingData.Repository
                 Message = string.Format("{0}登入失敗", userName);
                 return null;
             }
-            return new user_menuViewModel { userViewModel = user };
+            return new user_menuViewModel { userViewModel = user, program_page_menuViewModel = Menus(userName) };
+        }
+
+        /// <summary>
+        /// 使用者之角色擁有其程式所需權限之頁面，依選單、頁面排序
+        /// </summary>
+        private List<program_page_menuViewModel> Menus(string userName)
+        {
+            IQueryable<string> permissions = db.tb_rolename_permission
+                .Where(p => db.tb_user_role.Any(r => r.userName == userName && r.roleName == p.RoleName)).Select(p => p.permission_no);
+            IQueryable<tb_program_page_menu> rows = db.Set<tb_program_page_menu>().AsNoTracking()
+                .Where(m => db.Set<tb_program_page>().Any(p => p.page_name == m.page_name
+                    && db.Set<tb_program_permission>().Any(g => g.program_no == p.program_no && permissions.Contains(g.permission_no))));
+            return ProgramPageMenuRepository.From(db, rows).OrderBy(m => m.menu_no).ThenBy(m => m.page_name).ToList();
         }
     }
 }

@@ -110,7 +110,7 @@ namespace LandeTo.Controllers
                 //手動攔截其他錯誤
                 response.DidError = true;
 
-                response.ErrorMessage = GetException(ex);
+                response.ErrorMessage = ex.GetException();
                 response.Message = $"查詢失敗";
                 WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
@@ -177,7 +177,7 @@ namespace LandeTo.Controllers
                 //手動攔截其他錯誤
                 response.DidError = true;
 
-                response.ErrorMessage = GetException(ex);
+                response.ErrorMessage = ex.GetException();
                 response.Message = $"查詢失敗";
                 WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
@@ -241,7 +241,7 @@ namespace LandeTo.Controllers
             {
                 //手動攔截其他錯誤
                 response.DidError = true;
-                response.ErrorMessage = GetException(ex);
+                response.ErrorMessage = ex.GetException();
                 response.Message = $"更新{id}失敗";
                 WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
@@ -321,7 +321,7 @@ namespace LandeTo.Controllers
             {
                 //手動攔截其他錯誤
                 response.DidError = true;
-                response.ErrorMessage = GetException(ex);
+                response.ErrorMessage = ex.GetException();
                 response.Message = $"更新失敗";
                 WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
@@ -394,7 +394,7 @@ namespace LandeTo.Controllers
             {
                 //手動攔截其他錯誤
                 response.DidError = true;
-                response.ErrorMessage = GetException(ex);
+                response.ErrorMessage = ex.GetException();
                 response.Message = $"新增失敗";
                 WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
@@ -467,7 +467,7 @@ namespace LandeTo.Controllers
             {
                 //手動攔截其他錯誤
                 response.DidError = true;
-                response.ErrorMessage = GetException(ex);
+                response.ErrorMessage = ex.GetException();
                 response.Message = $"刪除失敗";
                 WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();

@@ -47,7 +47,7 @@ namespace LandeTo.Controllers
             try
             {
                 //權限檢查
-                if (!this.Auth.CanTable())
+                if (!Auth.CanTable())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -71,7 +71,7 @@ namespace LandeTo.Controllers
                 predicate_query = predicate_query.And(p => p.schemaname ==  schemaname);
                 predicate_query = predicate_query.And(p => p.tablename ==  tablename);
 
-                if(this.Auth.IsOwner())
+                if(Auth.IsOwner())
                 {
                     predicate_query = predicate_query.And(p => p.creator == loginUserName);
 

@@ -47,7 +47,7 @@ namespace LandeTo.Controllers
             try
             {
                 //權限檢查
-                if (!this.Auth.CanAuth())
+                if (!Auth.CanAuth())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
