@@ -21,7 +21,7 @@ namespace SBPBatchSettingData.Repository
         }
 
         /// <summary>
-        /// 檢查設定清單；keyword 亦比對檢查類別之代碼編號、說明
+        /// 檢查設定清單(keyword 已由呼叫端併入 filter)
         /// </summary>
         public Task<List<code_checkViewModel>> QueryAsync(int pageSize, int pageNumber, Expression<Func<code_checkViewModel, bool>> filter, bool order_type, string keyword)
         {
@@ -29,7 +29,7 @@ namespace SBPBatchSettingData.Repository
         }
 
         /// <summary>
-        /// 檢查類別之代碼(vw_code_check)
+        /// 檢查類別之代碼(vw_code_check)；T 為呼叫端指名之檢視
         /// </summary>
         public Task<List<vw_code_checkViewModel>> QueryAsync<T>(int pageSize, int pageNumber, Expression<Func<vw_code_checkViewModel, bool>> filter, bool order_type)
         {
@@ -38,7 +38,7 @@ namespace SBPBatchSettingData.Repository
         }
 
         /// <summary>
-        /// 各檢查類別與使用之欄位數(vw_code_type_check)，keyword 比對類別
+        /// 各檢查類別與使用之欄位數(vw_code_type_check)，keyword 比對類別；T 為呼叫端指名之檢視
         /// </summary>
         public Task<List<vw_code_type_checkViewModel>> QueryAsync<T>(int pageSize, int pageNumber, bool order_type, string keyword)
         {
