@@ -19,7 +19,7 @@ using System;
 using System.Linq;
 using System.Web.Http.OData;
 using System.Threading.Tasks;
-using SBPBatchSettingData;
+using SBPBatchSettingData.Models;
 using LandeTo.Responses;
 using System.Web.Http.Results;
 using LinqKit;
