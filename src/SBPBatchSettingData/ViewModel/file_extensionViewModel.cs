@@ -8,9 +8,9 @@ namespace SBPBatchSettingData.ViewModel
     public class file_extensionViewModel
     {
         public long exec_file_seq { get; set; }
-        public bool empty_file_check_flag { get; set; }
+        public bool? empty_file_check_flag { get; set; }
         public string fail_file_proc_key { get; set; }
-        public bool is_check { get; set; }
+        public bool? is_check { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
         public string modifier { get; set; }
