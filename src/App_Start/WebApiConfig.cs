@@ -7,6 +7,7 @@ namespace LandeTo
         public static void Register(HttpConfiguration config)
         {
             config.MapHttpAttributeRoutes();
+            config.Formatters.Add(new LandeTo.MediaTypes.CsvMediaTypeFormatter());
 
             config.Routes.MapHttpRoute(
                 name: "DefaultApi",
