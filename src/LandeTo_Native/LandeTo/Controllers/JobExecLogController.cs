@@ -3,6 +3,7 @@ using System.Linq;
 using System.Web.Http;
 using LandeTo.Responses;
 using System.Threading.Tasks;
+using SBPBatchSettingData.Models;
 using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 

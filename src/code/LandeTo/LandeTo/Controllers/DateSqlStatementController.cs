@@ -41,7 +41,7 @@ namespace LandeTo.Controllers
             {
 
                 //檢查權限
-                if (!this.Auth.CanBatch())
+                if (!Auth.CanBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -126,7 +126,7 @@ namespace LandeTo.Controllers
             try
             {
                 //檢查權限
-                if (!this.Auth.CanBatch())
+                if (!Auth.CanBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -196,7 +196,7 @@ namespace LandeTo.Controllers
             try
             {
                 //檢查權限
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -261,7 +261,7 @@ namespace LandeTo.Controllers
             try
             {
                 //檢查權限
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -336,7 +336,7 @@ namespace LandeTo.Controllers
             try
             {
                 //檢查權限
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -410,7 +410,7 @@ namespace LandeTo.Controllers
             try
             {
                 //檢查權限
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -479,7 +479,7 @@ namespace LandeTo.Controllers
             response.Controller = Controller;
             response.Action = action;
             //檢查權限
-            if (!this.Auth.CanBatch())
+            if (!Auth.CanBatch())
             {
                 response.DidError = true;
                 response.ErrorMessage = "無權限執行";
@@ -526,7 +526,7 @@ namespace LandeTo.Controllers
             response.Controller = Controller;
             response.Action = action;
             //檢查權限
-            if (!this.Auth.CanBatch())
+            if (!Auth.CanBatch())
             {
                 response.DidError = true;
                 response.ErrorMessage = "無權限執行";

@@ -41,7 +41,7 @@ namespace LandeTo.Controllers
 
             try
             {
-                if (!this.Auth.CanBatch())
+                if (!Auth.CanBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -148,7 +148,7 @@ namespace LandeTo.Controllers
 
             try
             {
-                if (!this.Auth.CanBatch())
+                if (!Auth.CanBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -215,7 +215,7 @@ namespace LandeTo.Controllers
 
             try
             {
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -286,7 +286,7 @@ namespace LandeTo.Controllers
 
             try
             {
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -357,7 +357,7 @@ namespace LandeTo.Controllers
             response.Action = action;
             try
             {
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -434,7 +434,7 @@ namespace LandeTo.Controllers
 
             try
             {
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -501,7 +501,7 @@ namespace LandeTo.Controllers
             response.Controller = Controller;
             response.Action = action;
 
-            if (!this.Auth.CanBatch())
+            if (!Auth.CanBatch())
             {
                 response.DidError = true;
                 response.ErrorMessage = "無權限執行";
@@ -545,7 +545,7 @@ namespace LandeTo.Controllers
             SingleModelResponse<string> response = new SingleModelResponse<string>();
             response.Controller = Controller;
             response.Action = action;
-            if (!this.Auth.CanBatch())
+            if (!Auth.CanBatch())
             {
                 response.DidError = true;
                 response.ErrorMessage = "無權限執行";

@@ -1,0 +1,22 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace SBPBatchSettingData.Models
+{
+    /// <summary>
+    /// 批次作業
+    /// </summary>
+    public class tb_job
+    {
+        [Key]
+        public string ssis_job_no { get; set; }
+        public string ssis_job_name { get; set; }
+        public string last_exec_status_key { get; set; }
+        public DateTime? last_exec_date { get; set; }
+        public bool is_active { get; set; }
+        public int retry_cnt { get; set; }
+        public int delay_min { get; set; }
+        public string creator { get; set; }
+        public DateTime? create_time { get; set; }
+    }
+}

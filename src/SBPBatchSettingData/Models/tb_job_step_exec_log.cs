@@ -1,0 +1,23 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace SBPBatchSettingData.Models
+{
+    /// <summary>
+    /// 批次作業步驟執行紀錄
+    /// </summary>
+    public class tb_job_step_exec_log
+    {
+        [Key]
+        public long job_step_log_seq { get; set; }
+        public long? job_log_seq { get; set; }
+        public string job_step_id { get; set; }
+        public string ssis_job_no { get; set; }
+        public int step { get; set; }
+        public string exec_status_key { get; set; }
+        public DateTime? start_time { get; set; }
+        public DateTime? end_time { get; set; }
+        public string creator { get; set; }
+        public DateTime? create_time { get; set; }
+    }
+}

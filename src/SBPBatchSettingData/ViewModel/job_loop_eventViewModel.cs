@@ -1,0 +1,24 @@
+using System;
+
+namespace SBPBatchSettingData.ViewModel
+{
+    /// <summary>
+    /// 批次作業迴圈之觸發事件
+    /// </summary>
+    public class job_loop_eventViewModel
+    {
+        public int loop_seq { get; set; }
+        public string ssis_job_no { get; set; }
+        public string job01 { get; set; }
+        public string job02 { get; set; }
+        public string job03 { get; set; }
+        public string event_type_key { get; set; }
+        public string remote_conn_id { get; set; }
+        public string src_path_key { get; set; }
+        public string file_keyword { get; set; }
+        public string creator { get; set; }
+        public DateTime? create_time { get; set; }
+        public string event_type { get; set; }
+        public string src_path { get; set; }
+    }
+}
