@@ -17,6 +17,7 @@ namespace SBPBatchSettingData.Models
         public DbSet<tb_sch> tb_sch { get; set; }
         public DbSet<tb_job_sch> tb_job_sch { get; set; }
         public DbSet<tb_code> tb_code { get; set; }
+        public DbSet<tb_file_depend_set> tb_file_depend_set { get; set; }
 
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
