@@ -43,7 +43,7 @@ namespace LandeTo.Controllers
             response.Action = action;
             try
             {
-                if (!this.Auth.CanBatch())
+                if (!Auth.CanBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -122,7 +122,7 @@ namespace LandeTo.Controllers
             predicate = predicate.And(p => p.columnname == columnname);
             try
             {
-                if (!this.Auth.CanBatch())
+                if (!Auth.CanBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -184,7 +184,7 @@ namespace LandeTo.Controllers
             entity.columnname = columnname;
             try
             {
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -250,7 +250,7 @@ namespace LandeTo.Controllers
 
             try
             {
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -317,7 +317,7 @@ namespace LandeTo.Controllers
             response.Action = action;
             try
             {
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -388,7 +388,7 @@ namespace LandeTo.Controllers
             predicate = predicate.And(p => p.columnname == columnname);
             try
             {
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -453,7 +453,7 @@ namespace LandeTo.Controllers
             SingleModelResponse<string> response = new SingleModelResponse<string>();
             response.Controller = Controller;
             response.Action = action;
-            if (!this.Auth.CanBatch())
+            if (!Auth.CanBatch())
             {
                 response.DidError = true;
                 response.ErrorMessage = "無權限執行";
@@ -496,7 +496,7 @@ namespace LandeTo.Controllers
             SingleModelResponse<string> response = new SingleModelResponse<string>();
             response.Controller = Controller;
             response.Action = action;
-            if (!this.Auth.CanBatch())
+            if (!Auth.CanBatch())
             {
                 response.DidError = true;
                 response.ErrorMessage = "無權限執行";

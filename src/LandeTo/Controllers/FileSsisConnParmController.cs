@@ -7,6 +7,7 @@ using System.Web.Http.Description;
 using System.Web.Http.OData;
 using LinqKit;
 using LandeTo.Responses;
+using SBPUTIL;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;

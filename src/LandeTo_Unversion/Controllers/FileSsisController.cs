@@ -11,6 +11,7 @@ using System.Web.Http.OData;
 
 using System.Linq.Expressions;
 using LandeTo.Responses;
+using SBPBatchSettingData.Models;
 
 namespace LandeTo.Controllers
 {

@@ -1,0 +1,25 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace SBPBatchSettingData.Models
+{
+    /// <summary>
+    /// 匯入前執行之 SQL
+    /// </summary>
+    public class tb_file_import_before
+    {
+        [Key]
+        public long import_sql_seq { get; set; }
+        public long exec_file_seq { get; set; }
+        public string schemaname { get; set; }
+        public string tablename { get; set; }
+        public string db_conn_id { get; set; }
+        public string parameter_column_group { get; set; }
+        public int exec_seq { get; set; }
+        public string program_no { get; set; }
+        public string program_desc { get; set; }
+        public string sql_statement { get; set; }
+        public string creator { get; set; }
+        public DateTime? create_time { get; set; }
+    }
+}

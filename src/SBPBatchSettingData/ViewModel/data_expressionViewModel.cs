@@ -1,0 +1,14 @@
+using System;
+
+namespace SBPBatchSettingData.ViewModel
+{
+    public class data_expressionViewModel
+    {
+        public string schemaname { get; set; }
+        public string tablename { get; set; }
+        public string columnname { get; set; }
+        public string expression { get; set; }
+        public string creator { get; set; }
+        public DateTime? create_time { get; set; }
+    }
+}
