@@ -18,6 +18,7 @@ namespace SBPBatchSettingData.Models
         public string exec_status_key { get; set; }
         public DateTime? start_time { get; set; }
         public DateTime? end_time { get; set; }
+        public string job_loop_replace_desc { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
     }
