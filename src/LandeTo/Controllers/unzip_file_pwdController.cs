@@ -9,6 +9,7 @@ using LinqKit;
 
 
 using Newtonsoft.Json;
+using SBPBatchSettingData.Models;
 
 namespace LandeTo.Controllers
 {

@@ -9,6 +9,7 @@ using LandeTo.Responses;
 using Newtonsoft.Json;
 using SBPUTIL;
 using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
 
 
 namespace LandeTo.Controllers

@@ -8,6 +8,7 @@ using System.Web.Http.OData;
 using Newtonsoft.Json;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
+using SBPBatchSettingData.Models;
 using LinqKit;
 using LandeTo.Responses;
 

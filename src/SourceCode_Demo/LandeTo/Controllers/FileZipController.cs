@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using System.Web.Http;
 using SBPBatchSettingData;
 using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
 using LandeTo.Responses;
 
 namespace LandeTo.Controllers

@@ -8,6 +8,7 @@ using System.Net.Http;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.OData;
+using SBPBatchSettingData.Models;
 
 namespace LandeTo.Controllers
 {

@@ -1,0 +1,28 @@
+using System;
+
+namespace SBPBatchSettingData.ViewModel
+{
+    /// <summary>
+    /// HTTP 網頁連結下載明細(tb_file_http_html_downfile)
+    /// </summary>
+    public class file_http_html_downfileViewModel
+    {
+        public long export_seq { get; set; }
+        public long? exec_file_seq { get; set; }
+        public string function_name { get; set; }
+        public string filename { get; set; }
+        public string remote_conn_id { get; set; }
+        public string url { get; set; }
+        public string parameter_column_group { get; set; }
+        public string file_format_key { get; set; }
+        public bool? is_active { get; set; }
+        public int? exec_seq { get; set; }
+        public string xpath { get; set; }
+        public string down_type_key { get; set; }
+        public bool? cookie { get; set; }
+        public string creator { get; set; }
+        public DateTime? create_time { get; set; }
+        public string modifier { get; set; }
+        public DateTime? last_update_time { get; set; }
+    }
+}
