@@ -11,7 +11,6 @@ namespace SBPBatchSettingData.ViewModel
         public bool? empty_file_check_flag { get; set; }
         public string fail_file_proc_key { get; set; }
         public bool? is_check { get; set; }
-        public bool? is_fail_stop { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
         public string modifier { get; set; }
