@@ -81,7 +81,7 @@ namespace LandeTo.Controllers
 
                 response.Model = await this.myRepository.QueryAsync(
                     pageSize: pageSize,
-                    pageIndex: pageNumber,
+                    pageNumber: pageNumber,
                     filter: filter,
                     order_type: order_type);
                
