@@ -4,7 +4,7 @@ using System.Net.Http;
 using System.Web.Http;
 using SBPUTIL;
 
-
+using SBPBatchSettingData.Models;
 using SBPBatchSettingData.Repository;
 using SBPBatchSettingData.ViewModel;
 

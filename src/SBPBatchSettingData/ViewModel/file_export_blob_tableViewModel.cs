@@ -1,0 +1,19 @@
+using System;
+
+namespace SBPBatchSettingData.ViewModel
+{
+    /// <summary>
+    /// 批次服務_EXPORT_DATA作業_指定表轉入BLOB參數資料表
+    /// </summary>
+    public class file_export_blob_tableViewModel
+    {
+        public long exec_file_seq { get; set; }
+        public string schemaname { get; set; }
+        public string tablename { get; set; }
+        public string db_conn_id { get; set; }
+        public string parameter_column_group { get; set; }
+        public string filename { get; set; }
+        public string creator { get; set; }
+        public DateTime? create_time { get; set; }
+    }
+}
