@@ -54,7 +54,7 @@ namespace LandeTo.Controllers
                 response.PageNumber = pageNumber;
 
                 Expression<Func<file_exportViewModel, bool>> filter = PredicateBuilder.New<file_exportViewModel>(true);
-                Expression<Func<file_exportViewModel, bool>> filter2 = PredicateBuilder.New<file_exportViewModel>(true);
+                ExpressionStarter<file_exportViewModel> filter2 = PredicateBuilder.New<file_exportViewModel>(true);
                 if (Auth.IsOwner())
                 {
                     filter = filter.And(p => p.creator == loginUserName);

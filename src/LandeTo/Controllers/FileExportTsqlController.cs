@@ -5,6 +5,7 @@ using System.Web;
 using System.Web.Http;
 using LandeTo.Responses;
 using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
 using LinqKit;
 using System.Web.Http.OData;
 

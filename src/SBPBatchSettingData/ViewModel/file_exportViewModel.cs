@@ -1,0 +1,19 @@
+using System;
+
+namespace SBPBatchSettingData.ViewModel
+{
+    /// <summary>
+    /// 檔案匯出設定
+    /// </summary>
+    public class file_exportViewModel
+    {
+        public long exec_file_seq { get; set; }
+        public int? func_no { get; set; }
+        public string exec_group { get; set; }
+        public string filename { get; set; }
+        public string tablename { get; set; }
+        public string note { get; set; }
+        public string creator { get; set; }
+        public DateTime? create_time { get; set; }
+    }
+}
