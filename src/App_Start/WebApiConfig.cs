@@ -1,4 +1,5 @@
 using System.Web.Http;
+using System.Web.Http.Dispatcher;
 
 namespace LandeTo
 {
@@ -7,6 +8,7 @@ namespace LandeTo
         public static void Register(HttpConfiguration config)
         {
             config.MapHttpAttributeRoutes();
+            config.Services.Replace(typeof(IHttpControllerSelector), new SharedRouteControllerSelector(config));
             config.Formatters.Add(new LandeTo.MediaTypes.CsvMediaTypeFormatter());
 
             config.Routes.MapHttpRoute(
