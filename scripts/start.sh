@@ -14,6 +14,7 @@ command -v mono >/dev/null || need+=(mono-complete)
 command -v fastcgi-mono-server4 >/dev/null || need+=(mono-fastcgi-server4)
 command -v nginx >/dev/null || need+=(nginx-light)
 command -v pg_ctlcluster >/dev/null || need+=(postgresql)
+command -v vsftpd >/dev/null || need+=(vsftpd)
 if ((${#need[@]})); then
   apt-get update -qq
   DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null
@@ -36,6 +37,44 @@ done
 dotnet build "$root/src/LandeTo.csproj" -nologo -v q
 
 "$root/scripts/stop.sh"
+
+# FTP server of the FTP browsers (the seeded connection FTP_LOCAL): vsftpd on 127.0.0.1:2121, user landetoftp,
+# serving $run/ftp; started once, whichever tree starts it first
+if ! (exec 3<>/dev/tcp/127.0.0.1/2121) 2>/dev/null; then
+  id landetoftp >/dev/null 2>&1 || useradd -M -s /bin/bash landetoftp
+  usermod -d "$run/ftp" landetoftp
+  echo 'landetoftp:landetoftp' | chpasswd
+  echo landetoftp >"$run/vsftpd.users"
+  mkdir -p "$run/ftp" /var/run/vsftpd/empty
+  [ -e "$run/ftp/README.txt" ] || echo "LandeTo FTP" >"$run/ftp/README.txt"
+  chown -R landetoftp "$run/ftp"
+  cat >"$run/vsftpd.conf" <<CONF
+listen=YES
+listen_address=127.0.0.1
+listen_port=2121
+anonymous_enable=NO
+local_enable=YES
+write_enable=YES
+local_umask=022
+local_root=$run/ftp
+chroot_local_user=YES
+allow_writeable_chroot=YES
+pasv_address=127.0.0.1
+pasv_min_port=2130
+pasv_max_port=2160
+userlist_enable=YES
+userlist_deny=NO
+userlist_file=$run/vsftpd.users
+pam_service_name=vsftpd
+seccomp_sandbox=NO
+isolate=NO
+isolate_network=NO
+vsftpd_log_file=$run/vsftpd.log
+CONF
+  nohup vsftpd "$run/vsftpd.conf" >"$run/vsftpd.out" 2>&1 &
+  echo $! >"$run/vsftpd.pid"
+fi
+
 cat > "$run/nginx.conf" <<CONF
 pid $run/nginx.pid;
 error_log $run/nginx-error.log;
