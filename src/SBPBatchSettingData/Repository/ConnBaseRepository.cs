@@ -70,21 +70,5 @@ namespace SBPBatchSettingData.Repository
             }
             await base.SaveAsync(message);
         }
-
-        /// <summary>
-        /// 此連線之 INSERT 敘述
-        /// </summary>
-        public string get_insert_sql(string remote_conn_id)
-        {
-            return Get_insert_sqlAsync(remote_conn_id).Result;
-        }
-
-        /// <summary>
-        /// 此連線之 UPDATE 敘述
-        /// </summary>
-        public string get_update_sql(string remote_conn_id)
-        {
-            return Get_update_sqlAsync(remote_conn_id).Result;
-        }
     }
 }

@@ -313,5 +313,21 @@ namespace SBPBatchSettingData.Repository
                 string.Join(", ", entityType.GetProperties().Where(c => !keyProperties.Contains(c)).Select(assign)),
                 string.Join(" AND ", keyProperties.Select(assign)));
         }
+
+        /// <summary>
+        /// 重建此筆資料之 INSERT 敘述(同步)
+        /// </summary>
+        public string get_insert_sql(params object[] keys)
+        {
+            return Get_insert_sqlAsync(keys).Result;
+        }
+
+        /// <summary>
+        /// 重建此筆資料之 UPDATE 敘述(同步)
+        /// </summary>
+        public string get_update_sql(params object[] keys)
+        {
+            return Get_update_sqlAsync(keys).Result;
+        }
     }
 }

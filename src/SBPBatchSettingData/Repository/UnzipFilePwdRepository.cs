@@ -16,21 +16,5 @@ namespace SBPBatchSettingData.Repository
             : base(db, loginUserName, repository_name, action)
         {
         }
-
-        /// <summary>
-        /// 此筆資料之 INSERT 敘述
-        /// </summary>
-        public string get_insert_sql(long exec_file_seq)
-        {
-            return Get_insert_sqlAsync(exec_file_seq).Result;
-        }
-
-        /// <summary>
-        /// 此筆資料之 UPDATE 敘述
-        /// </summary>
-        public string get_update_sql(long exec_file_seq)
-        {
-            return Get_update_sqlAsync(exec_file_seq).Result;
-        }
     }
 }
