@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Text.RegularExpressions;
 
 namespace SBPUTIL
 {
@@ -15,6 +17,27 @@ namespace SBPUTIL
                 message += " " + inner.Message;
             }
             return message;
+        }
+
+        /// <summary>
+        /// SQL 格式化：關鍵字大寫，主要子句換行
+        /// </summary>
+        public static string format_sql(string sql)
+        {
+            string text = Regex.Replace(sql.Trim(), @"\s+", " ");
+            text = Regex.Replace(text, @"\b(select|from|where|and|or|group by|order by|having|insert into|values|update|set|delete from|inner join|left join|right join|join|on|union all|union)\b",
+                m => m.Value.ToUpperInvariant(), RegexOptions.IgnoreCase);
+            return Regex.Replace(text, @"\s+\b(FROM|WHERE|AND|OR|GROUP BY|ORDER BY|HAVING|VALUES|SET|INNER JOIN|LEFT JOIN|RIGHT JOIN|UNION ALL|UNION)\b", "\n$1");
+        }
+
+        /// <summary>
+        /// 寫入當日資料夾(folder/yyyyMMdd/filename)之記錄
+        /// </summary>
+        public static void WriteTodayFolderLog(string folder, string filename, string message)
+        {
+            string dir = Path.Combine(folder, DateTime.Now.ToString("yyyyMMdd"));
+            Directory.CreateDirectory(dir);
+            File.AppendAllText(Path.Combine(dir, filename), message + Environment.NewLine);
         }
     }
 }
