@@ -1,5 +1,6 @@
 using LinqKit;
 using Newtonsoft.Json;
+using SBPBatchSettingData.Models;
 using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;

@@ -42,7 +42,7 @@ namespace LandeTo.Controllers
             response.Controller = Controller;
             response.Action = action;
 
-            if (!this.Auth.CanViewLog())
+            if (!Auth.CanViewLog())
             {
                 response.DidError = true;
                 response.ErrorMessage = "無權限執行";
@@ -185,7 +185,7 @@ namespace LandeTo.Controllers
 
             try
             {
-                if (!this.Auth.CanViewLog())
+                if (!Auth.CanViewLog())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";

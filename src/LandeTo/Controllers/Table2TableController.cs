@@ -2,6 +2,7 @@ using LinqKit;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using SBPBatchSettingData.Repository;
+using SBPBatchSettingData.Models;
 using SBPBatchSettingData.ViewModel;
 using SBPUTIL;
 using LandeTo.Responses;
@@ -42,7 +43,7 @@ namespace LandeTo.Controllers
 
 			try
 			{
-				if (!this.Auth.CanBatch())
+				if (!Auth.CanBatch())
 				{
 					response.DidError = true;
 					response.ErrorMessage = "無權限執行";
@@ -146,7 +147,7 @@ namespace LandeTo.Controllers
 			filter = filter.And(p => p.exec_table_seq == id);
 			try
 			{
-				if (!this.Auth.CanBatch())
+				if (!Auth.CanBatch())
 				{
 					response.DidError = true;
 					response.ErrorMessage = "無權限執行";
@@ -201,7 +202,7 @@ namespace LandeTo.Controllers
 			entity.exec_table_seq = id;
 			try
 			{
-				if (!this.Auth.CanEditBatch())
+				if (!Auth.CanEditBatch())
 				{
 					response.DidError = true;
 					response.ErrorMessage = "無權限執行";
@@ -261,7 +262,7 @@ namespace LandeTo.Controllers
 			table2tableViewModel model = null;
 			try
 			{
-				if (!this.Auth.CanEditBatch())
+				if (!Auth.CanEditBatch())
 				{
 					response.DidError = true;
 					response.ErrorMessage = "無權限執行";
@@ -327,7 +328,7 @@ namespace LandeTo.Controllers
 
 			try
 			{
-				if (!this.Auth.CanEditBatch())
+				if (!Auth.CanEditBatch())
 				{
 					response.DidError = true;
 					response.ErrorMessage = "無權限執行";
@@ -394,7 +395,7 @@ namespace LandeTo.Controllers
 
 			try
 			{
-				if (!this.Auth.CanEditBatch())
+				if (!Auth.CanEditBatch())
 				{
 					response.DidError = true;
 					response.ErrorMessage = "無權限執行";
@@ -459,7 +460,7 @@ namespace LandeTo.Controllers
 			var response = new SingleModelResponse<string>();
 			response.Controller = Controller; response.Action = action;
 
-			if (!this.Auth.CanBatch())
+			if (!Auth.CanBatch())
 			{
 				response.DidError = true;
 				response.ErrorMessage = "無權限執行";

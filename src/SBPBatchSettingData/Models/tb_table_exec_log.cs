@@ -1,0 +1,25 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace SBPBatchSettingData.Models
+{
+    /// <summary>
+    /// 資料表執行紀錄
+    /// </summary>
+    public class tb_table_exec_log
+    {
+        [Key]
+        public long exec_table_log_seq { get; set; }
+        public long? job_step_log_seq { get; set; }
+        public long? exec_table_seq { get; set; }
+        public string tablename { get; set; }
+        public string import_mode_key { get; set; }
+        public string exec_status_key { get; set; }
+        public long? row_count { get; set; }
+        public DateTime? start_time { get; set; }
+        public DateTime? end_time { get; set; }
+        public string creator { get; set; }
+        public DateTime? create_time { get; set; }
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using LinqKit;
+using Microsoft.EntityFrameworkCore;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+
+namespace SBPBatchSettingData.Repository
+{
+    /// <summary>
+    /// 重複主鍵處理
+    /// </summary>
+    public class DupPKRepository : Repository<tb_dup_pk, dup_pkViewModel>
+    {
+        public DupPKRepository(CommSBPEntities db, string loginUserName, string repository_name, string action)
+            : base(db, loginUserName, repository_name, action)
+        {
+        }
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using LinqKit;
+using Microsoft.EntityFrameworkCore;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+
+namespace SBPBatchSettingData.Repository
+{
+    /// <summary>
+    /// 事件資料記錄
+    /// </summary>
+    public class EventDataLogRepository : Repository<tb_event_data_log, event_data_logViewModel>
+    {
+        public EventDataLogRepository(CommSBPEntities db, string loginUserName, string repository_name, string action)
+            : base(db, loginUserName, repository_name, action)
+        {
+        }
+
+        /// <summary>
+        /// 新增多筆事件
+        /// </summary>
+        public void InsertList(IEnumerable<event_data_logViewModel> models)
+        {
+            foreach (event_data_logViewModel model in models)
+            {
+                Insert(model);
+            }
+        }
+    }
+}

@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using LinqKit;
+using Microsoft.EntityFrameworkCore;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+
+namespace SBPBatchSettingData.Repository
+{
+    /// <summary>
+    /// 匯出時加引號之欄位
+    /// </summary>
+    public class QuoteColumnRepository : Repository<tb_quote_column, quote_columnViewModel>
+    {
+        public QuoteColumnRepository(CommSBPEntities db, string loginUserName, string repository_name, string action)
+            : base(db, loginUserName, repository_name, action)
+        {
+        }
+    }
+}

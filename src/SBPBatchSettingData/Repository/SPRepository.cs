@@ -1,0 +1,23 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using LinqKit;
+using Microsoft.EntityFrameworkCore;
+using SBPBatchSettingData.Models;
+using SBPBatchSettingData.ViewModel;
+
+namespace SBPBatchSettingData.Repository
+{
+    /// <summary>
+    /// 預存程序執行設定
+    /// </summary>
+    public class SPRepository : Repository<tb_table_set, spViewModel>
+    {
+        public SPRepository(CommSBPEntities db, string loginUserName, string repository_name, string action)
+            : base(db, loginUserName, repository_name, action)
+        {
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+
+namespace SBPBatchSettingData.ViewModel
+{
+    /// <summary>
+    /// 欄位索引迴圈設定
+    /// </summary>
+    public class config_col_index_loopViewModel
+    {
+        public string table_index_seq { get; set; }
+        public string schemaname { get; set; }
+        public string tablename { get; set; }
+        public string columnname { get; set; }
+        public string job01 { get; set; }
+        public string job02 { get; set; }
+        public string job03 { get; set; }
+        public string creator { get; set; }
+        public DateTime? create_time { get; set; }
+    }
+}

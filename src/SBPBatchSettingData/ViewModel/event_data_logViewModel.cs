@@ -1,0 +1,16 @@
+using System;
+
+namespace SBPBatchSettingData.ViewModel
+{
+    /// <summary>
+    /// 事件資料記錄
+    /// </summary>
+    public class event_data_logViewModel
+    {
+        public long event_log_seq { get; set; }
+        public string event_group { get; set; }
+        public string event_data { get; set; }
+        public string creator { get; set; }
+        public DateTime? create_time { get; set; }
+    }
+}

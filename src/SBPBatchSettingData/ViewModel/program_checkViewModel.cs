@@ -1,0 +1,25 @@
+using System;
+
+namespace SBPBatchSettingData.ViewModel
+{
+    /// <summary>
+    /// 程式檢查；bus_type 為 bus_type_key 之代碼說明
+    /// </summary>
+    public class program_checkViewModel
+    {
+        public string program_no { get; set; }
+        public string program_func_desc { get; set; }
+        public string temp_schema { get; set; }
+        public string temp_table { get; set; }
+        public string temp_column_check { get; set; }
+        public string check_table { get; set; }
+        public string check_column { get; set; }
+        public string bus_type_key { get; set; }
+        public string bus_type { get; set; }
+        public string prog_type_key { get; set; }
+        public string err_key { get; set; }
+        public string err_desc { get; set; }
+        public string creator { get; set; }
+        public DateTime? create_time { get; set; }
+    }
+}
