@@ -31,10 +31,14 @@ namespace SBPUTIL
         }
 
         /// <summary>
-        /// 寫入當日資料夾(folder/yyyyMMdd/filename)之記錄
+        /// 寫入當日資料夾(folder/yyyyMMdd/filename)之記錄；非 Windows 上之磁碟路徑(如 c:\ibs\log)改寫於應用程式 App_Data 下(App_Data/ibs/log)
         /// </summary>
         public static void WriteTodayFolderLog(string folder, string filename, string message)
         {
+            if (Path.DirectorySeparatorChar != '\\' && Regex.IsMatch(folder, @"^[A-Za-z]:\\"))
+            {
+                folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "App_Data", folder.Substring(3).Replace('\\', '/'));
+            }
             string dir = Path.Combine(folder, DateTime.Now.ToString("yyyyMMdd"));
             Directory.CreateDirectory(dir);
             File.AppendAllText(Path.Combine(dir, filename), message + Environment.NewLine);
