@@ -21,6 +21,16 @@ namespace SBPBatchSettingData.Repository
         }
 
         /// <summary>
+        /// 新增一筆事件並存檔(控制器於新增後不另行存檔)
+        /// </summary>
+        public new async Task<event_data_logViewModel> InsertAsync(event_data_logViewModel model)
+        {
+            Insert(model);
+            await SaveAsync(string.Format("新增{0}", model.event_group));
+            return model;
+        }
+
+        /// <summary>
         /// 新增多筆事件
         /// </summary>
         public void InsertList(IEnumerable<event_data_logViewModel> models)
