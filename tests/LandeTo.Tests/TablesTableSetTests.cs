@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -90,6 +91,33 @@ namespace LandeTo.Tests
                 {
                     Api.Scalar("DELETE FROM tb_table_set WHERE exec_group = @p0", group);
                 }
+            }
+        }
+
+        [Fact]
+        public void AnOwnerSeesAndChangesOnlyTheSettingsTheyMade()
+        {
+            long min = NewRange();
+            string userName = "T" + min, role = "R" + min;
+            Api.Scalar("INSERT INTO tb_user (\"userName\", password) VALUES (@p0, 'p'); INSERT INTO tb_user_role (\"userName\", \"roleName\") VALUES (@p0, @p1);"
+                + "INSERT INTO tb_rolename_permission (\"RoleName\", permission_no) VALUES (@p1, 'Batch'), (@p1, 'EditBatch'), (@p1, 'Owner');"
+                + "INSERT INTO tb_table_set (exec_table_seq, exec_group, sp_name, creator) VALUES (@p2, @p3, 'mine', @p0), (@p2 + 1, @p3, 'theirs', 'ADMIN')", userName, role, min, "G" + min);
+            try
+            {
+                using (Api user = new Api())
+                {
+                    user.Login(userName, "p");
+                    JObject listed = user.Send(HttpMethod.Get, "api/SP?keyword=G" + min);
+                    Assert.Equal("mine", (string)listed["Model"].Single()["sp_name"]);
+                    Assert.Equal(JTokenType.Null, user.Send(HttpMethod.Get, "api/SP/" + (min + 1))["Model"].Type);
+                    Assert.Equal("查無資料", (string)user.Send(HttpMethod.Delete, "api/SP/" + (min + 1))["Message"]);
+                    Assert.Equal(1L, Api.Scalar("SELECT count(*) FROM tb_table_set WHERE exec_table_seq = @p0", min + 1));
+                }
+            }
+            finally
+            {
+                Api.Scalar("DELETE FROM tb_table_set WHERE exec_group = @p2; DELETE FROM tb_rolename_permission WHERE \"RoleName\" = @p1;"
+                    + "DELETE FROM tb_user_role WHERE \"userName\" = @p0; DELETE FROM tb_user WHERE \"userName\" = @p0", userName, role, "G" + min);
             }
         }
 
