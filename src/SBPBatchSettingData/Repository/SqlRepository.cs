@@ -1,9 +1,5 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Linq.Expressions;
 using System.Threading.Tasks;
-using LinqKit;
 using Microsoft.EntityFrameworkCore;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.ViewModel;

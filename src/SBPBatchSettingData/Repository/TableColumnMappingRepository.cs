@@ -15,11 +15,6 @@ namespace SBPBatchSettingData.Repository
     /// </summary>
     public class TableColumnMappingRepository : Repository<tb_column_mapping, column_mappingViewModel>
     {
-        public TableColumnMappingRepository(CommSBPEntities db, string loginUserName, string repository_name, string action)
-            : base(db, loginUserName, repository_name, action)
-        {
-        }
-
         public TableColumnMappingRepository(CommSBPEntities db)
             : base(db, System.Web.HttpContext.Current?.User?.Identity?.Name, "TableColumnMapping", null)
         {

@@ -1,5 +1,3 @@
-using System;
-
 namespace SBPBatchSettingData.ViewModel
 {
     /// <summary>
