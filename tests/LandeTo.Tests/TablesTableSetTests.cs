@@ -45,6 +45,11 @@ namespace LandeTo.Tests
                     Assert.Equal("id > 0", (string)table2table["Model"]["where_condition"]);
                     Assert.Contains((JArray)api.Send(HttpMethod.Get, "api/Table2Table?keyword=合併(依主鍵")["Model"], m => (long)m["exec_table_seq"] == seq);
                     Assert.Equal(1, (int)api.Send(HttpMethod.Get, "api/SqlAll?pexec_group=" + group + "&keyword=備註" + seq)["TotalRows"]);
+                    // the loop SQL of a setting is kept where the loops read it
+                    Assert.Equal("select 2", Api.Scalar("SELECT sql_statement FROM tb_for_data_sql_statement WHERE exec_table_seq = @p0", seq));
+                    api.Send(new HttpMethod("PATCH"), "api/SqlAll/" + seq, new { for_data_sql_statement = "", for_lastdata_sql_statement = "select 4" });
+                    Assert.Equal(0L, Api.Scalar("SELECT count(*) FROM tb_for_data_sql_statement WHERE exec_table_seq = @p0", seq));
+                    Assert.Equal("select 4", (string)api.Send(HttpMethod.Get, "api/SqlAll/" + seq)["Model"]["for_lastdata_sql_statement"]);
                     Assert.Contains((JArray)api.Send(HttpMethod.Get, "api/SP?keyword=public.t1")["Model"], m => (long)m["exec_table_seq"] == seq);
 
                     JObject updated = api.Send(HttpMethod.Put, "api/SqlStatement/" + seq, new { sql_statement = "select 3" });
@@ -58,10 +63,11 @@ namespace LandeTo.Tests
 
                     Assert.False((bool)api.Send(HttpMethod.Delete, "api/SqlAll/" + seq)["DidError"]);
                     Assert.Equal(JTokenType.Null, api.Send(HttpMethod.Get, "api/SP/" + seq)["Model"].Type);
+                    Assert.Equal(0L, Api.Scalar("SELECT count(*) FROM tb_for_lastdata_sql_statement WHERE exec_table_seq = @p0", seq));
                 }
                 finally
                 {
-                    Api.Scalar("DELETE FROM tb_table_set WHERE exec_table_seq = @p0", seq);
+                    Api.Scalar("DELETE FROM tb_table_set WHERE exec_table_seq = @p0; DELETE FROM tb_for_data_sql_statement WHERE exec_table_seq = @p0; DELETE FROM tb_for_lastdata_sql_statement WHERE exec_table_seq = @p0", seq);
                 }
             }
         }

@@ -17,8 +17,6 @@ namespace SBPBatchSettingData.ViewModel
         public string sp_name { get; set; }
         public string sp_parameter { get; set; }
         public string sql_statement { get; set; }
-        public string for_data_sql_statement { get; set; }
-        public string for_lastdata_sql_statement { get; set; }
         public string import_mode_key { get; set; }
         public string where_condition { get; set; }
         public string last_data_type_key { get; set; }
