@@ -73,6 +73,35 @@ namespace LandeTo.Tests
         }
 
         [Fact]
+        public void ATableToTableMergeCopiesTheCommonColumnsAndOnlyNewerRows()
+        {
+            string src = "zt_" + Guid.NewGuid().ToString("N").Substring(0, 8), dst = "zt_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            using (Api api = Api.Admin())
+            {
+                try
+                {
+                    Api.Scalar("CREATE TABLE public." + src + " (id int, name text, extra text); INSERT INTO public." + src + " VALUES (1, 'a', 'x'), (2, 'b', 'y'), (3, 'c', 'z');"
+                        + "CREATE TABLE public." + dst + " (id int PRIMARY KEY, name text); INSERT INTO public." + dst + " VALUES (1, 'old')");
+                    string merge = "api/table2table/get_merge_sql?src_schemaname=public&src_tablename=" + src + "&schemaname=public&tablename=" + dst + "&exec_group=&last_data_column_name=id&where_condition=";
+                    string newer = (string)api.Send(HttpMethod.Get, merge + "name%20%3C%3E%20'c'&import_mode_key=042%7CM&last_data_type_key=009%7CMAX")["Model"];
+                    Assert.StartsWith("INSERT INTO public." + dst + " (id, name)\nSELECT id, name\nFROM public." + src + "\nWHERE ((name <> 'c')) AND ", newer);
+                    Api.Scalar(newer);
+                    Assert.Equal("1:old,2:b", Api.Scalar("SELECT string_agg(id || ':' || name, ',' ORDER BY id) FROM public." + dst));
+
+                    Api.Scalar((string)api.Send(HttpMethod.Get, merge + "&import_mode_key=042%7CM&last_data_type_key=009%7CALL")["Model"]);
+                    Assert.Equal("1:a,2:b,3:c", Api.Scalar("SELECT string_agg(id || ':' || name, ',' ORDER BY id) FROM public." + dst));
+                    Assert.StartsWith("DELETE FROM public." + dst + ";", (string)api.Send(HttpMethod.Get, merge + "&import_mode_key=042%7CD&last_data_type_key=009%7CALL")["Model"]);
+                    JObject unrelated = api.Send(HttpMethod.Get, merge.Replace("src_tablename=" + src, "src_tablename=no_such_table") + "&import_mode_key=042%7CM&last_data_type_key=009%7CALL");
+                    Assert.True((bool)unrelated["DidError"]);
+                }
+                finally
+                {
+                    Api.Scalar("DROP TABLE IF EXISTS public." + src + ", public." + dst);
+                }
+            }
+        }
+
+        [Fact]
         public void NextNumbersFollowTheRangeOrTheGroup()
         {
             long min = NewRange();
