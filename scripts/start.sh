@@ -96,7 +96,8 @@ http {
     }
 }
 CONF
-cd "$root/src"
+# the host works in .run/: relative paths the code writes to (c:\ibs\log ...) land there, not in the build
+cd "$run"
 nohup fastcgi-mono-server4 --applications=/:"$root/src" --socket=tcp:127.0.0.1:$fcgi_port \
   >"$run/fastcgi.log" 2>&1 &
 echo $! >"$run/fastcgi.pid"

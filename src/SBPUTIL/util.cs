@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace SBPUTIL
 {
@@ -16,6 +17,17 @@ namespace SBPUTIL
                 message += " " + inner.Message;
             }
             return message;
+        }
+
+        /// <summary>
+        /// SQL 格式化：關鍵字大寫，主要子句換行
+        /// </summary>
+        public static string format_sql(string sql)
+        {
+            string text = Regex.Replace(sql.Trim(), @"\s+", " ");
+            text = Regex.Replace(text, @"\b(select|from|where|and|or|group by|order by|having|insert into|values|update|set|delete from|inner join|left join|right join|join|on|union all|union)\b",
+                m => m.Value.ToUpperInvariant(), RegexOptions.IgnoreCase);
+            return Regex.Replace(text, @"\s+\b(FROM|WHERE|AND|OR|GROUP BY|ORDER BY|HAVING|VALUES|SET|INNER JOIN|LEFT JOIN|RIGHT JOIN|UNION ALL|UNION)\b", "\n$1");
         }
 
         /// <summary>

@@ -21,7 +21,7 @@ namespace LandeTo.Tests
             {
                 dir = dir.Parent;
             }
-            return Path.Combine(dir.FullName, "src");
+            return Path.Combine(dir.FullName, ".run");
         }
 
         [Fact]
