@@ -16,22 +16,23 @@ namespace LandeTo.Tests
             {
                 try
                 {
-                    JObject inserted = api.Send(HttpMethod.Post, "api/FileSsis", new { exec_file_seq = seq, exec_group = group, file_keyword = "LoadSales", note = "每日", package_path = "/ssis", package_name = "LoadSales.dtsx" });
+                    JObject inserted = api.Send(HttpMethod.Post, "api/FileSsis", new { exec_file_seq = seq, exec_group = group, file_keyword = "LoadSales", note = "每日", file_format_key = "011|C" });
                     Assert.Equal("新增" + seq + "成功", (string)inserted["Message"]);
                     Assert.Equal(1, (int)api.Send(HttpMethod.Get, "api/FileSsis?exec_group=" + group + "&keyword=每日")["TotalRows"]);
                     Assert.Equal(0, (int)api.Send(HttpMethod.Get, "api/FileSsis?exec_group=" + group + "&keyword=zzz")["TotalRows"]);
 
-                    JObject patched = api.Send(new HttpMethod("PATCH"), "api/FileSsis/" + seq, new { package_name = "Load2.dtsx" });
-                    Assert.Equal("/ssis", (string)patched["Model"]["package_path"]);
-                    api.Send(HttpMethod.Put, "api/FileSsis/" + seq, new { exec_group = group, package_name = "Load3.dtsx" });
+                    JObject patched = api.Send(new HttpMethod("PATCH"), "api/FileSsis/" + seq, new { note = "每週" });
+                    Assert.Equal("LoadSales", (string)patched["Model"]["file_keyword"]);
+                    api.Send(HttpMethod.Put, "api/FileSsis/" + seq, new { exec_group = group, file_keyword = "Load3" });
                     JObject read = api.Send(HttpMethod.Get, "api/FileSsis/" + seq);
-                    Assert.Equal("Load3.dtsx", (string)read["Model"]["package_name"]);
+                    Assert.Equal("Load3", (string)read["Model"]["file_keyword"]);
                     Assert.Equal("ADMIN", (string)read["Model"]["creator"]);
                     Assert.True((bool)api.Send(HttpMethod.Put, "api/FileSsis/1", new { exec_group = group })["DidError"]);
+                    Assert.Equal("刪除" + seq + "成功", (string)api.Send(HttpMethod.Delete, "api/FileSsis/" + seq)["Message"]);
                 }
                 finally
                 {
-                    Api.Scalar("DELETE FROM tb_file_ssis WHERE exec_file_seq = @p0", seq);
+                    Api.Scalar("DELETE FROM tb_file WHERE exec_file_seq = @p0", seq);
                 }
             }
         }
@@ -52,8 +53,8 @@ namespace LandeTo.Tests
                     Api.Scalar("INSERT INTO tb_user_role (\"userName\", \"roleName\") VALUES (@p0, @p1)", userName, role);
                     Api.Scalar("INSERT INTO tb_rolename_permission (\"RoleName\", permission_no) VALUES (@p0, 'Batch'), (@p0, 'EditBatch'), (@p0, 'Owner')", role);
                     user.Login(userName, "p1");
-                    admin.Send(HttpMethod.Post, "api/FileSsis", new { exec_file_seq = seq, exec_group = group, package_name = "admin.dtsx" });
-                    user.Send(HttpMethod.Post, "api/FileSsis", new { exec_file_seq = seq + 1, exec_group = group, package_name = "mine.dtsx" });
+                    admin.Send(HttpMethod.Post, "api/FileSsis", new { exec_file_seq = seq, exec_group = group, file_keyword = "admin.dtsx" });
+                    user.Send(HttpMethod.Post, "api/FileSsis", new { exec_file_seq = seq + 1, exec_group = group, file_keyword = "mine.dtsx" });
 
                     JObject listed = user.Send(HttpMethod.Get, "api/FileSsis?exec_group=" + group);
                     Assert.Equal(1, (int)listed["TotalRows"]);
@@ -65,7 +66,7 @@ namespace LandeTo.Tests
                 }
                 finally
                 {
-                    Api.Scalar("DELETE FROM tb_file_ssis WHERE exec_file_seq IN (@p0, @p1)", seq, seq + 1);
+                    Api.Scalar("DELETE FROM tb_file WHERE exec_file_seq IN (@p0, @p1)", seq, seq + 1);
                     Api.Scalar("DELETE FROM tb_rolename_permission WHERE \"RoleName\" = @p0", role);
                     Api.Scalar("DELETE FROM tb_user_role WHERE \"userName\" = @p0", userName);
                     admin.Send(HttpMethod.Delete, "api/UserRegister/" + userName);

@@ -23,7 +23,7 @@ namespace LandeTo.Tests
             {
                 try
                 {
-                    JObject import = api.Send(HttpMethod.Post, "api/FileImport", new { exec_file_seq = seq, exec_group = group, file_keyword = "sales.csv", file_path = "/data/in", file_format = "csv", column_delimiter = ",", first_row_is_header = true });
+                    JObject import = api.Send(HttpMethod.Post, "api/FileImport", new { exec_file_seq = seq, exec_group = group, file_keyword = "sales.csv", file_format_key = "011|C" });
                     Assert.False((bool)import["DidError"], (string)import["ErrorMessage"]);
                     Assert.Equal("ADMIN", (string)import["Model"]["creator"]);
                     api.Send(HttpMethod.Post, "api/FileImportTable", new { exec_file_seq = seq, schemaname = "public", tablename = table, db_conn_id = "DW", parameter_column_group = "G1", exec_seq = 1 });
@@ -44,10 +44,12 @@ namespace LandeTo.Tests
                     string sql = (string)api.Send(HttpMethod.Get, "api/FileImportTable/get_insert_sql?" + keys)["Model"];
                     Assert.StartsWith("INSERT INTO tb_file_import_table (", sql);
                     Assert.Contains("'" + table + "'", sql);
+                    Assert.Equal("刪除" + seq + "成功", (string)api.Send(HttpMethod.Delete, "api/FileImport/" + seq)["Message"]);
+                    Assert.Equal(JTokenType.Null, api.Send(HttpMethod.Get, "api/FileImport/" + seq)["Model"].Type);
                 }
                 finally
                 {
-                    Api.Scalar("DELETE FROM tb_file_import WHERE exec_file_seq IN (@p0, @p1)", seq, seq + 1);
+                    Api.Scalar("DELETE FROM tb_file WHERE exec_file_seq IN (@p0, @p1)", seq, seq + 1);
                     Api.Scalar("DELETE FROM tb_file_import_table WHERE exec_file_seq = @p0", seq);
                     Api.Scalar("DELETE FROM tb_file_import_before WHERE exec_file_seq = @p0", seq);
                     Api.Scalar("DELETE FROM tb_data_lookup WHERE tablename = @p0", table);
@@ -102,7 +104,7 @@ namespace LandeTo.Tests
                 finally
                 {
                     Api.Scalar("DELETE FROM tb_file_depend_set WHERE exec_file_seq = @p0", seq);
-                    Api.Scalar("DELETE FROM tb_file_import WHERE exec_file_seq BETWEEN @p0 AND @p1", seq, seq + 3);
+                    Api.Scalar("DELETE FROM tb_file WHERE exec_file_seq BETWEEN @p0 AND @p1", seq, seq + 3);
                 }
             }
         }

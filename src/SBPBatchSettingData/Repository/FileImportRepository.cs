@@ -4,9 +4,9 @@ using SBPBatchSettingData.ViewModel;
 namespace SBPBatchSettingData.Repository
 {
     /// <summary>
-    /// 檔案匯入設定
+    /// 檔案匯入設定(tb_file)
     /// </summary>
-    public class FileImportRepository : Repository<tb_file_import, file_importViewModel>
+    public class FileImportRepository : Repository<tb_file, file_importViewModel>
     {
         public FileImportRepository(CommSBPEntities db, string loginUserName, string repository_name, string action)
             : base(db, loginUserName, repository_name, action)
