@@ -25,10 +25,11 @@ namespace LandeTo.Tests
                     Assert.Equal("ADMIN", (string)patched["Model"]["creator"]);
                     Assert.Equal(1, (int)api.Send(HttpMethod.Get, "api/FileEmailAttach?keyword=n3&exec_group=" + group)["TotalRows"]);
                     Assert.Equal(0, (int)api.Send(HttpMethod.Get, "api/FileEmailAttach?keyword=daily&exec_group=" + group)["TotalRows"]);
+                    Assert.Equal("刪除" + seq + "成功", (string)api.Send(HttpMethod.Delete, "api/FileEmailAttach/" + seq)["Message"]);
                 }
                 finally
                 {
-                    Api.Scalar("DELETE FROM tb_file_email_attach WHERE exec_file_seq = @p0", seq);
+                    Api.Scalar("DELETE FROM tb_file WHERE exec_file_seq = @p0", seq);
                 }
                 Assert.Equal("查詢" + seq + "無資料", (string)api.Send(HttpMethod.Get, "api/FileEmailAttach/" + seq)["Message"]);
                 Assert.Equal("查無資料", (string)api.Send(HttpMethod.Put, "api/FileEmailAttach/" + seq, new { note = "x" })["ErrorMessage"]);

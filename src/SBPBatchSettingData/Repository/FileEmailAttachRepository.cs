@@ -9,9 +9,9 @@ using SBPBatchSettingData.ViewModel;
 namespace SBPBatchSettingData.Repository
 {
     /// <summary>
-    /// 檔案作業之郵件附件
+    /// 檔案作業之郵件附件(tb_file)
     /// </summary>
-    public class FileEmailAttachRepository : Repository<tb_file_email_attach, file_email_attachViewModel>
+    public class FileEmailAttachRepository : Repository<tb_file, file_email_attachViewModel>
     {
         public FileEmailAttachRepository(CommSBPEntities db, string loginUserName, string repository_name, string action)
             : base(db, loginUserName, repository_name, action)
