@@ -44,7 +44,7 @@ namespace LandeTo.Controllers
             try
             {
 
-                if (!this.Auth.CanViewLog())
+                if (!Auth.CanViewLog())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -160,7 +160,7 @@ namespace LandeTo.Controllers
 
             try
             {
-                if (!this.Auth.CanViewLog())
+                if (!Auth.CanViewLog())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";

@@ -39,7 +39,7 @@ namespace LandeTo.Controllers
             response.Action = action;
             try
             {
-                if (!this.Auth.CanBatch())
+                if (!Auth.CanBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -60,7 +60,7 @@ namespace LandeTo.Controllers
 
                 ExpressionStarter<forsViewModel> p2 = PredicateBuilder.New<forsViewModel>(true);
 
-                if (this.Auth.IsOwner())
+                if (Auth.IsOwner())
                 {
                     predicate = predicate.And(p => p.creator == loginUserName);
                 }
@@ -160,7 +160,7 @@ namespace LandeTo.Controllers
             predicate = predicate.And(p => p.exec_table_seq == id);
             try
             {
-                if (!this.Auth.CanBatch())
+                if (!Auth.CanBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -172,7 +172,7 @@ namespace LandeTo.Controllers
                     return (response);
                 }
 
-                if (this.Auth.IsOwner())
+                if (Auth.IsOwner())
                 {
                     predicate = predicate.And(p => p.creator == loginUserName);
                 }
@@ -236,7 +236,7 @@ namespace LandeTo.Controllers
             entity.exec_table_seq = id;
             try
             {
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -249,7 +249,7 @@ namespace LandeTo.Controllers
                 }
 
                 bool found = true;
-                if (this.Auth.IsOwner())
+                if (Auth.IsOwner())
                 {
                     ExpressionStarter<forsViewModel> filter = PredicateBuilder.New<forsViewModel>(true);
                     filter = filter.And(p => p.exec_table_seq == id);
@@ -320,7 +320,7 @@ namespace LandeTo.Controllers
             forsViewModel query = null;
             try
             {
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -332,7 +332,7 @@ namespace LandeTo.Controllers
                     return (response);
                 }
 
-                if (this.Auth.IsOwner())
+                if (Auth.IsOwner())
                 {
                     filter = filter.And(p => p.creator == loginUserName);
                 }
@@ -399,7 +399,7 @@ namespace LandeTo.Controllers
             response.Action = action;
             try
             {
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -473,7 +473,7 @@ namespace LandeTo.Controllers
             predicate = predicate.And(p => p.exec_table_seq == id);
             try
             {
-                if (!this.Auth.CanEditBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
@@ -485,7 +485,7 @@ namespace LandeTo.Controllers
                     return (response);
                 }
 
-                if (this.Auth.IsOwner())
+                if (Auth.IsOwner())
                 {
                     predicate = predicate.And(p => p.creator == loginUserName);
                 }
