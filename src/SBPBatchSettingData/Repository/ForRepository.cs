@@ -8,23 +8,34 @@ using SBPBatchSettingData.ViewModel;
 namespace SBPBatchSettingData.Repository
 {
     /// <summary>
-    /// 資料迴圈(For)：資料表執行設定(tb_table_set)及其資料來源 SQL(tb_for_data_sql_statement)、最後資料 SQL(tb_for_lastdata_sql_statement)；新增、更新、刪除一併處理三表
+    /// 資料迴圈(For)
     /// </summary>
-    public class ForRepository : Repository<tb_table_set, forViewModel>
+    public class ForRepository : ForRepository<forViewModel>
+    {
+        public ForRepository(CommSBPEntities db, string loginUserName, string repository_name, string action)
+            : base(db, loginUserName, repository_name, action)
+        {
+        }
+    }
+
+    /// <summary>
+    /// 資料表執行設定(tb_table_set)及其資料來源 SQL(tb_for_data_sql_statement)、最後資料 SQL(tb_for_lastdata_sql_statement)；新增、更新、刪除一併處理三表
+    /// </summary>
+    public class ForRepository<TViewModel> : Repository<tb_table_set, TViewModel> where TViewModel : forViewModel, new()
     {
         public ForRepository(CommSBPEntities db, string loginUserName, string repository_name, string action)
             : base(db, loginUserName, repository_name, action)
         {
         }
 
-        protected override IQueryable<forViewModel> View()
+        protected override IQueryable<TViewModel> View()
         {
             return from t in db.Set<tb_table_set>().AsNoTracking()
                    join d in db.Set<tb_for_data_sql_statement>().AsNoTracking() on t.exec_table_seq equals d.exec_table_seq into data
                    from d in data.DefaultIfEmpty()
                    join l in db.Set<tb_for_lastdata_sql_statement>().AsNoTracking() on t.exec_table_seq equals l.exec_table_seq into last
                    from l in last.DefaultIfEmpty()
-                   select new forViewModel
+                   select new TViewModel
                    {
                        exec_table_seq = t.exec_table_seq, exec_group = t.exec_group, exec_seq = t.exec_seq, schemaname = t.schemaname, tablename = t.tablename,
                        src_schema = t.src_schema, src_tablename = t.src_tablename, sp_name = t.sp_name, sp_parameter = t.sp_parameter, sql_statement = t.sql_statement,
@@ -34,14 +45,14 @@ namespace SBPBatchSettingData.Repository
                    };
         }
 
-        public new Task<forViewModel> InsertAsync(forViewModel model)
+        public new Task<TViewModel> InsertAsync(TViewModel model)
         {
             Insert(model);
             Statements(model);
             return Task.FromResult(model);
         }
 
-        public new forViewModel Update(forViewModel model)
+        public new TViewModel Update(TViewModel model)
         {
             base.Update(model);
             if (!DidError)
@@ -51,7 +62,7 @@ namespace SBPBatchSettingData.Repository
             return model;
         }
 
-        public new async Task DeleteAsync(forViewModel model)
+        public new async Task DeleteAsync(TViewModel model)
         {
             await base.DeleteAsync(model);
             db.Set<tb_for_data_sql_statement>().RemoveRange(db.Set<tb_for_data_sql_statement>().Where(s => s.exec_table_seq == model.exec_table_seq));
@@ -61,7 +72,7 @@ namespace SBPBatchSettingData.Repository
         /// <summary>
         /// 迴圈 SQL：有內容者新增或更新，空白者刪除
         /// </summary>
-        private void Statements(forViewModel model)
+        private void Statements(TViewModel model)
         {
             tb_for_data_sql_statement data = db.Set<tb_for_data_sql_statement>().Find(model.exec_table_seq);
             if (string.IsNullOrEmpty(model.for_data_sql_statement))
