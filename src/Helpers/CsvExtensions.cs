@@ -1,13 +1,15 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
-using System.Reflection;
+using System.IO;
+using CsvHelper;
+using CsvHelper.Configuration;
 
 namespace LandeTo.Helpers
 {
     /// <summary>
-    /// 清單轉為 CSV 文字(RFC 4180：含逗號、引號、換行之欄位以雙引號括住，引號重複)
+    /// 清單轉為 CSV 文字(CsvHelper，RFC 4180)
     /// </summary>
     public static class CsvExtensions
     {
@@ -16,34 +18,25 @@ namespace LandeTo.Helpers
             return ToCsv(items, typeof(T), header);
         }
 
-        public static string ToCsv(System.Collections.IEnumerable items, Type itemType, bool header)
+        public static string ToCsv(IEnumerable items, Type itemType, bool header)
         {
-            PropertyInfo[] properties = itemType.GetProperties(BindingFlags.Public | BindingFlags.Instance).Where(p => p.CanRead && p.GetIndexParameters().Length == 0).ToArray();
-            List<string> lines = new List<string>();
-            if (header)
+            using (StringWriter writer = new StringWriter())
+            using (CsvWriter csv = new CsvWriter(writer, new CsvConfiguration(CultureInfo.InvariantCulture) { HasHeaderRecord = header }))
             {
-                lines.Add(string.Join(",", properties.Select(p => Field(p.Name))));
+                csv.Context.TypeConverterOptionsCache.GetOptions<DateTime>().Formats = new[] { "yyyy-MM-dd HH:mm:ss" };
+                csv.Context.TypeConverterOptionsCache.GetOptions<DateTime?>().Formats = new[] { "yyyy-MM-dd HH:mm:ss" };
+                if (header)
+                {
+                    csv.WriteHeader(itemType);
+                    csv.NextRecord();
+                }
+                foreach (object item in items)
+                {
+                    csv.WriteRecord(item);
+                    csv.NextRecord();
+                }
+                return writer.ToString();
             }
-            foreach (object item in items)
-            {
-                lines.Add(string.Join(",", properties.Select(p => Field(Text(p.GetValue(item))))));
-            }
-            return string.Join("\r\n", lines) + "\r\n";
-        }
-
-        private static string Text(object value)
-        {
-            switch (value)
-            {
-                case null: return "";
-                case DateTime d: return d.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-                default: return Convert.ToString(value, CultureInfo.InvariantCulture);
-            }
-        }
-
-        private static string Field(string text)
-        {
-            return text.IndexOfAny(new[] { ',', '"', '\r', '\n' }) >= 0 ? "\"" + text.Replace("\"", "\"\"") + "\"" : text;
         }
     }
 }
