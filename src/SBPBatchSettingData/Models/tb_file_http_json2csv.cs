@@ -21,13 +21,8 @@ namespace SBPBatchSettingData.Models
         public int? exec_seq { get; set; }
         public string function_parameter { get; set; }
         public string field_terminator { get; set; }
-        public string row_terminator { get; set; }
-        public bool? header_flag { get; set; }
-        public string export_mode_key { get; set; }
         public string last_data_type_key { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
-        public string modifier { get; set; }
-        public DateTime? last_update_time { get; set; }
     }
 }

@@ -24,13 +24,7 @@ namespace SBPBatchSettingData.Models
         public string note { get; set; }
         public long? upload_seq { get; set; }
         public string function_parameter { get; set; }
-        public string res_filename { get; set; }
-        public string upload_type_key { get; set; }
-        public string request_content { get; set; }
-        public string response_content { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
-        public string modifier { get; set; }
-        public DateTime? last_update_time { get; set; }
     }
 }

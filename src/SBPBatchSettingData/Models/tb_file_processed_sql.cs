@@ -15,7 +15,5 @@ namespace SBPBatchSettingData.Models
         public string sql_statement { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
-        public string modifier { get; set; }
-        public DateTime? last_update_time { get; set; }
     }
 }

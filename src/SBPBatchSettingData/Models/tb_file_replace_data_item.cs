@@ -18,7 +18,5 @@ namespace SBPBatchSettingData.Models
         public string replace_data { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
-        public string modifier { get; set; }
-        public DateTime? last_update_time { get; set; }
     }
 }

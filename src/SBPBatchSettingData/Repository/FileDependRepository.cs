@@ -27,8 +27,6 @@ namespace SBPBatchSettingData.Repository
                        depend_filename = d.depend_filename,
                        creator = d.creator,
                        create_time = d.create_time,
-                       modifier = d.modifier,
-                       last_update_time = d.last_update_time,
                        depend_file_keyword = f.file_keyword
                    };
         }

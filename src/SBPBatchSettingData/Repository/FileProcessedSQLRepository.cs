@@ -26,8 +26,6 @@ namespace SBPBatchSettingData.Repository
                        sql_statement = s.sql_statement,
                        creator = s.creator,
                        create_time = s.create_time,
-                       modifier = s.modifier,
-                       last_update_time = s.last_update_time,
                        exec_group = f.exec_group,
                        file_keyword = f.file_keyword
                    };

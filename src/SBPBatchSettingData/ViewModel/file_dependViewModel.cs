@@ -12,8 +12,6 @@ namespace SBPBatchSettingData.ViewModel
         public string depend_filename { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
-        public string modifier { get; set; }
-        public DateTime? last_update_time { get; set; }
         public string depend_file_keyword { get; set; }
     }
 }

@@ -11,8 +11,6 @@ namespace SBPBatchSettingData.ViewModel
         public string sql_statement { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
-        public string modifier { get; set; }
-        public DateTime? last_update_time { get; set; }
         public string exec_group { get; set; }
         public string file_keyword { get; set; }
     }

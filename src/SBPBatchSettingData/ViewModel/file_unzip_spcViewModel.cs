@@ -12,7 +12,5 @@ namespace SBPBatchSettingData.ViewModel
         public string file_path { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
-        public string modifier { get; set; }
-        public DateTime? last_update_time { get; set; }
     }
 }

@@ -11,7 +11,5 @@ namespace SBPBatchSettingData.ViewModel
         public string src_exec_group { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
-        public string modifier { get; set; }
-        public DateTime? last_update_time { get; set; }
     }
 }
