@@ -30,6 +30,8 @@ namespace LandeTo.Tests
                 Assert.Equal(1, (int)api.Send(HttpMethod.Get, "api/" + controller + "?keyword=" + seq)["TotalRows"]);
                 Assert.Equal(0, (int)api.Send(HttpMethod.Get, "api/" + controller + "?exec_group=" + group + "&keyword=nothing-like-it")["TotalRows"]);
                 Assert.Equal("api/list", (string)api.Send(HttpMethod.Get, "api/" + controller + "/" + seq)["Model"]["function_name"]);
+                Assert.False((bool)api.Send(HttpMethod.Put, "api/" + controller + "/" + seq, new { exec_group = group, function_name = "api/put", note = "備註" + seq })["DidError"]);
+                Assert.Equal("api/put", (string)api.Send(HttpMethod.Get, "api/" + controller + "/" + seq)["Model"]["function_name"]);
 
                 string insertSql = (string)api.Send(HttpMethod.Get, "api/" + controller + "/get_insert_sql/" + seq)["Model"];
                 Assert.StartsWith("INSERT INTO " + table + " (", insertSql);

@@ -27,6 +27,8 @@ namespace LandeTo.Tests
                     JObject selected = api.Send(HttpMethod.Post, "api/Sql/Execute", new { sql_statement = "SELECT * FROM public." + t });
                     Assert.False((bool)selected["DidError"]);
                     Assert.Equal("SELECT * FROM public." + t, (string)selected["Model"]["sql_statement"]);
+                    JObject braces = api.Send(HttpMethod.Post, "api/Sql/Execute", new { sql_statement = "SELECT '{}'::json" });
+                    Assert.False((bool)braces["DidError"], (string)braces["ErrorMessage"]);
 
                     JObject wrong = api.Send(HttpMethod.Post, "api/Sql/Execute", new { sql_statement = "SELEC * FRM public." + t });
                     Assert.True((bool)wrong["DidError"]);

@@ -171,6 +171,7 @@ namespace LandeTo.Tests
                     Assert.Equal(2L, (long)api.Send(HttpMethod.Get, "api/DelTable/get_max_exec_seq?exec_group=" + group)["Model"]);
                     Assert.Equal(seq + 1, (long)api.Send(HttpMethod.Get, "api/DelTable/get_max_exec_table_seq?min_exec_table_seq=&max_exec_table_seq=&exec_group=" + group)["Model"]);
                     Assert.Equal(1, (int)api.Send(HttpMethod.Get, "api/DelTable?pexec_group=" + group + "&keyword=t_hist")["TotalRows"]);
+                    Assert.Equal(0, (int)api.Send(HttpMethod.Get, "api/DelTable?pexec_group=" + group + "&keyword=nothing_like_it")["TotalRows"]);
                     Assert.Equal(30, (int)api.Send(HttpMethod.Get, "api/DelTable/" + seq)["Model"]["keep_num"]);
                     Assert.Contains("'public.t_hist'", (string)api.Send(HttpMethod.Get, "api/DelTable/get_insert_sql?exec_table_seq=" + seq)["Model"]);
 

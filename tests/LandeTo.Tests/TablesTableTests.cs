@@ -29,6 +29,7 @@ namespace LandeTo.Tests
                 new { schemaname = "public", tablename = t, columnname = "amount", columncname = "金額", column_id = 3, data_type = "numeric(10,2)", is_nullable = "YES", default_value = "0", is_pk = 0 },
             });
             Assert.False((bool)added["DidError"], (string)added["ErrorMessage"]);
+            Assert.Equal("新增成功", (string)added["Message"]);
         }
 
         private static void Remove(Api api, string t)
@@ -81,6 +82,27 @@ namespace LandeTo.Tests
                     Remove(api, t);
                 }
                 Assert.Equal(0, (int)api.Send(HttpMethod.Get, "api/Table/TableExtList?keyword=public." + t)["TotalRows"]);
+            }
+        }
+
+        [Fact]
+        public void ADefaultWithBracesIsCreatedAsWritten()
+        {
+            string t = NewName();
+            using (Api api = Api.Admin())
+            {
+                try
+                {
+                    api.Send(HttpMethod.Post, "api/Table", new { schemaname = "public", tablename = t });
+                    api.Send(HttpMethod.Post, "api/TableDetail/AddList", new object[] { new { schemaname = "public", tablename = t, columnname = "tags", column_id = 1, data_type = "int[]", is_nullable = "YES", default_value = "'{}'", is_pk = 0 } });
+                    JObject executed = api.Send(HttpMethod.Get, "api/table/exec_create_table?schemaname=public&tablename=" + t);
+                    Assert.False((bool)executed["DidError"], (string)executed["ErrorMessage"]);
+                    Assert.Equal("{}", Api.Scalar("INSERT INTO public." + t + " DEFAULT VALUES RETURNING tags::text"));
+                }
+                finally
+                {
+                    Remove(api, t);
+                }
             }
         }
 

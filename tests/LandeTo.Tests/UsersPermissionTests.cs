@@ -83,6 +83,7 @@ namespace LandeTo.Tests
                     Assert.Equal(no, (string)api.Ok(HttpMethod.Get, "api/Permission?RoleName=ADMIN&keyword=" + no)["Model"].Single()["permission_no"]);
                     string grant = (string)api.Ok(HttpMethod.Get, "api/tb_rolename_permission/get_insert_sql?RoleName=ADMIN&permission_no=" + no)["Model"];
                     Assert.Equal("INSERT INTO tb_rolename_permission (\"RoleName\", \"permission_no\") VALUES ('ADMIN', '" + no + "');", grant);
+                    Api.Scalar((string)api.Ok(HttpMethod.Get, "api/tb_rolename_permission/get_update_sql?RoleName=ADMIN&permission_no=" + no)["Model"]);
                     JObject twice = api.Send(HttpMethod.Post, "api/RolePermission", new { RoleName = "ADMIN", permission_no = no });
                     Assert.True((bool)twice["DidError"]);
                 }

@@ -57,7 +57,7 @@ namespace LandeTo.Controllers
                 response.PageSize = pageSize;
                 response.PageNumber = pageNumber;
                 Expression<Func<del_tableViewModel, bool>> filter = PredicateBuilder.New<del_tableViewModel>(true);
-                Expression<Func<del_tableViewModel, bool>> keyword_filter = PredicateBuilder.New<del_tableViewModel>(true);
+                var keyword_filter = PredicateBuilder.New<del_tableViewModel>(true);
 
                 #region ///進銷存自訂參數區
 

@@ -309,8 +309,9 @@ namespace SBPBatchSettingData.Repository
             var entityType = db.Model.FindEntityType(typeof(TEntity));
             var keyProperties = KeyProperties();
             Func<Microsoft.EntityFrameworkCore.Metadata.IProperty, string> assign = c => "\"" + c.GetColumnName() + "\" = " + SqlValue(c.PropertyInfo.GetValue(entity));
+            var columns = entityType.GetProperties().Where(c => !keyProperties.Contains(c)).ToList();
             return string.Format("UPDATE {0} SET {1} WHERE {2};", TableName(),
-                string.Join(", ", entityType.GetProperties().Where(c => !keyProperties.Contains(c)).Select(assign)),
+                string.Join(", ", (columns.Any() ? columns : keyProperties).Select(assign)),
                 string.Join(" AND ", keyProperties.Select(assign)));
         }
 

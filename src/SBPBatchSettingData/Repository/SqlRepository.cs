@@ -23,7 +23,7 @@ namespace SBPBatchSettingData.Repository
         {
             try
             {
-                int rows = db.Database.ExecuteSqlRaw(sql_statement);
+                int rows = db.Database.ExecuteSqlRaw(sql_statement.Replace("{", "{{").Replace("}", "}}"));
                 Message = rows < 0 ? "執行成功" : string.Format("執行成功，影響{0}筆", rows);
             }
             catch (Exception ex)

@@ -55,9 +55,13 @@ namespace SBPBatchSettingData.Repository
             return (await PageAsync(db.Set<vw_table_view_column_list_ext>().AsNoTracking().Where(filter.Expand()), 0, 0, true)).SingleOrDefault();
         }
 
-        public Task SaveAsync()
+        public async Task SaveAsync()
         {
-            return SaveAsync("新增");
+            await SaveAsync("新增");
+            if (!DidError)
+            {
+                Message = null;
+            }
         }
 
         /// <summary>

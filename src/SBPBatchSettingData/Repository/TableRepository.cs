@@ -229,7 +229,7 @@ namespace SBPBatchSettingData.Repository
         {
             try
             {
-                db.Database.ExecuteSqlRaw(sql);
+                db.Database.ExecuteSqlRaw(sql.Replace("{", "{{").Replace("}", "}}"));
             }
             catch (Exception ex)
             {

@@ -191,7 +191,7 @@ namespace LandeTo.Controllers
             response.Controller = this.Controller;
             response.Action = action;
 
-            entity.upload_seq = id;
+            entity.exec_file_seq = id;
             try
             {
                 if (!Auth.CanEditBatch())
