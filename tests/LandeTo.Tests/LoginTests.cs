@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
@@ -56,6 +57,9 @@ namespace LandeTo.Tests
                     Assert.False((bool)updated["DidError"], (string)updated["ErrorMessage"]);
                     Assert.True((bool)user.Login(userName, "p1")["DidError"]);
                     Assert.False((bool)user.Login(userName, "p2")["DidError"]);
+                    JArray logins = (JArray)admin.Send(HttpMethod.Get, "api/LoginLog?creator==" + userName)["Model"];
+                    Assert.Equal(new[] { "成功", "成功", "失敗", "成功" }, logins.Select(l => (string)l["exec_status"]));
+                    Assert.Equal("127.0.0.1", (string)logins[2]["client_ip"]);
 
                     JObject loggedOut = user.Send(HttpMethod.Put, "api/Logout?id=" + userName, new { });
                     Assert.False((bool)loggedOut["DidError"]);

@@ -59,6 +59,37 @@ namespace LandeTo.Tests
         }
 
         [Fact]
+        public void ChangesToAnAuditedColumnAreLoggedAndUnlistedColumnsWriteNothing()
+        {
+            string word = Users.Name("w");
+            using (Api api = Api.Admin())
+            {
+                api.Ok(HttpMethod.Post, "api/AuditTableDetail", new { schemaname = "public", tablename = "tb_glossary", columnname = "cht_name" });
+                try
+                {
+                    api.Ok(HttpMethod.Post, "api/Glossary", new { eng_name = word, cht_name = "字" });
+                    api.Ok(HttpMethod.Delete, "api/Glossary/" + word);
+                    string logs = "api/AuditLogger?schemaname=public&tablename=tb_glossary&keyword==" + word;
+                    Assert.Equal(0, (int)api.Ok(HttpMethod.Get, logs)["TotalRows"]);
+
+                    api.Ok(HttpMethod.Post, "api/AuditTable", new { schemaname = "public", tablename = "tb_glossary" });
+                    api.Ok(HttpMethod.Post, "api/Glossary", new { eng_name = word, cht_name = "舊" });
+                    api.Ok(HttpMethod.Put, "api/Glossary/" + word, new { eng_name = word, cht_name = "新" });
+                    api.Ok(HttpMethod.Delete, "api/Glossary/" + word);
+                    JArray rows = (JArray)api.Ok(HttpMethod.Get, logs)["Model"];
+                    Assert.Equal(new[] { "新增:cht_name::舊", "更新:cht_name:舊:新", "刪除:cht_name:新:" },
+                        rows.Select(r => r["audit_action"] + ":" + r["columnname"] + ":" + r["oldvalue"] + ":" + r["newvalue"]));
+                    Assert.All(rows, r => Assert.Equal("ADMIN", (string)r["creator"]));
+                }
+                finally
+                {
+                    Api.Scalar("DELETE FROM tb_audit_column_settings WHERE schemaname = 'public' AND tablename = 'tb_glossary'; DELETE FROM tb_audit_table_settings WHERE schemaname = 'public' AND tablename = 'tb_glossary'");
+                    Api.Scalar("DELETE FROM tb_audit_logger WHERE keyvalue = @p0", word);
+                }
+            }
+        }
+
+        [Fact]
         public void LoginAndChangeLogsAreListedByUserKeywordAndTable()
         {
             string who = Users.Name("u"), table = Users.Name("t");

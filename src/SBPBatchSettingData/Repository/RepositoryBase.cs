@@ -230,9 +230,13 @@ namespace SBPBatchSettingData.Repository
             }
             try
             {
-                db.SaveChanges();
+                db.SaveChanges(false);
+                List<tb_audit_logger> logs = AuditLogs();
+                db.ChangeTracker.AcceptAllChanges();
                 added.ForEach(a => CopyProperties(a.Key, a.Value));
                 added.Clear();
+                db.Set<tb_audit_logger>().AddRange(logs);
+                db.SaveChanges();
                 Message = string.Format("{0}成功", message);
             }
             catch (Exception ex)
@@ -240,6 +244,34 @@ namespace SBPBatchSettingData.Repository
                 SetError(ex);
                 Message = string.Format("{0}失敗", message);
             }
+        }
+
+        /// <summary>
+        /// 稽核資料表(tb_audit_table_settings)之稽核欄位(tb_audit_column_settings)新增、異動、刪除之紀錄，每欄一筆
+        /// </summary>
+        private List<tb_audit_logger> AuditLogs()
+        {
+            List<tb_audit_column_settings> columns = db.Set<tb_audit_column_settings>().AsNoTracking()
+                .Where(c => db.tb_audit_table_settings.Any(t => t.schemaname == c.schemaname && t.tablename == c.tablename)).ToList();
+            var actions = new Dictionary<EntityState, string> { { EntityState.Added, "I" }, { EntityState.Modified, "U" }, { EntityState.Deleted, "D" } };
+            List<tb_audit_logger> logs = new List<tb_audit_logger>();
+            foreach (var entry in db.ChangeTracker.Entries().Where(e => actions.ContainsKey(e.State)).ToList())
+            {
+                string schemaname = entry.Metadata.GetSchema() ?? "public", tablename = entry.Metadata.GetTableName();
+                string keyvalue = string.Join(",", entry.Metadata.FindPrimaryKey().Properties.Select(k => entry.Property(k.Name).CurrentValue));
+                foreach (var p in entry.Properties.Where(p => (entry.State != EntityState.Modified || p.IsModified)
+                    && columns.Any(c => c.schemaname == schemaname && c.tablename == tablename && c.columnname == p.Metadata.GetColumnName())))
+                {
+                    logs.Add(new tb_audit_logger
+                    {
+                        schemaname = schemaname, tablename = tablename, columnname = p.Metadata.GetColumnName(), keyvalue = keyvalue,
+                        oldvalue = entry.State == EntityState.Added ? null : p.OriginalValue?.ToString(),
+                        newvalue = entry.State == EntityState.Deleted ? null : p.CurrentValue?.ToString(),
+                        audit_action_key = "audit_action|" + actions[entry.State], creator = loginUserName, create_time = DateTime.Now
+                    });
+                }
+            }
+            return logs;
         }
 
         private TEntity FindByKeys(object[] keys)

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Web;
 using Microsoft.EntityFrameworkCore;
 using SBPBatchSettingData.Models;
 using SBPBatchSettingData.ViewModel;
@@ -20,6 +21,7 @@ namespace SBPBatchSettingData.Repository
         public async Task<user_menuViewModel> QueryAsync(string userName, string password)
         {
             userViewModel user = await SingleOrDefaultAsync(p => p.userName == userName && p.password == password);
+            WriteLoginLog(userName, user == null ? "exec_status|F" : "exec_status|S");
             if (user == null)
             {
                 DidError = true;
@@ -28,6 +30,18 @@ namespace SBPBatchSettingData.Repository
                 return null;
             }
             return new user_menuViewModel { userViewModel = user, program_page_menuViewModel = Menus(userName) };
+        }
+
+        /// <summary>
+        /// 登入紀錄：用戶端位址、瀏覽器與登入結果
+        /// </summary>
+        private void WriteLoginLog(string userName, string exec_status_key)
+        {
+            HttpRequest request = HttpContext.Current?.Request;
+            LoginLogRepository log = new LoginLogRepository(new CommSBPEntities(), userName, repository_name, action);
+            log.Insert(new login_logViewModel { client_ip = request?.UserHostAddress, user_agent = request?.UserAgent, exec_status_key = exec_status_key });
+            log.SaveAsync("新增登入紀錄").GetAwaiter().GetResult();
+            log.Close();
         }
 
         /// <summary>
