@@ -66,6 +66,7 @@ namespace LandeTo.Controllers
                     {
                         schemaname = keywords[0];
                         tablename = keywords[1];
+                        keyword = "";
                     }
                 }
                 if (!string.IsNullOrEmpty(schemaname))
