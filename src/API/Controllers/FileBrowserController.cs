@@ -445,7 +445,7 @@ namespace LandeTo.Controllers
 
                 FileInfo fileInfo = new FileInfo(filefullname);
                 HttpResponseMessage result = new HttpResponseMessage(HttpStatusCode.OK);
-                FileStream stream = new FileStream(filefullname, FileMode.Open);
+                FileStream stream = new FileStream(filefullname, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
 
                 result.Content = new StreamContent(stream);  //create a stream from a given file path
 
