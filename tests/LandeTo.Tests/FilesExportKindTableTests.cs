@@ -107,6 +107,11 @@ namespace LandeTo.Tests
                     Assert.Equal(1, (int)seen["TotalRows"]);
                     Assert.Equal("items", (string)seen["Model"][0]["tablename"]);
                     Assert.Equal(2, (int)admin.Send(HttpMethod.Get, "api/FileExportBlobTable?exec_file_seq=" + seq)["TotalRows"]);
+
+                    string theirs = "api/FileExportBlobTable?" + Keys(seq, "orders", null);
+                    Assert.Equal(JTokenType.Null, owner.Send(HttpMethod.Get, theirs)["Model"].Type);
+                    owner.Send(HttpMethod.Delete, theirs);
+                    Assert.Equal("orders", (string)admin.Send(HttpMethod.Get, theirs)["Model"]["tablename"]);
                 }
                 finally
                 {

@@ -108,6 +108,10 @@ namespace LandeTo.Controllers
                 {
                     predicate = predicate.And(p => p.tablename.Contains(tablename));
                 }
+                if (!String.IsNullOrEmpty(filename))
+                {
+                    predicate = predicate.And(p => p.filename.Contains(filename));
+                }
                 
                 response.Model = await myRepository.QueryAsync(pageSize, pageNumber, predicate, true);
 
@@ -192,6 +196,11 @@ namespace LandeTo.Controllers
 
                     myRepository.Close();
                     return response;
+                }
+
+                if (Auth.IsOwner())
+                {
+                    filter = filter.And(p => p.creator == loginUserName);
                 }
 
                 response.Model = await myRepository.SingleOrDefaultAsync(filter);
@@ -283,6 +292,22 @@ namespace LandeTo.Controllers
                     return response;
                 }
 
+                if (Auth.IsOwner())
+                {
+                    ExpressionStarter<file_export_blob_tableViewModel> filter = PredicateBuilder.New<file_export_blob_tableViewModel>(true);
+                    filter = filter.And(p => p.exec_file_seq == exec_file_seq && p.schemaname == schemaname && p.tablename == tablename && p.db_conn_id == db_conn_id && p.parameter_column_group == parameter_column_group && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(filter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = string.Format("執行失敗");
+                        WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+
+                        myRepository.Close();
+                        return response;
+                    }
+                }
+
                 myRepository.Update(entity);
                 await myRepository.SaveAsync(string.Format("更新{0}-{1}.{2}-{3}-{4}", exec_file_seq, schemaname, tablename, db_conn_id, parameter_column_group));
 
@@ -366,6 +391,11 @@ namespace LandeTo.Controllers
 
                     myRepository.Close();
                     return response;
+                }
+
+                if (Auth.IsOwner())
+                {
+                    filter = filter.And(p => p.creator == loginUserName);
                 }
 
                 exist_entity = await myRepository.SingleOrDefaultAsync(filter);
@@ -549,6 +579,11 @@ namespace LandeTo.Controllers
 
                     myRepository.Close();
                     return response;
+                }
+
+                if (Auth.IsOwner())
+                {
+                    filter = filter.And(p => p.creator == loginUserName);
                 }
 
                 file_export_blob_tableViewModel entity = await myRepository.SingleOrDefaultAsync(filter);
