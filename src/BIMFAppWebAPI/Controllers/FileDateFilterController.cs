@@ -135,6 +135,10 @@ namespace LandeTo.Controllers
 
             ExpressionStarter<SBPBatchSettingData.ViewModel.file_date_filterViewModel> filter = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_date_filterViewModel>(true);//Firstly,One to more times ,or 
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);//*** modify
+            }
             try
             {
                 if (!Auth.CanBatch())
@@ -210,6 +214,21 @@ namespace LandeTo.Controllers
                     return response;
                 }
 
+                if (Auth.IsOwner())
+                {
+                    ExpressionStarter<SBPBatchSettingData.ViewModel.file_date_filterViewModel> filter = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_date_filterViewModel>(true);
+                    filter = filter.And(p => p.exec_file_seq == id && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(filter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = string.Format("執行失敗");
+                        WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
+
                 myRepository.Update(entity);
                 await myRepository.SaveAsync($"更新{id}");
                 if (!myRepository.DidError)
@@ -260,6 +279,10 @@ namespace LandeTo.Controllers
 
             ExpressionStarter<SBPBatchSettingData.ViewModel.file_date_filterViewModel> filter = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_date_filterViewModel>(true);//Firstly,One to more times ,or 
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);//*** modify
+            }
 
             SBPBatchSettingData.ViewModel.file_date_filterViewModel dtSource = null;
             try
@@ -402,6 +425,10 @@ namespace LandeTo.Controllers
             ExpressionStarter<SBPBatchSettingData.ViewModel.file_date_filterViewModel> filter = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_date_filterViewModel>(true);//Firstly,One to more times ,or 
 
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);//*** modify
+            }
             try
             {
 
