@@ -67,6 +67,10 @@ namespace LandeTo.Controllers
                 {
                     filter = filter.And(p => p.unzip_filename == unzip_filename);
                 }
+                if (!string.IsNullOrEmpty(file_path))
+                {
+                    filter = filter.And(p => p.file_path == file_path);
+                }
 
                 response.Model = await myRepository.QueryAsync(pageSize, pageNumber, filter);
 
