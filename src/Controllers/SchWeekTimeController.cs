@@ -143,6 +143,9 @@ namespace LandeTo.Controllers
                     return response;
                 }
 
+                if (Auth.IsLineOwner())
+                { filter = filter.And(p => p.creator == loginUserName); }
+
                 response.Model = await myRepository.SingleOrDefaultAsync(filter);
 
                 if (myRepository.DidError)
@@ -209,6 +212,20 @@ namespace LandeTo.Controllers
                     myRepository.Close();
                     return response;
                 }
+                if (Auth.IsLineOwner())
+                {
+                    var filter = PredicateBuilder.New<sch_week_timeViewModel>(true);
+                    filter = filter.And(p => p.sch_no == keyID && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(filter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = string.Format("執行失敗");
+                        WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
                 myRepository.Update(entity);
                 await myRepository.SaveAsync(string.Format("更新{0}", entity.sch_name));
                 if (!myRepository.DidError)
@@ -261,6 +278,8 @@ namespace LandeTo.Controllers
             var filter = PredicateBuilder.New<sch_week_timeViewModel>(true);
             string keyid = id;
             filter = filter.And(p => p.sch_no == keyid);
+            if (Auth.IsLineOwner())
+            { filter = filter.And(p => p.creator == loginUserName); }
 
             sch_week_timeViewModel efEntity = null;
             try
