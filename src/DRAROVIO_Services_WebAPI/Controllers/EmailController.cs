@@ -131,6 +131,10 @@ namespace LandeTo.Controllers
             predicate = predicate.And(p => p.exec_group == exec_group);
             predicate = predicate.And(p => p.exec_status_key == exec_status_key);
             predicate = predicate.And(p => p.email_id == email_id);
+            if (Auth.IsOwner())
+            {
+                predicate = predicate.And(p => p.creator == loginUserName);
+            }
             try
             {
                 if (Auth.CanEmail() == false)
@@ -271,6 +275,10 @@ namespace LandeTo.Controllers
             predicate = predicate.And(p => p.exec_group == exec_group);
             predicate = predicate.And(p => p.exec_status_key == exec_status_key);
             predicate = predicate.And(p => p.email_id == email_id);
+            if (Auth.IsOwner())
+            {
+                predicate = predicate.And(p => p.creator == loginUserName);
+            }
 
             try
             {
