@@ -126,6 +126,11 @@ namespace LandeTo.Controllers
             response.Action = action;
             var filter = PredicateBuilder.New<file_http_downfileViewModel>(true);
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                //角色是Owner只能看到自己新增或修改的資料
+                filter = filter.And(p => p.creator == this.loginUserName);
+            }
 
             try
             {
@@ -199,6 +204,21 @@ namespace LandeTo.Controllers
                     myRepository.Close();
                     return response;
                 }
+                if (Auth.IsOwner())
+                {
+                    //角色是Owner只能修改自己新增或修改的資料
+                    var ownerFilter = PredicateBuilder.New<file_http_downfileViewModel>(true);
+                    ownerFilter = ownerFilter.And(p => p.exec_file_seq == id && p.creator == this.loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(ownerFilter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = string.Format("執行失敗");
+                        this.WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
                 myRepository.Update(entity);
                 await myRepository.SaveAsync(string.Format("更新{0}", id));
                 if (!myRepository.DidError)
@@ -244,6 +264,11 @@ namespace LandeTo.Controllers
             response.Action = action;
             var filter = PredicateBuilder.New<file_http_downfileViewModel>(true);
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                //角色是Owner只能修改自己新增或修改的資料
+                filter = filter.And(p => p.creator == this.loginUserName);
+            }
             file_http_downfileViewModel sourceEntity = null;
 
             try
@@ -384,6 +409,11 @@ namespace LandeTo.Controllers
             response.Action = action;
             var filter = PredicateBuilder.New<file_http_downfileViewModel>(true);
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                //角色是Owner只能刪除自己新增或修改的資料
+                filter = filter.And(p => p.creator == this.loginUserName);
+            }
 
             try
             {
