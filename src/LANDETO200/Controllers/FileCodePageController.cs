@@ -142,6 +142,10 @@ namespace LandeTo.Controllers
             // predicate where condition default value true (eg. Where(p->true))
             ExpressionStarter<file_codepageViewModel> firstFilter = PredicateBuilder.New<file_codepageViewModel>(true);
             firstFilter = firstFilter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                firstFilter = firstFilter.And(p => p.creator == loginUserName);
+            }
 
             SingleModelResponse<file_codepageViewModel> response = new SingleModelResponse<file_codepageViewModel>();
             response.Controller = Controller;
@@ -226,6 +230,20 @@ namespace LandeTo.Controllers
                     myRepository.Close();
                     return response;
                 }
+                if (Auth.IsOwner())
+                {
+                    ExpressionStarter<file_codepageViewModel> ownerFilter = PredicateBuilder.New<file_codepageViewModel>(true);
+                    ownerFilter = ownerFilter.And(p => p.exec_file_seq == id && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(ownerFilter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "查無資料異常";
+                        response.Message = String.Format("更新{0}失敗", id);
+                        WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
                 //entity --> database
                 await myRepository.UpdateAsync(entity);
                 //insert table data & save Write Log to DB
@@ -278,6 +296,10 @@ namespace LandeTo.Controllers
             // predicate where condition
             ExpressionStarter<file_codepageViewModel> filter = PredicateBuilder.New<file_codepageViewModel>(true);
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
 
 
             SingleModelResponse<file_codepageViewModel> response = new SingleModelResponse<file_codepageViewModel>();
