@@ -99,7 +99,7 @@ namespace LandeTo.Controllers
                 {
                     filter = filter.And(p => p.tablename == tablename);
                 }
-                if (!String.IsNullOrEmpty(keyword))
+                if (!String.IsNullOrEmpty(keyword) && keyword.Split('.').Length != 2)
                 {
                     keyword_filter = keyword_filter.Or(p => p.tablename.Contains(keyword));
                     keyword_filter = keyword_filter.Or(p => p.columnname.Contains(keyword));
@@ -175,7 +175,7 @@ namespace LandeTo.Controllers
                 }
                 response.PageSize = pageSize;
                 response.PageNumber = pageNumber;
-                response.Model = await myRepository.QueryAsync<vw_code_checkViewModel>(pageSize, pageNumber, order_type, keyword);
+                response.Model = await myRepository.QueryAsync<vw_code_type_checkViewModel>(pageSize, pageNumber, order_type, keyword);
                 if (myRepository.DidError)
                 {
                     response.DidError = true;
@@ -317,6 +317,10 @@ namespace LandeTo.Controllers
             filter = filter.And(p => p.schemaname == schemaname);
             filter = filter.And(p => p.tablename == tablename);
             filter = filter.And(p => p.columnname == columnname);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
             try
             {
                 if (Auth.CanBatch() == false)
@@ -400,6 +404,20 @@ namespace LandeTo.Controllers
                     myRepository.Close();
                     return response;
                 }
+                if (Auth.IsOwner())
+                {
+                    var filter = PredicateBuilder.New<code_checkViewModel>(true);
+                    filter = filter.And(p => p.schemaname == schemaname && p.tablename == tablename && p.columnname == columnname && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(filter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = string.Format("執行失敗");
+                        WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
                 myRepository.Update(entity);
                 await myRepository.SaveAsync(string.Format("更新{0}.{1}.{2}", schemaname, tablename, columnname));
                 if (myRepository.DidError == false)
@@ -462,6 +480,10 @@ namespace LandeTo.Controllers
             filter = filter.And(p => p.schemaname == schemaname);
             filter = filter.And(p => p.tablename == tablename);
             filter = filter.And(p => p.columnname == columnname);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
 
             code_checkViewModel myEntity = null;
             try
@@ -624,6 +646,10 @@ namespace LandeTo.Controllers
             filter = filter.And(p => p.schemaname == schemaname);
             filter = filter.And(p => p.tablename == tablename);
             filter = filter.And(p => p.columnname == columnname);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
             try
             {
                 if (Auth.CanEditBatch() == false)
