@@ -142,7 +142,7 @@ namespace LandeTo.Controllers
             response.Action = action;
             var filter = PredicateBuilder.New<conn_httpViewModel>(true);
             filter = filter.And(p => p.remote_conn_id == id);
-            if (Auth.IsOwner() == true)
+            if (Auth.IsLineOwner() == true)
             {
                 filter = filter.And(p => p.creator == loginUserName);
             }
