@@ -75,6 +75,10 @@ namespace LandeTo.Tests
                     Assert.Equal(func, (string)api.Ok(HttpMethod.Get, "api/ExecGroupFunction?ssis_program_set_no=" + set)["Model"].Single()["program_func_no"]);
                     Assert.Equal("集合說明", (string)api.Ok(HttpMethod.Get, "api/ProgramSet?keyword=" + set)["Model"].Single()["ssis_program_set_desc"]);
 
+                    using (Api reader = FilesExportUser.With("Batch"))
+                    {
+                        Assert.Equal("無權限執行", (string)reader.Send(HttpMethod.Delete, "api/ExecGroupFunction/" + func)["ErrorMessage"]);
+                    }
                     api.Ok(Users.Patch, "api/SbpProgram/" + set, new { program_desc = "改" });
                     Assert.Contains("'改'", (string)api.Ok(HttpMethod.Get, "api/SbpProgram/get_insert_sql?id=" + set)["Model"]);
                     api.Ok(HttpMethod.Put, "api/ExecGroupFunction/" + func, new { ssis_program_set_no = set, note = "改" });

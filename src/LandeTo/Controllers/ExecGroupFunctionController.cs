@@ -144,6 +144,10 @@ namespace LandeTo.Controllers
             //撈資料用的
             ExpressionStarter<exec_group_functionViewModel> sourceWhere = PredicateBuilder.New<exec_group_functionViewModel>(true);
             sourceWhere = sourceWhere.And(p => p.program_func_no == id);
+            if (Auth.IsOwner()) //如果是一般使用者
+            {
+                sourceWhere = sourceWhere.And(p => p.creator == loginUserName);
+            }
             try
             {
                 if (!Auth.CanBatch())
@@ -217,8 +221,19 @@ namespace LandeTo.Controllers
                     myRepository.Close();
                     return response;
                 }
-                myRepository.Update(entity);
-                await myRepository.SaveAsync(string.Format("更新{0}", id));
+                ExpressionStarter<exec_group_functionViewModel> ownerFilter = PredicateBuilder.New<exec_group_functionViewModel>(true);
+                ownerFilter = ownerFilter.And(p => p.program_func_no == id);
+                ownerFilter = ownerFilter.And(p => p.creator == loginUserName);
+                if (Auth.IsOwner() && await myRepository.SingleOrDefaultAsync(ownerFilter) == null)
+                {
+                    myRepository.DidError = true;
+                    myRepository.ErrorMessage = "查無資料異常";
+                }
+                else
+                {
+                    myRepository.Update(entity);
+                    await myRepository.SaveAsync(string.Format("更新{0}", id));
+                }
                 if (myRepository.DidError == false)
                 {
                     response.DidError = false;
@@ -264,6 +279,10 @@ namespace LandeTo.Controllers
             response.Action = action;
             ExpressionStarter<exec_group_functionViewModel> filter = PredicateBuilder.New<exec_group_functionViewModel>(true);
             filter = filter.And(p => p.program_func_no == id);
+            if (Auth.IsOwner()) //如果是一般使用者
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
             exec_group_functionViewModel demoFile = null; ;
 
             try
@@ -397,9 +416,13 @@ namespace LandeTo.Controllers
             //刪除用的
             ExpressionStarter<exec_group_functionViewModel> filter = PredicateBuilder.New<exec_group_functionViewModel>(true);
             filter = filter.And(p => p.program_func_no == id);
+            if (Auth.IsOwner()) //如果是一般使用者
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
             try
             {
-                if (!Auth.CanBatch())
+                if (!Auth.CanEditBatch())
                 {
                     response.DidError = true;
                     response.ErrorMessage = "無權限執行";
