@@ -185,7 +185,7 @@ namespace LandeTo.Tests
                     }
                     Assert.Equal(2, (int)admin.Send(HttpMethod.Get, "api/FileExport?exec_group=" + group)["TotalRows"]);
 
-                    foreach (string controller in new[] { "FileExportAll", "FileExportBlob", "FileExportHK", "FileExportTsql", "FileExportScript" })
+                    foreach (string controller in new[] { "FileExport", "FileExportAll", "FileExportBlob", "FileExportHK", "FileExportTsql", "FileExportScript" })
                     {
                         Assert.Equal(JTokenType.Null, owner.Send(HttpMethod.Get, "api/" + controller + "/" + seq)["Model"].Type);
                         Assert.Equal("查無資料異常", (string)owner.Send(HttpMethod.Put, "api/" + controller + "/" + seq, Export(seq, group, "他人"))["ErrorMessage"]);

@@ -127,6 +127,10 @@ namespace LandeTo.Controllers
 
             Expression<Func<file_exportViewModel, bool>> filter = PredicateBuilder.New<file_exportViewModel>(true);
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
             try
             {
                 if (!Auth.CanBatch())
@@ -204,8 +208,16 @@ namespace LandeTo.Controllers
                     myRepository.Close();
                     return response;
                 }
-                await myRepository.UpdateAsync(entity);
-                await myRepository.SaveAsync($"更新{id}");
+                if (Auth.IsOwner() && await myRepository.SingleOrDefaultAsync(p => p.exec_file_seq == id && p.creator == loginUserName) == null)
+                {
+                    myRepository.DidError = true;
+                    myRepository.ErrorMessage = "查無資料異常";
+                }
+                else
+                {
+                    await myRepository.UpdateAsync(entity);
+                    await myRepository.SaveAsync($"更新{id}");
+                }
                 if (!myRepository.DidError)
                 {
                     response.DidError = false;
@@ -253,6 +265,10 @@ namespace LandeTo.Controllers
 
             Expression<Func<file_exportViewModel, bool>> filter = PredicateBuilder.New<file_exportViewModel>(true);
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
             file_exportViewModel row = null;
             try
             {
