@@ -88,6 +88,11 @@ namespace LandeTo.Controllers
                     filter = filter.And(p => p.filename.Contains(filename));
                 }
 
+                if (!string.IsNullOrEmpty(src_export_type_key))
+                {
+                    filter = filter.And(p => p.src_export_type_key == src_export_type_key);
+                }
+
                 response.Model = await myRepository.QueryAsync(pageSize, pageNumber, filter, true);
 
                 if (myRepository.DidError)

@@ -19,6 +19,7 @@ namespace SBPBatchSettingData.Models
         public string db_conn_id { get; set; }
         [Key, Column(Order = 4)]
         public string parameter_column_group { get; set; }
+        public string src_export_type_key { get; set; }
         public string filename { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }

@@ -12,6 +12,7 @@ namespace SBPBatchSettingData.ViewModel
         public string tablename { get; set; }
         public string db_conn_id { get; set; }
         public string parameter_column_group { get; set; }
+        public string src_export_type_key { get; set; }
         public string filename { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
