@@ -83,6 +83,14 @@ namespace LandeTo.Controllers
                 {
                     predFilter = predFilter.And(p => p.ssis_program_set_no.Contains(ssis_program_set_no));
                 }
+                if (!String.IsNullOrEmpty(exec_group))
+                {
+                    predFilter = predFilter.And(p => p.exec_group.Contains(exec_group));
+                }
+                if (!String.IsNullOrEmpty(ssis_program_set_desc))
+                {
+                    predFilter = predFilter.And(p => p.ssis_program_set_desc.Contains(ssis_program_set_desc));
+                }
                 
                 response.Model = await myRepository.QueryAsync(pageSize, pageNumber, predFilter);
                 if (myRepository.DidError)

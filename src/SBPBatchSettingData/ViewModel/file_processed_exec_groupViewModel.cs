@@ -12,5 +12,6 @@ namespace SBPBatchSettingData.ViewModel
         public string ssis_program_set_no { get; set; }
         public string creator { get; set; }
         public DateTime? create_time { get; set; }
+        public string ssis_program_set_desc { get; set; }
     }
 }
