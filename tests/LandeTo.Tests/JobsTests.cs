@@ -100,6 +100,12 @@ namespace LandeTo.Tests
                     Assert.Equal("application/json", json.Content.Headers.ContentType.MediaType);
                     Assert.Equal("jobs.json", json.Content.Headers.ContentDisposition.FileName);
                     Assert.Equal(job, (string)JArray.Parse(json.Content.ReadAsStringAsync().Result).Single()["ssis_job_no"]);
+
+                    using (Api nobody = FilesExportUser.With())
+                    {
+                        Assert.Equal(HttpStatusCode.Forbidden, nobody.Raw(HttpMethod.Get, "api/Job/file?keyword=" + job).StatusCode);
+                        Assert.Equal(HttpStatusCode.Forbidden, nobody.Raw(HttpMethod.Get, "api/Job/csvfile?keyword=" + job).StatusCode);
+                    }
                 }
                 finally
                 {

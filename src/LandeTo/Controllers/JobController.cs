@@ -630,6 +630,17 @@ namespace LandeTo.Controllers
             }
 
 
+            if (!Auth.CanJob())
+            {
+                myRepository.Close();
+                return new HttpResponseMessage(HttpStatusCode.Forbidden);
+            }
+
+            if (Auth.IsLineOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
+
             var model = myRepository.Query(pageSize, pageNumber, filter, true);
 
             var negotiator = Configuration.Services.GetContentNegotiator();
@@ -670,6 +681,17 @@ namespace LandeTo.Controllers
                 filter = filter.Or(p => p.last_exec_status_key == keyword);
             }
 
+
+            if (!Auth.CanJob())
+            {
+                myRepository.Close();
+                return new HttpResponseMessage(HttpStatusCode.Forbidden);
+            }
+
+            if (Auth.IsLineOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
 
             var model = myRepository.Query(pageSize, pageNumber, filter, true);
 
