@@ -78,7 +78,7 @@ namespace LandeTo.Controllers
 
                 if(!string.IsNullOrEmpty(job_loop_replace_desc))
                 {
-                    predicate = predicate.And(p => p.ssis_job_name.Contains(job_loop_replace_desc));
+                    predicate = predicate.And(p => p.job_loop_replace_desc.Contains(job_loop_replace_desc));
                 }
 
                 response.Model = await myRepository.QueryAsync(pageSize, pageNumber, predicate, order_type);
