@@ -48,6 +48,7 @@ namespace LandeTo.Tests
             string name = "U" + Guid.NewGuid().ToString("N").Substring(0, 8) + ".txt";
             string written = Path.Combine(HostDir(), @"c:\sfa\out\" + name);
             using (Api api = new Api())
+            using (Api admin = Api.Admin())
             {
                 try
                 {
@@ -55,7 +56,9 @@ namespace LandeTo.Tests
                     HttpResponseMessage all = api.Raw(HttpMethod.Post, "api/Message/InsertAll", new[] { new { mac = "a", model = "X" }, new { mac = "b", model = "Y" } });
                     Assert.Equal(new[] { "a", "b" }, JArray.Parse(all.Content.ReadAsStringAsync().Result).Select(d => (string)d["mac"]));
 
-                    HttpResponseMessage up = api.Raw(HttpMethod.Post, "api/Message/upload", new { filename = "../" + name, binarydata = new byte[] { 104, 105 } });
+                    Assert.Equal(HttpStatusCode.Unauthorized, api.Raw(HttpMethod.Post, "api/Message/upload", new { filename = name, binarydata = new byte[] { 104 } }).StatusCode);
+                    Assert.False(File.Exists(written));
+                    HttpResponseMessage up = admin.Raw(HttpMethod.Post, "api/Message/upload", new { filename = "../" + name, binarydata = new byte[] { 104, 105 } });
                     Assert.Equal("../" + name, JsonConvert.DeserializeObject<string>(up.Content.ReadAsStringAsync().Result));
                     Assert.Equal(new byte[] { 104, 105 }, File.ReadAllBytes(written));
                 }

@@ -45,6 +45,7 @@ namespace LandeTo.Controllers
         }
 
         [HttpPost]
+        [Authorize]
         [Route("api/Message/upload")]
         public string upload(FileRequestParameter fr)
         {
