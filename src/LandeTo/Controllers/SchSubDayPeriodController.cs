@@ -121,6 +121,10 @@ namespace LandeTo.Controllers
             ExpressionStarter<SBPBatchSettingData.ViewModel.sch_subday_periodViewModel> predicate = PredicateBuilder.New<SBPBatchSettingData.ViewModel.sch_subday_periodViewModel>(true);
             string sch_no = id;
             predicate = predicate.And(p => p.sch_no == sch_no);
+            if (Auth.IsLineOwner())
+            {
+                predicate = predicate.And(p => p.creator == loginUserName);
+            }
             try
             {
                 if (!Auth.CanSch())
@@ -193,6 +197,20 @@ namespace LandeTo.Controllers
                     myRepository.Close();
                     return response;
                 }
+                if (Auth.IsLineOwner())
+                {
+                    ExpressionStarter<SBPBatchSettingData.ViewModel.sch_subday_periodViewModel> owned = PredicateBuilder.New<SBPBatchSettingData.ViewModel.sch_subday_periodViewModel>(true);
+                    owned = owned.And(p => p.sch_no == sch_no && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(owned) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = String.Format("執行失敗");
+                        WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
                 myRepository.Update(entity);
                 await myRepository.SaveAsync(String.Format("更新{0}", entity.sch_name));
                 if (!myRepository.DidError)
@@ -241,6 +259,10 @@ namespace LandeTo.Controllers
             ExpressionStarter<SBPBatchSettingData.ViewModel.sch_subday_periodViewModel> filter = PredicateBuilder.New<SBPBatchSettingData.ViewModel.sch_subday_periodViewModel>(true);
             string sch_no = id;
             filter = filter.And(p => p.sch_no == sch_no);
+            if (Auth.IsLineOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
 
             SBPBatchSettingData.ViewModel.sch_subday_periodViewModel currentEntity = null;
             try
