@@ -167,6 +167,10 @@ namespace LandeTo.Controllers
             response.Action = action;
             var filter = PredicateBuilder.New<sqlViewModel>(true);
             filter = filter.And(p => p.exec_table_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
             try
             {
                 if (!Auth.CanBatch())
@@ -250,6 +254,21 @@ namespace LandeTo.Controllers
                     return response;
                 }
 
+                if (Auth.IsOwner())
+                {
+                    var ownerFilter = PredicateBuilder.New<sqlViewModel>(true);
+                    ownerFilter = ownerFilter.And(p => p.exec_table_seq == id && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(ownerFilter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = String.Format("執行失敗");
+                        WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
+
                 myRepository.Update(entity);
                 await myRepository.SaveAsync(String.Format("更新{0}", id));
 
@@ -305,6 +324,10 @@ namespace LandeTo.Controllers
             response.Action = action;
             ExpressionStarter<sqlViewModel> filter = PredicateBuilder.New<sqlViewModel>(true);
             filter = filter.And(p => p.exec_table_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
             sqlViewModel data = null;
             try
             {
@@ -599,6 +622,11 @@ namespace LandeTo.Controllers
                     WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                     myRepository.Close();
                     return response;
+                }
+
+                if (Auth.IsOwner())
+                {
+                    filter = filter.And(p => p.creator == loginUserName);
                 }
 
                 var model = await myRepository.SingleOrDefaultAsync(filter);
