@@ -99,6 +99,8 @@ namespace LandeTo.Controllers
 
                 if (exec_file_seq != null) { filter = filter.And(p => p.exec_file_seq == exec_file_seq); }
                 if (!string.IsNullOrEmpty(sql_statement)) { filter = filter.And(p => p.sql_statement.Contains(sql_statement)); }
+                if (!string.IsNullOrEmpty(exec_group)) { filter = filter.And(p => p.exec_group.Contains(exec_group)); }
+                if (!string.IsNullOrEmpty(file_keyword)) { filter = filter.And(p => p.file_keyword.Contains(file_keyword)); }
 
                 response.Model = await myRepository.QueryAsync(pageSize: pageSize, pageNumber: pageNumber, filter: filter);
 
