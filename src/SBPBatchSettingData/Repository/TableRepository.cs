@@ -406,7 +406,7 @@ namespace SBPBatchSettingData.Repository
             string prefix = string.IsNullOrEmpty(table_alias) ? "" : table_alias + ".";
             bool chinese = string.Equals(lang_flag, "c", StringComparison.OrdinalIgnoreCase);
             return Done(schemaname, tablename, string.Format("SELECT {0}\nFROM {1}{2};",
-                string.Join(",\n       ", columns.Select(c => prefix + Ident(c.columnname) + (chinese ? " AS \"" + c.columncname.Replace("\"", "\"\"") + "\"" : ""))),
+                string.Join(",\n       ", columns.Select(c => prefix + Ident(c.columnname) + (chinese && !string.IsNullOrEmpty(c.columncname) ? " AS \"" + c.columncname.Replace("\"", "\"\"") + "\"" : ""))),
                 Name(schemaname, tablename), string.IsNullOrEmpty(table_alias) ? "" : " " + table_alias));
         }
         #endregion
