@@ -57,9 +57,12 @@ namespace LandeTo.Controllers
                 var predicate = PredicateBuilder.New<email_send_logViewModel>(true);
                 var predicate2 = PredicateBuilder.New<email_send_logViewModel>(true);
                 
-                predicate = predicate.And(p => p.exec_group == exec_group);
-                predicate = predicate.And(p => p.exec_status_key == exec_status_key);
-                predicate = predicate.And(p => p.email_id == email_id);
+                if (!String.IsNullOrEmpty(exec_group))
+                    predicate = predicate.And(p => p.exec_group == exec_group);
+                if (!String.IsNullOrEmpty(exec_status_key))
+                    predicate = predicate.And(p => p.exec_status_key == exec_status_key);
+                if (!String.IsNullOrEmpty(email_id))
+                    predicate = predicate.And(p => p.email_id == email_id);
 
                 if (!String.IsNullOrEmpty(keyword))
                 {
