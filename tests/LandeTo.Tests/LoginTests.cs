@@ -64,6 +64,7 @@ namespace LandeTo.Tests
                     JObject loggedOut = user.Send(HttpMethod.Put, "api/Logout?id=" + userName, new { });
                     Assert.False((bool)loggedOut["DidError"]);
                     Assert.Equal(HttpStatusCode.Unauthorized, user.Raw(HttpMethod.Get, "api/Sch").StatusCode);
+                    Assert.Equal("無權限執行", (string)user.Send(HttpMethod.Put, "api/UserRegister/" + userName, new { password = "p3" })["ErrorMessage"]);
                 }
                 finally
                 {

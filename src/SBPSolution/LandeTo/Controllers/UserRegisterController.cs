@@ -197,6 +197,14 @@ namespace LandeTo.Controllers
             user_menuViewModel entity1 = null;
             SingleModelResponse<user_menuViewModel> response = new SingleModelResponse<user_menuViewModel>();
 
+            if (!Auth.CanEditAuth() && !string.Equals(loginUserName, id, StringComparison.OrdinalIgnoreCase))
+            {
+                response.DidError = true;
+                response.ErrorMessage = "無權限執行";
+                response.Message = string.Format("執行失敗");
+                return response;
+            }
+
             try
             {            
                 await myRepository.UpdateAsync(entity);                                               
