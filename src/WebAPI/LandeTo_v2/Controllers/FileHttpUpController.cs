@@ -133,6 +133,12 @@ namespace LandeTo.Controllers
             var filter = PredicateBuilder.New<file_http_upViewModel>(true);
             filter = filter.And(p => p.exec_file_seq == id);
 
+            // owner只能看自己的
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == this.loginUserName);
+            }
+
             try
             {
                 if (!Auth.CanBatch())
@@ -204,6 +210,21 @@ namespace LandeTo.Controllers
                     return response;
                 }
 
+                if (Auth.IsOwner())
+                {
+                    var ownerFilter = PredicateBuilder.New<file_http_upViewModel>(true);
+                    ownerFilter = ownerFilter.And(p => p.exec_file_seq == id && p.creator == this.loginUserName);
+                    if (await this.myRepository.SingleOrDefaultAsync(ownerFilter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = string.Format("執行失敗");
+                        this.WriteNLog(nlog_type.Error, this.Controller, action, JsonConvert.SerializeObject(response));
+                        this.myRepository.Close();
+                        return response;
+                    }
+                }
+
                 this.myRepository.Update(entity);
                 await this.myRepository.SaveAsync(string.Format("更新{0}", id));
 
@@ -254,6 +275,10 @@ namespace LandeTo.Controllers
             response.Action = action;
             var filter = PredicateBuilder.New<file_http_upViewModel>(true);
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == this.loginUserName);
+            }
 
             file_http_upViewModel lowerModel = null;
 
@@ -396,6 +421,10 @@ namespace LandeTo.Controllers
             response.Action = action;
             var filter = PredicateBuilder.New<file_http_upViewModel>(true);
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == this.loginUserName);
+            }
 
 
             try
