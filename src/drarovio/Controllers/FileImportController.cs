@@ -162,7 +162,9 @@ namespace LandeTo.Controllers
 
                 if (!String.IsNullOrEmpty(keyword))
                 {
-                    wherePredicate2 = wherePredicate2.Or(p => p.exec_file_seq == exec_file_seq);
+                    long keyword_file_seq = 0;
+                    long.TryParse(keyword, out keyword_file_seq);
+                    wherePredicate2 = wherePredicate2.Or(p => p.exec_file_seq == keyword_file_seq);
                     wherePredicate2 = wherePredicate2.Or(p => p.file_keyword.Contains(keyword));
                     wherePredicate2 = wherePredicate2.Or(p => p.note.Contains(keyword));
                     wherePredicate2 = wherePredicate2.Or(p => p.exec_group.Contains(keyword));
@@ -225,6 +227,10 @@ namespace LandeTo.Controllers
             response.Action = action;
             ExpressionStarter<file_importViewModel> filter = PredicateBuilder.New<file_importViewModel>(true);
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
             try
             {
                 if (!Auth.CanBatch())
@@ -297,6 +303,20 @@ namespace LandeTo.Controllers
                     return response;
                 }
 
+                if (Auth.IsOwner())
+                {
+                    ExpressionStarter<file_importViewModel> filter = PredicateBuilder.New<file_importViewModel>(true);
+                    filter = filter.And(p => p.exec_file_seq == id && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(filter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = string.Format($"執行失敗");
+                        this.WriteNLog(nlog_type.Error, this.Controller, action, JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
                 await myRepository.UpdateAsync(entity);
                 await myRepository.SaveAsync(string.Format($"更新{id}"));
 
@@ -344,6 +364,10 @@ namespace LandeTo.Controllers
             response.Action = action;
             ExpressionStarter<file_importViewModel> filter = PredicateBuilder.New<file_importViewModel>(true);
             filter = filter.And(p => p.exec_file_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
             file_importViewModel myOrig = null;
             try
             {
