@@ -42,7 +42,8 @@ namespace SBPBatchSettingData.Repository
                        creator = e.creator,
                        create_time = e.create_time,
                        ssis_job_name = j.ssis_job_name,
-                       exec_status = c.code_desc
+                       exec_status = c.code_desc,
+                       job_loop_replace_desc = e.job_loop_replace_desc
                    };
         }
 

@@ -20,5 +20,6 @@ namespace SBPBatchSettingData.ViewModel
         public DateTime? create_time { get; set; }
         public string ssis_job_name { get; set; }
         public string exec_status { get; set; }
+        public string job_loop_replace_desc { get; set; }
     }
 }

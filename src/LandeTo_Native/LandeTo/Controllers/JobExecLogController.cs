@@ -69,7 +69,7 @@ namespace LandeTo.Controllers
 
                 if (!string.IsNullOrEmpty(job_loop_replace_desc))
                 {
-                    predicatePre = predicatePre.And(p => p.ssis_job_name.Contains(job_loop_replace_desc));
+                    predicatePre = predicatePre.And(p => p.job_loop_replace_desc.Contains(job_loop_replace_desc));
                 }
 
                 if (!string.IsNullOrEmpty(keyword))
