@@ -202,6 +202,9 @@ namespace LandeTo.Controllers
             var predicate = PredicateBuilder.New<sch_day_timeViewModel>(true);
             string sch_no = id;
             predicate = predicate.And(p => p.sch_no == sch_no);
+            if (Auth.IsLineOwner()) {
+                predicate = predicate.And(p => p.creator == loginUserName);
+            }
 
             try {
                 // 拒絕未經授權使用
@@ -276,6 +279,19 @@ namespace LandeTo.Controllers
                     return response;
                 }
 
+                if (Auth.IsLineOwner()) {
+                    var filter = PredicateBuilder.New<sch_day_timeViewModel>(true);
+                    filter = filter.And(p => p.sch_no == sch_no && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(filter) == null) {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = string.Format("執行失敗");
+                        WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
+
                 entity = myRepository.Update(entity);
                 await myRepository.SaveAsync(string.Format("更新{0}",entity.sch_name));
                 if (!myRepository.DidError) {
@@ -326,6 +342,9 @@ namespace LandeTo.Controllers
             var filter = PredicateBuilder.New<sch_day_timeViewModel>(true);
             string sch_no = id;
             filter = filter.And(p => p.sch_no == sch_no);
+            if (Auth.IsLineOwner()) {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
 
             sch_day_timeViewModel entityChange = null;
             try {
