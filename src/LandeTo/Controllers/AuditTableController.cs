@@ -272,6 +272,10 @@ namespace LandeTo.Controllers
 
             p = p.And(x => x.schemaname == schemaname);
             p = p.And(x => x.tablename == tablename);
+            if (Auth.IsOwner())
+            {
+                p = p.And(x => x.creator == loginUserName);
+            }
 
             try
             {
@@ -389,6 +393,24 @@ namespace LandeTo.Controllers
                     return response;
                 }
                 #endregion
+                if (Auth.IsOwner())
+                {
+                    ExpressionStarter<audit_table_settingsViewModel> ownerFilter = PredicateBuilder.New<audit_table_settingsViewModel>(true);
+                    ownerFilter = ownerFilter.And(x => x.schemaname == schemaname && x.tablename == tablename && x.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync<audit_table_settingsViewModel>(ownerFilter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = string.Format("執行失敗");
+                        this.WriteNLog(nlog_type.Error,
+                                        this.Controller,
+                                        action,
+                                        JsonConvert.SerializeObject(response)
+                                    );
+                        myRepository.Close();//釋放連線資源
+                        return response;
+                    }
+                }
 
                 // 執行修改
                 myRepository.Update(entity);
@@ -477,6 +499,10 @@ namespace LandeTo.Controllers
             ExpressionStarter<audit_table_settingsViewModel> p = PredicateBuilder.New<audit_table_settingsViewModel>(true);
             p = p.And(x => x.schemaname == schemaname);
             p = p.And(x => x.tablename == tablename);
+            if (Auth.IsOwner())
+            {
+                p = p.And(x => x.creator == loginUserName);
+            }
             try
             {
                 #region 檢查是否有執行的權限 
@@ -678,6 +704,10 @@ namespace LandeTo.Controllers
 
             p = p.And(x => x.schemaname == schemaname);
             p = p.And(x => x.tablename == tablename);
+            if (Auth.IsOwner())
+            {
+                p = p.And(x => x.creator == loginUserName);
+            }
 
       
 
