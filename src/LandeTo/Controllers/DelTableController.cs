@@ -149,6 +149,10 @@ namespace LandeTo.Controllers
                 Expression<Func<del_tableViewModel, bool>> filter = PredicateBuilder.New<del_tableViewModel>(true);
 
                 filter = filter.And(p => p.exec_table_seq == id);
+                if (Auth.IsOwner())
+                {
+                    filter = filter.And(p => p.creator == loginUserName);
+                }
                 try
                 {
                     #region 權限
@@ -230,6 +234,20 @@ namespace LandeTo.Controllers
                     return response;
                 }
                 #endregion
+                if (Auth.IsOwner())
+                {
+                    Expression<Func<del_tableViewModel, bool>> filter = PredicateBuilder.New<del_tableViewModel>(true);
+                    filter = filter.And(p => p.exec_table_seq == id && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(filter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = string.Format("執行失敗");
+                        WriteNLog(nlog_type.Error, Controller, action, Newtonsoft.Json.JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
 
                 myRepository.Update(entity);
 
@@ -285,6 +303,10 @@ namespace LandeTo.Controllers
             response.Action = action;
             Expression<Func<del_tableViewModel, bool>> filter = PredicateBuilder.New<del_tableViewModel>(true);
             filter = filter.And(p => p.exec_table_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
 
             del_tableViewModel data = null;
 
@@ -441,6 +463,10 @@ namespace LandeTo.Controllers
 
             Expression<Func<del_tableViewModel, bool>> filter = PredicateBuilder.New<del_tableViewModel>(true);
             filter = filter.And(p => p.exec_table_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
 
             try
             {
