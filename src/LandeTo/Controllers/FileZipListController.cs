@@ -121,6 +121,10 @@ namespace LandeTo.Controllers
             var filter = PredicateBuilder.New<file_zip_listViewModel>(true);
 
             filter = filter.And(p => p.zip_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
 
 
             try
@@ -193,6 +197,20 @@ namespace LandeTo.Controllers
                     myRepository.Close();
                     return response;
                 }
+                if (Auth.IsOwner())
+                {
+                    var filter = PredicateBuilder.New<file_zip_listViewModel>(true);
+                    filter = filter.And(p => p.zip_seq == id && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(filter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = string.Format("執行失敗");
+                        WriteNLog(nlog_type.Error, Controller, APINAME,  JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
                 myRepository.Update(entity);
                 await myRepository.SaveAsync(string.Format("更新{0}", id));
                 if (myRepository.DidError)
@@ -242,6 +260,10 @@ namespace LandeTo.Controllers
             var filter = PredicateBuilder.New<file_zip_listViewModel>(true);
 
             filter = filter.And(p => p.zip_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
             file_zip_listViewModel item = null;
             try
             {
@@ -378,6 +400,10 @@ namespace LandeTo.Controllers
             var filter = PredicateBuilder.New<file_zip_listViewModel>(true);
 
             filter = filter.And(p => p.zip_seq == id);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
 
 
             try
