@@ -145,6 +145,10 @@ namespace LandeTo.Controllers
 
 			var filter = PredicateBuilder.New<table2tableViewModel>(true);
 			filter = filter.And(p => p.exec_table_seq == id);
+			if (Auth.IsOwner())
+			{
+				filter = filter.And(p => p.creator == loginUserName);
+			}
 			try
 			{
 				if (!Auth.CanBatch())
@@ -211,6 +215,20 @@ namespace LandeTo.Controllers
 					myRepository.Close();
 					return response;
 				}
+				if (Auth.IsOwner())
+				{
+					ExpressionStarter<table2tableViewModel> filter = PredicateBuilder.New<table2tableViewModel>(true);
+					filter = filter.And(p => p.exec_table_seq == id && p.creator == loginUserName);
+					if (await myRepository.SingleOrDefaultAsync(filter) == null)
+					{
+						response.DidError = true;
+						response.ErrorMessage = "無權限執行";
+						response.Message = String.Format("執行失敗");
+						WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject((object)response));
+						myRepository.Close();
+						return response;
+					}
+				}
 				myRepository.Update(entity);
 				await myRepository.SaveAsync(String.Format("更新{0}", id));
 				if (!myRepository.DidError)
@@ -257,6 +275,10 @@ namespace LandeTo.Controllers
 
 			var filter = PredicateBuilder.New<table2tableViewModel>(true);
 			filter = filter.And(p => p.exec_table_seq == id);
+			if (Auth.IsOwner())
+			{
+				filter = filter.And(p => p.creator == loginUserName);
+			}
 
 
 			table2tableViewModel model = null;
@@ -392,6 +414,10 @@ namespace LandeTo.Controllers
 
 			var filter = PredicateBuilder.New<table2tableViewModel>(true);
 			filter = filter.And(p => p.exec_table_seq == id);
+			if (Auth.IsOwner())
+			{
+				filter = filter.And(p => p.creator == loginUserName);
+			}
 
 			try
 			{
