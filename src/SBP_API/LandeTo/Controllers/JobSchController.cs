@@ -163,6 +163,10 @@ namespace LandeTo.Controllers
             var filter = PredicateBuilder.New<job_schViewModel>(true);
             filter = filter.And(p => p.ssis_job_no == ssis_job_no);
             filter = filter.And(p => p.sch_no == sch_no);
+            if (Auth.IsLineOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
 
             try
             {
@@ -259,6 +263,21 @@ namespace LandeTo.Controllers
                     return response;
                 }
 
+                if (Auth.IsLineOwner())
+                {
+                    ExpressionStarter<job_schViewModel> filter = PredicateBuilder.New<job_schViewModel>(true);
+                    filter = filter.And(p => p.ssis_job_no == ssis_job_no && p.sch_no == sch_no && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync(filter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = string.Format("執行失敗");
+                        WriteNLog(nlog_type.Error, this.Controller, action,
+                                              JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
              
                 myRepository.Update(entity);
 
@@ -319,6 +338,10 @@ namespace LandeTo.Controllers
             var filter = PredicateBuilder.New<job_schViewModel>(true);
             filter = filter.And(p => p.ssis_job_no == ssis_job_no);
             filter = filter.And(p => p.sch_no == sch_no);
+            if (Auth.IsLineOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
 
             job_schViewModel input = null;
             try
@@ -556,6 +579,10 @@ namespace LandeTo.Controllers
             var filter = PredicateBuilder.New<job_schViewModel>(true);
             filter = filter.And(p => p.ssis_job_no == ssis_job_no);
             filter = filter.And(p => p.sch_no == sch_no);
+            if (Auth.IsLineOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
 
             try
             {
