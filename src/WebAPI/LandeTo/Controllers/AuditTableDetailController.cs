@@ -143,6 +143,20 @@ namespace LandeTo.Controllers
                     return response;
                 }
 
+                if (Auth.IsOwner())
+                {
+                    ExpressionStarter<audit_column_settingsViewModel> filter = PredicateBuilder.New<audit_column_settingsViewModel>(true);
+                    filter = filter.And(p => p.schemaname == schemaname && p.tablename == tablename && p.columnname == columnname && p.creator == loginUserName);
+                    if (await myRepository.SingleOrDefaultAsync<audit_column_settingsViewModel>(filter) == null)
+                    {
+                        response.DidError = true;
+                        response.ErrorMessage = "無權限執行";
+                        response.Message = String.Format("執行失敗");
+                        WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
+                        myRepository.Close();
+                        return response;
+                    }
+                }
                 myRepository.Update(entity);
 
                 await myRepository.SaveAsync(String.Format("更新{0}.{1}.{2}", schemaname, tablename, columnname));
@@ -194,6 +208,10 @@ namespace LandeTo.Controllers
             filter = filter.And(p => p.schemaname == schemaname);
             filter = filter.And(p => p.tablename == tablename);
             filter = filter.And(p => p.columnname == columnname);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
            
 
             audit_column_settingsViewModel row = null;
@@ -341,6 +359,10 @@ namespace LandeTo.Controllers
             filter = filter.And(p => p.schemaname == schemaname);
             filter = filter.And(p => p.tablename == tablename);
             filter = filter.And(p => p.columnname == columnname);
+            if (Auth.IsOwner())
+            {
+                filter = filter.And(p => p.creator == loginUserName);
+            }
       
             try
             {
