@@ -68,6 +68,11 @@ namespace LandeTo.Controllers
 					filter = filter.And(p => p.pk_col.Contains(pk_col));
                 }
 
+                if (!string.IsNullOrEmpty(check_type))
+                {
+                    filter = filter.And(p => p.check_type == check_type);
+                }
+
                 response.Model = await myRepository.QueryAsync(pageSize, pageNumber, filter);
                 if (myRepository.DidError)
                 {
