@@ -726,10 +726,10 @@ namespace LandeTo.Controllers
                 #endregion
 
                 // 執行刪除
-                audit_table_settingsViewModel vireModel = await myRepository.SingleOrDefaultAsync<audit_table_settingsViewModel>(p);
-                if(vireModel != null)
+                audit_table_settingsViewModel viewModel = await myRepository.SingleOrDefaultAsync<audit_table_settingsViewModel>(p);
+                if(viewModel != null)
                 {
-                    await myRepository.DeleteAsync(vireModel);
+                    await myRepository.DeleteAsync(viewModel);
                     await myRepository.SaveAsync($"刪除{schemaname}.{tablename}");
                 }
                 else
@@ -742,7 +742,7 @@ namespace LandeTo.Controllers
                     response.DidError = false;
                     response.ErrorMessage = "";
                     response.Message = myRepository.Message;
-                    response.Model = vireModel;
+                    response.Model = viewModel;
 
                 }
                 else

@@ -58,7 +58,7 @@ namespace LandeTo.Controllers
                 response.PageNumber = pageNumber;
                 //取得基本資料
                 ExpressionStarter<exec_group_functionViewModel> pr = PredicateBuilder.New<exec_group_functionViewModel>(true);
-                ExpressionStarter<exec_group_functionViewModel> searchKension = PredicateBuilder.New<exec_group_functionViewModel>(true);
+                ExpressionStarter<exec_group_functionViewModel> searchKeyword = PredicateBuilder.New<exec_group_functionViewModel>(true);
 
                 if (Auth.IsOwner()) //如果是一般使用者
                 {
@@ -87,9 +87,9 @@ namespace LandeTo.Controllers
                
                 if (!string.IsNullOrEmpty(keyword))
                 {
-                    searchKension = searchKension.Or(p => p.program_func_no.Contains(keyword));
-                    searchKension = searchKension.Or(p => p.note.Contains(keyword));
-                    pr = pr.And(searchKension);
+                    searchKeyword = searchKeyword.Or(p => p.program_func_no.Contains(keyword));
+                    searchKeyword = searchKeyword.Or(p => p.note.Contains(keyword));
+                    pr = pr.And(searchKeyword);
 
                 }
                 response.Model = await myRepository.QueryAsync(pageSize, pageNumber, pr, order_type, is_filter);
@@ -283,7 +283,7 @@ namespace LandeTo.Controllers
             {
                 filter = filter.And(p => p.creator == loginUserName);
             }
-            exec_group_functionViewModel demoFile = null; ;
+            exec_group_functionViewModel execGroupFunction = null; ;
 
             try
             {
@@ -296,11 +296,11 @@ namespace LandeTo.Controllers
                     myRepository.Close();
                     return response;
                 }
-                demoFile = await myRepository.SingleOrDefaultAsync(filter);
-                if (demoFile != null)
+                execGroupFunction = await myRepository.SingleOrDefaultAsync(filter);
+                if (execGroupFunction != null)
                 {
-                    entity.Patch(demoFile);
-                    myRepository.Update(demoFile);
+                    entity.Patch(execGroupFunction);
+                    myRepository.Update(execGroupFunction);
                     await myRepository.SaveAsync(string.Format("更新{0}", id));
                 }
                 else

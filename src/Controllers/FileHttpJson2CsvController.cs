@@ -61,9 +61,9 @@ namespace LandeTo.Controllers
 
                 response.PageSize = pageSize;
                 response.PageNumber = pageNumber;
-                var contactPredicate = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_http_json2csvViewModel>(true);
+                var filter = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_http_json2csvViewModel>(true);
                 var keywordPredicate = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_http_json2csvViewModel>(true);
-                contactPredicate = contactPredicate.And(p => p.exec_file_seq == exec_file_seq);
+                filter = filter.And(p => p.exec_file_seq == exec_file_seq);
                 #region 關鍵字條件查詢
 
 
@@ -73,11 +73,11 @@ namespace LandeTo.Controllers
                     keywordPredicate = keywordPredicate.Or(p => p.function_name.Contains(keyword));
                     keywordPredicate = keywordPredicate.Or(p => p.filename.Contains(keyword));
                     keywordPredicate = keywordPredicate.Or(p => p.field_terminator == keyword);
-                    contactPredicate = contactPredicate.And(keywordPredicate);
+                    filter = filter.And(keywordPredicate);
                 }
 
                 #endregion
-                response.Model = await myRepository.QueryAsync(pageSize, pageNumber, contactPredicate, order_type);
+                response.Model = await myRepository.QueryAsync(pageSize, pageNumber, filter, order_type);
 
                 if (myRepository.DidError)
                 {

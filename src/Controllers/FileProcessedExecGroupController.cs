@@ -301,7 +301,7 @@ namespace LandeTo.Controllers
             ExpressionStarter<file_processed_exec_groupViewModel> predFilter = PredicateBuilder.New<file_processed_exec_groupViewModel>(true);
             predFilter = predFilter.And(p => p.exec_file_seq == id);
 
-            file_processed_exec_groupViewModel members = null;
+            file_processed_exec_groupViewModel file_processed_exec_group = null;
 
             try
             {
@@ -315,11 +315,11 @@ namespace LandeTo.Controllers
                     myRepository.Close();
                     return response;
                 }
-                members = await myRepository.SingleOrDefaultAsync(predFilter);
-                if (members != null)
+                file_processed_exec_group = await myRepository.SingleOrDefaultAsync(predFilter);
+                if (file_processed_exec_group != null)
                 {
-                    entity.Patch(members);
-                    myRepository.Update(members);
+                    entity.Patch(file_processed_exec_group);
+                    myRepository.Update(file_processed_exec_group);
                     await myRepository.SaveAsync(String.Format("更新{0}", id));
                 }
                 else

@@ -64,7 +64,7 @@ namespace LandeTo.Controllers
                 // 目前頁次
                 response.PageNumber = pageNumber;
                 var filter = PredicateBuilder.New<file_ssisViewModel>(true);
-                var keyconfiter = PredicateBuilder.New<file_ssisViewModel>(true);
+                var keywordFilter = PredicateBuilder.New<file_ssisViewModel>(true);
                 if (Auth.IsOwner())
                 {
                     // 使用者身份登入僅能只現自己的資料
@@ -78,11 +78,11 @@ namespace LandeTo.Controllers
                 {
                     Int64 exec_file_seq = 0;
                     Int64.TryParse(keyword, out exec_file_seq);
-                    keyconfiter = keyconfiter.Or(p => p.exec_file_seq == exec_file_seq);
-                    keyconfiter = keyconfiter.Or(p => p.file_keyword.Contains(keyword));
-                    keyconfiter = keyconfiter.Or(p => p.note.Contains(keyword));
-                    keyconfiter = keyconfiter.Or(p => p.exec_group.Contains(keyword));
-                    filter = filter.And(keyconfiter);
+                    keywordFilter = keywordFilter.Or(p => p.exec_file_seq == exec_file_seq);
+                    keywordFilter = keywordFilter.Or(p => p.file_keyword.Contains(keyword));
+                    keywordFilter = keywordFilter.Or(p => p.note.Contains(keyword));
+                    keywordFilter = keywordFilter.Or(p => p.exec_group.Contains(keyword));
+                    filter = filter.And(keywordFilter);
                 }
                 // 取回所有資料
                 response.Model = await this.myRepository.QueryAsync(pageSize, pageNumber, filter, order_type);

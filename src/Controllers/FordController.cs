@@ -308,7 +308,7 @@ namespace LandeTo.Controllers
             ExpressionStarter<fordViewModel> filter = PredicateBuilder.New<fordViewModel>(true);
             filter = filter.And(p => p.exec_table_seq == id);
 
-            fordViewModel filerec = null;
+            fordViewModel fordRec = null;
 
             try
             {
@@ -327,12 +327,12 @@ namespace LandeTo.Controllers
                     filter = filter.And(p => (p.creator == loginUserName));
                 }
 
-                filerec = await myRepository.SingleOrDefaultAsync(filter);
+                fordRec = await myRepository.SingleOrDefaultAsync(filter);
 
-                if (filerec != null)
+                if (fordRec != null)
                 {
-                    entity.Patch(filerec);
-                    myRepository.Update(filerec);
+                    entity.Patch(fordRec);
+                    myRepository.Update(fordRec);
                     await myRepository.SaveAsync(String.Format("更新{0}", id));
 
                 }

@@ -317,7 +317,7 @@ namespace LandeTo.Controllers
 
             ExpressionStarter<forsViewModel> filter = PredicateBuilder.New<forsViewModel>(true);
             filter = filter.And(p => p.exec_table_seq == id);
-            forsViewModel query = null;
+            forsViewModel dbEntity = null;
             try
             {
                 if (!Auth.CanEditBatch())
@@ -337,11 +337,11 @@ namespace LandeTo.Controllers
                     filter = filter.And(p => p.creator == loginUserName);
                 }
 
-                query = await myRepository.SingleOrDefaultAsync(filter);
-                if (query != null)
+                dbEntity = await myRepository.SingleOrDefaultAsync(filter);
+                if (dbEntity != null)
                 {
-                    entity.Patch(query);
-                    myRepository.Update(query);
+                    entity.Patch(dbEntity);
+                    myRepository.Update(dbEntity);
                     await myRepository.SaveAsync(string.Format("更新{0}", id));
                 }
                 else

@@ -281,7 +281,7 @@ namespace LandeTo.Controllers
             response.Action = action;
             var filter = PredicateBuilder.New<program_checkViewModel>(true);
             filter = filter.And(p => p.program_no == id);
-            program_checkViewModel trans = null;
+            program_checkViewModel data = null;
             try
             {
                 if (!Auth.CanEditBatch())
@@ -294,12 +294,12 @@ namespace LandeTo.Controllers
                     return response;
                 }
 
-                trans = await myRepository.SingleOrDefaultAsync(filter);
+                data = await myRepository.SingleOrDefaultAsync(filter);
 
-                if (trans != null)
+                if (data != null)
                 {
-                    entity.Patch(trans);
-                    myRepository.Update(trans);
+                    entity.Patch(data);
+                    myRepository.Update(data);
                     await myRepository.SaveAsync(String.Format("更新{0}", id));
 
                 }

@@ -118,7 +118,7 @@ namespace LandeTo.Controllers
             SingleModelResponse<schViewModel> response = new SingleModelResponse<schViewModel>();
             response.Controller = Controller;
             response.Action = action;
-            string proc_name = id;
+            string sch_no = id;
             try
             {
                 if (!Auth.CanEditSch())
@@ -131,7 +131,7 @@ namespace LandeTo.Controllers
                     return response;
                 }
 
-                var model = await myRepository.SingleOrDefaultAsync(p => p.sch_no == proc_name);
+                var model = await myRepository.SingleOrDefaultAsync(p => p.sch_no == sch_no);
                 if (model != null)
                 {
                     await myRepository.DeleteAsync(model);

@@ -281,7 +281,7 @@ namespace LandeTo.Controllers
             string sch_no = id;
             filter = filter.And(p => p.sch_no == sch_no);
             
-            sch_month_timeViewModel clone = null;
+            sch_month_timeViewModel current = null;
             try
             {
                 if (!Auth.CanEditSch())
@@ -298,14 +298,14 @@ namespace LandeTo.Controllers
                     filter = filter.And(p => p.creator == loginUserName);
                 }
 
-                clone = await myRepository.SingleOrDefaultAsync(filter);
+                current = await myRepository.SingleOrDefaultAsync(filter);
 
-                if (clone != null)
+                if (current != null)
                 {
-                    entity.Patch(clone);
+                    entity.Patch(current);
                     
-                    myRepository.Update(clone);
-                    await myRepository.SaveAsync(string.Format("更新{0}", clone.sch_name));
+                    myRepository.Update(current);
+                    await myRepository.SaveAsync(string.Format("更新{0}", current.sch_name));
 
                 }
                 else
@@ -371,8 +371,6 @@ namespace LandeTo.Controllers
 
                 if (entity != null)
                 {
-                    string pk_sch_no = entity.sch_no;
-
                     myRepository.Insert(entity);
                     await myRepository.SaveAsync(string.Format("新增{0}", entity.sch_name));
                 }

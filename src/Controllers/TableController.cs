@@ -69,11 +69,11 @@ namespace LandeTo.Controllers
                         keyword = keyword.Substring(1);
                     }
 
-                    var arrFiled = keyword.Split('.');
-                    if (arrFiled.Length == 2)
+                    var keywordParts = keyword.Split('.');
+                    if (keywordParts.Length == 2)
                     {
-                        schemaname = arrFiled[0];
-                        tablename = arrFiled[1];
+                        schemaname = keywordParts[0];
+                        tablename = keywordParts[1];
                     }
 
                     if (!string.IsNullOrEmpty(schemaname))
@@ -377,11 +377,11 @@ namespace LandeTo.Controllers
                         keyword = keyword.Substring(1);
                     }
 
-                    var arrFiled = keyword.Split('.');
-                    if (arrFiled.Length == 2)
+                    var keywordParts = keyword.Split('.');
+                    if (keywordParts.Length == 2)
                     {
-                        schemaname = arrFiled[0];
-                        tablename = arrFiled[1];
+                        schemaname = keywordParts[0];
+                        tablename = keywordParts[1];
                     }
 
                     if (!string.IsNullOrEmpty(schemaname))
