@@ -266,8 +266,7 @@ namespace LandeTo.Controllers
         {
             string action = "UpdateAsync";
             loginUserName = GetLoginUserName();
-            var newEntity = entity;
-            WriteNLog(nlog_type.Info, Controller, action, JsonConvert.SerializeObject(newEntity));
+            WriteNLog(nlog_type.Info, Controller, action, JsonConvert.SerializeObject(entity));
             myRepository = new ConnRepository(sbpDbContext, loginUserName, repository_name, action);
             SingleModelResponse<connViewModel> response = new SingleModelResponse<connViewModel>();
             response.Controller = Controller;

@@ -155,8 +155,7 @@ namespace LandeTo.Controllers
             response.Action = action;
 
             ExpressionStarter<del_table_exec_logViewModel> searchCondition = PredicateBuilder.New<del_table_exec_logViewModel>(true);
-            long exec_table_log_seq = id;
-            searchCondition = searchCondition.And(p => p.exec_table_log_seq == exec_table_log_seq);
+            searchCondition = searchCondition.And(p => p.exec_table_log_seq == id);
 
             try
             {
@@ -188,11 +187,11 @@ namespace LandeTo.Controllers
 
                 if (myRepository.GetTotalRows() > 0)
                 {
-                    response.Message = String.Format("查詢{0}成功", exec_table_log_seq);
+                    response.Message = String.Format("查詢{0}成功", id);
                 }
                 else
                 {
-                    response.Message = String.Format("查詢{0}無資料", exec_table_log_seq);
+                    response.Message = String.Format("查詢{0}無資料", id);
                 }
             }
             catch (Exception ex)

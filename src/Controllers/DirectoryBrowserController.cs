@@ -141,7 +141,7 @@ namespace LandeTo.Controllers
 
 
                 entity.filepath = path;
-                myRepository.RenameDirectory((directory_browserViewModel)entity);
+                myRepository.RenameDirectory(entity);
 
                 if (!myRepository.DidError)
                 {

@@ -180,8 +180,7 @@ namespace LandeTo.Controllers
             response.Action = action;
 
             ExpressionStarter<err_data_logViewModel> searchCondition = PredicateBuilder.New<err_data_logViewModel>(true);
-            long err_log_seq = id;
-            searchCondition = searchCondition.And(p => p.err_log_seq == err_log_seq);
+            searchCondition = searchCondition.And(p => p.err_log_seq == id);
 
             try
             {
@@ -213,11 +212,11 @@ namespace LandeTo.Controllers
 
                 if (myRepository.GetTotalRows() > 0)
                 {
-                    response.Message = String.Format("查詢{0}成功", err_log_seq);
+                    response.Message = String.Format("查詢{0}成功", id);
                 }
                 else
                 {
-                    response.Message = String.Format("查詢{0}無資料", err_log_seq);
+                    response.Message = String.Format("查詢{0}無資料", id);
                 }
             }
             catch (Exception ex)

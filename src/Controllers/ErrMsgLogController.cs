@@ -117,8 +117,7 @@ namespace LandeTo.Controllers
             response.Action = action;                                            
 
             var predicate = PredicateBuilder.New<err_msg_logViewModel>(true);         
-            long err_msg_seq = id;
-            predicate = predicate.And(p => p.err_msg_seq == err_msg_seq);
+            predicate = predicate.And(p => p.err_msg_seq == id);
 
             try
             {
@@ -152,11 +151,11 @@ namespace LandeTo.Controllers
 
                 if (myRepository.GetTotalRows() > 0)                                         
                 {
-                    response.Message = string.Format("查詢{0}成功", err_msg_seq);                    
+                    response.Message = string.Format("查詢{0}成功", id);                    
                 }
                 else
                 {
-                    response.Message = string.Format("查詢{0}無資料", err_msg_seq);
+                    response.Message = string.Format("查詢{0}無資料", id);
                 }                
             }
             catch (Exception ex)

@@ -166,8 +166,7 @@ namespace LandeTo.Controllers
             response.Action = action;
 
             ExpressionStarter<SBPBatchSettingData.ViewModel.file_err_msg_logViewModel> sb = PredicateBuilder.New<SBPBatchSettingData.ViewModel.file_err_msg_logViewModel>(true);
-            var err_msg_seq = id;
-            sb = sb.And(p => p.err_msg_seq == err_msg_seq);
+            sb = sb.And(p => p.err_msg_seq == id);
 
             try
             {
@@ -197,11 +196,11 @@ namespace LandeTo.Controllers
 
                 if (myRepository.GetTotalRows() > 0)
                 {
-                    response.Message = String.Format("查詢{0}成功", err_msg_seq);
+                    response.Message = String.Format("查詢{0}成功", id);
                 }
                 else
                 {
-                    response.Message = String.Format("查詢{0}無資料", err_msg_seq);
+                    response.Message = String.Format("查詢{0}無資料", id);
 
                 }
 

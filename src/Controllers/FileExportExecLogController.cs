@@ -136,8 +136,7 @@ namespace LandeTo.Controllers
             response.Action = action;
 
             var predicate = PredicateBuilder.New<file_export_exec_logViewModel>(true);
-            long job_step_log_seq = id;
-            predicate = predicate.And(p => p.job_step_log_seq == job_step_log_seq);
+            predicate = predicate.And(p => p.job_step_log_seq == id);
 
             try
             {
@@ -164,11 +163,11 @@ namespace LandeTo.Controllers
                 response.ErrorMessage = "";
                 if (myRepository.GetTotalRows() > 0)
                 {
-                    response.Message = String.Format($"查詢{job_step_log_seq}成功");
+                    response.Message = String.Format($"查詢{id}成功");
                 }
                 else
                 {
-                    response.Message = String.Format($"查詢{job_step_log_seq}無資料");
+                    response.Message = String.Format($"查詢{id}無資料");
                 }
             }
             catch (Exception ex)

@@ -365,7 +365,6 @@ namespace LandeTo.Controllers
         response.Action = action;
 
         #region 取得傳進來的資料.
-        SBPBatchSettingData.ViewModel.file_ftp_up_extensionViewModel m_entry = entity;
         #endregion
         try
         {
@@ -379,9 +378,9 @@ namespace LandeTo.Controllers
                 return response;
             }
 
-            if (m_entry != null)
+            if (entity != null)
             {
-                this.myRepository.Insert(m_entry);
+                this.myRepository.Insert(entity);
                 await this.myRepository.SaveAsync(string.Format("新增{0}", entity.exec_file_seq));
             }
             else

@@ -156,8 +156,7 @@ namespace LandeTo.Controllers
             response.Action = action;                                            
 
             var predicate = PredicateBuilder.New<file_import_exec_logViewModel>(true);         
-            long job_step_log_seq = id;
-            predicate = predicate.And(p => p.job_step_log_seq == job_step_log_seq);
+            predicate = predicate.And(p => p.job_step_log_seq == id);
 
             try
             {
@@ -191,11 +190,11 @@ namespace LandeTo.Controllers
 
                 if (myRepository.GetTotalRows() > 0)                                         
                 {
-                    response.Message = string.Format("查詢{0}成功", job_step_log_seq);                    
+                    response.Message = string.Format("查詢{0}成功", id);                    
                 }
                 else
                 {
-                    response.Message = string.Format("查詢{0}無資料", job_step_log_seq);
+                    response.Message = string.Format("查詢{0}無資料", id);
                 }                
             }
             catch (Exception ex)

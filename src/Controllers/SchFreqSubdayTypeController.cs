@@ -92,8 +92,7 @@ namespace LandeTo.Controllers
             var response = new SingleModelResponse<sch_freq_subday_typeViewModel>();
 
             var filter = PredicateBuilder.New<sch_freq_subday_typeViewModel>(true);
-            int keyid = id;
-            filter = filter.And(p => p.freq_subday_type == keyid);
+            filter = filter.And(p => p.freq_subday_type == id);
 
             try
             {
@@ -118,12 +117,12 @@ namespace LandeTo.Controllers
                 response.ErrorMessage = "";
                 if (myRepository.GetTotalRows() > 0)
                 {
-                    response.Message = string.Format("查詢{0}成功", keyid);
+                    response.Message = string.Format("查詢{0}成功", id);
                 }
                 else
                 {
 
-                    response.Message = string.Format("查詢{0}無資料", keyid);
+                    response.Message = string.Format("查詢{0}無資料", id);
                 }
             }
             catch (Exception ex)

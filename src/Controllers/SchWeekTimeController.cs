@@ -128,8 +128,7 @@ namespace LandeTo.Controllers
             response.Action = action;
 
             var filter = PredicateBuilder.New<sch_week_timeViewModel>(true);
-            string keyid = id;
-            filter = filter.And(p => p.sch_no == keyid);
+            filter = filter.And(p => p.sch_no == id);
 
             try
             {
@@ -161,12 +160,12 @@ namespace LandeTo.Controllers
                 response.ErrorMessage = "";
                 if (myRepository.GetTotalRows() > 0)
                 {
-                    response.Message = string.Format("查詢{0}成功", keyid);
+                    response.Message = string.Format("查詢{0}成功", id);
                 }
                 else
                 {
 
-                    response.Message = string.Format("查詢{0}無資料", keyid);
+                    response.Message = string.Format("查詢{0}無資料", id);
                 }
             }
             catch (Exception ex)
@@ -198,8 +197,7 @@ namespace LandeTo.Controllers
             var response = new SingleModelResponse<sch_week_timeViewModel>();
             response.Controller = Controller;
             response.Action = action;
-            string keyID = id;
-            entity.sch_no = keyID;
+            entity.sch_no = id;
 
             try
             {
@@ -215,7 +213,7 @@ namespace LandeTo.Controllers
                 if (Auth.IsLineOwner())
                 {
                     var filter = PredicateBuilder.New<sch_week_timeViewModel>(true);
-                    filter = filter.And(p => p.sch_no == keyID && p.creator == loginUserName);
+                    filter = filter.And(p => p.sch_no == id && p.creator == loginUserName);
                     if (await myRepository.SingleOrDefaultAsync(filter) == null)
                     {
                         response.DidError = true;
@@ -248,7 +246,7 @@ namespace LandeTo.Controllers
             {
                 response.DidError = true;
                 response.ErrorMessage = util.GetException(ex);
-                response.Message = string.Format("更新{0}失敗", keyID);
+                response.Message = string.Format("更新{0}失敗", id);
                 WriteNLog(nlog_type.Error, Controller, action, JsonConvert.SerializeObject(response));
                 myRepository.Close();
             }
@@ -276,8 +274,7 @@ namespace LandeTo.Controllers
             response.Action = action;
 
             var filter = PredicateBuilder.New<sch_week_timeViewModel>(true);
-            string keyid = id;
-            filter = filter.And(p => p.sch_no == keyid);
+            filter = filter.And(p => p.sch_no == id);
             if (Auth.IsLineOwner())
             { filter = filter.And(p => p.creator == loginUserName); }
 

@@ -147,9 +147,7 @@ namespace LandeTo.Controllers
                 {
                     await myRepository.InsertAsync(entity);
                     await myRepository.SaveAsync(string.Format("新增{0}", entity.userName));
-                    string userName = entity.userName;
-                    string password = entity.password;
-                    entity1 = await userMenuRepository.QueryAsync(userName , password);
+                    entity1 = await userMenuRepository.QueryAsync(entity.userName, entity.password);
                 }
                 else
                 {
